@@ -1,0 +1,10 @@
+using Android.App;
+using ElvaTo.Alarming.Inbox.Dependencies;
+
+namespace ElvaTo.Lib.Droid.Helpers
+{
+    [Service]
+    public class AlarmingBackgroundServiceWrapper : NativeBackgroundServiceBase<AlarmingBackgroundService>
+    {
+    }
+}

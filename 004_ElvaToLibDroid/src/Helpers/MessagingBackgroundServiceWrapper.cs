@@ -1,0 +1,10 @@
+using Android.App;
+using ElvaTo.Messaging.Services;
+
+namespace ElvaTo.Lib.Droid.Helpers
+{
+    [Service]
+    public class MessagingBackgroundServiceWrapper : NativeBackgroundServiceBase<MessagingService>
+    {
+    }
+}
