@@ -159,7 +159,7 @@ namespace ElvaTo
 				// in place before the restrictions load.
 				AppConfiguration.Restrictions.LoadManagedConfiguration();
 
-				ImageService.Instance.Initialize(new Configuration()
+				ImageService.Instance.Initialize(new FFImageLoading.Config.Configuration()
 				{
 					Logger = new SvMiniLogger()
 				});

@@ -220,7 +220,7 @@ namespace ElvaTo.About
                 using (var input = DependencyService.Get<IAssetService>()?.ReadAsStream(pdfasset))
                 {
                     pdf = fs.GetFilePath(pdfasset, FileNature.Temporary);
-                    await fs.WriteFileAsync(input, null, pdf);
+                    await fs.WriteFileAsync(input, null, pdf, null);
                 }
             }
             catch

@@ -10,10 +10,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Misc = Net.Shared.Helpers.Misc;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Accounts
 {
-    [XamlFilePath("Accounts\\LoginContentPage.xaml")]
     public partial class LoginContentPage : ContentPage
     {
         private readonly Action<string, string> _onLogin;

@@ -7,7 +7,6 @@ using ElvaTo.Models;
 
 namespace ElvaTo.Accounts
 {
-    [XamlFilePath("Accounts\\ServerStatusPage.xaml")]
     public partial class ServerStatusPage : ContentPage
     {
         private readonly TaldaTec _server;

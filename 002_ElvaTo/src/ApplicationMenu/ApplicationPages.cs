@@ -106,6 +106,11 @@ namespace ElvaTo.ApplicationMenu
         About = (1 << 12) + (1 << 13),
 
         /// <summary>
+        /// No page: a notification that names it leaves the app where it is.
+        /// </summary>
+        Main = 0,
+
+        /// <summary>
         /// Twenty one-bits, that is 0xFFFFF, covering bits 0 to 19 and so every single-bit page.
         /// </summary>
         All = 0b11111111111111111111

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using UXDivers.Artina.Shared;
 
 using Net.Shared;
 using Net.Shared.Helpers;
@@ -15,7 +14,6 @@ using Net.Shared.Helpers;
 using ElvaTo.ApplicationMenu;
 using ElvaTo.Core;
 using ElvaTo.Core.Const;
-using ElvaTo.Extensions;
 using ElvaTo.Helpers;
 using ElvaTo.Authentication.Interfaces;
 

@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Net.Shared.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using NavigationPage = Xamarin.Forms.NavigationPage;
+using Page = Xamarin.Forms.Page;
 
 namespace ElvaTo.ApplicationMenu
 {

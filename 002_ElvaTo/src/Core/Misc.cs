@@ -15,11 +15,14 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Color = Xamarin.Forms.Color;
+using Element = Xamarin.Forms.Element;
 
 namespace ElvaTo.Core
 {
     public static class Misc
     {
+        public static readonly Random Rand = new Random();
+
         /// <summary>
         /// Archive name is the version name with spaces and dots turned into underscores plus a
         /// ddMMyy date; returns null when no log manager is registered.

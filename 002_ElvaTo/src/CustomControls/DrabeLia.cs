@@ -8,7 +8,6 @@ using Net.Shared.Interfaces;
 using Xamarin.Essentials;
 
 using FFImageLoading.Forms;
-using FFImageLoading.Work;
 
 using ElvaTo.Helpers;
 

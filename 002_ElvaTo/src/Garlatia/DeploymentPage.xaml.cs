@@ -13,12 +13,12 @@ using ElvaTo.Garlatia.Interfaces;
 using ElvaTo.Core;
 using ElvaTo.Core.EventArg;
 using ElvaTo.Helpers;
-using ElvaTo.Garlatia.Helpers;
 using ElvaTo.Resources;
 using ElvaTo.WebServices.GeoServices.GeoLocation;
 using Net.Shared;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Garlatia
 {

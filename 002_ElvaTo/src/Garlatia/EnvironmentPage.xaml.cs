@@ -27,12 +27,12 @@ namespace ElvaTo.Garlatia
             {
                 var seeAllBeacons = new ToolbarItem
                 {
-                    Text = Resources.AppResources.ButtonAllBeacons,
+                    Text = ElvaTo.Resources.AppResources.ButtonAllBeacons,
                 };
                 seeAllBeacons.Clicked += (a, b) =>
                 {
                     _detectAllBeacons = !_detectAllBeacons;
-                    seeAllBeacons.Text = _detectAllBeacons ? Resources.AppResources.ButtonConfiguredBeacons : Resources.AppResources.ButtonAllBeacons;
+                    seeAllBeacons.Text = _detectAllBeacons ? ElvaTo.Resources.AppResources.ButtonConfiguredBeacons : ElvaTo.Resources.AppResources.ButtonAllBeacons;
                     Kernel.Get<IBeaconService>(false)?.StartGeneralRanging(_detectAllBeacons);
                     // Redraws with the new filter right away; the null sender is never read by the
                     // handler.

@@ -1,6 +1,5 @@
 using ElvaTo.CustomControls;
 using ElvaTo.Garlatia;
-using ElvaTo.Garlatia.ViewModel;
 using ElvaTo.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -15,9 +15,7 @@ using ElvaTo.Services;
 using Xamarin.Forms;
 using ElvaTo.Core.EventArg;
 using ElvaTo.Core;
-using ElvaTo.Core.Models;
 using Newtonsoft.Json;
-using ElvaTo.BarcodeScanner.Models;
 using ElvaTo.Resources;
 
 namespace ElvaTo.Garlatia
@@ -127,7 +125,7 @@ namespace ElvaTo.Garlatia
             var adapterManager = DependencyService.Get<IAdapterManager>();
             foreach (var server in accounts)
             {
-                if (server.State == ServerState.Connected)
+                if (server.IsActive)
                 {
                     serverConnected = true;
                     geoServicesWorking = true;

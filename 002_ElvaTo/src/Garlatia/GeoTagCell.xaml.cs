@@ -6,9 +6,7 @@ using ElvaTo.CustomControls.Cells;
 using ElvaTo.Helpers;
 using ElvaTo.Models;
 using ElvaTo.Resources;
-using Markdig;
 using System.Web;
-using ElvaTo.Approvals;
 
 namespace ElvaTo.Garlatia
 {

@@ -7,25 +7,19 @@ using System.Threading.Tasks;
 using ElvaTo.Authentication;
 using ElvaTo.WatchList;
 using ElvaTo.WatchList.Dependencies;
-using ElvaTo.Core.VariableGroups;
 using ElvaTo.Services;
 using ElvaTo.Models;
-using ElvaTo.Messaging.Models;
-using ElvaTo.WatchList.Models;
 using ElvaTo.WebServices.RealTimeData.Models;
 using ElvaTo;
-using ElvaTo.RealTimeData;
 using System.Xml.Serialization;
 using ElvaTo.WatchList.Interfaces;
 using Net.Shared.Property;
 using Net.Shared.Helpers;
 using ElvaTo.WebServices.GeoServices.Models;
-using ElvaTo.Inputs.Controls.Scheduling;
 using ElvaTo.Garlatia.ActionViews;
 using ElvaTo.Garlatia.ActionTiles;
 using ElvaTo.Garlatia.Interfaces;
 using ElvaTo.Messaging.Helpers;
-using ElvaTo.Forms.Controls.Tiles;
 using ElvaTo.Resources;
 
 namespace ElvaTo.Garlatia

@@ -1,6 +1,5 @@
 using System;
 using Net.Shared;
-using Net.Shared.Extensions;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
 using ElvaTo.Authentication;

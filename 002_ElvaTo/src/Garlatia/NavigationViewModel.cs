@@ -1,5 +1,5 @@
 using Net.Shared.Helpers;
-using Net.Shared.Kernel;
+using Net.Shared;
 using Net.Shared.Property;
 using ElvaTo.Garlatia.Interfaces;
 using ElvaTo.Resources;

@@ -1,5 +1,5 @@
 using Net.Shared.Helpers;
-using Net.Shared.Kernel;
+using Net.Shared;
 using ElvaTo.Authentication.Interfaces;
 using ElvaTo.CustomControls;
 using ElvaTo.Garlatia.Dependencies;

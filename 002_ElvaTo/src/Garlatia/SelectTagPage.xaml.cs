@@ -1,5 +1,5 @@
 using Net.Shared.Helpers;
-using Net.Shared.Kernel;
+using Net.Shared;
 using ElvaTo.Core.EventArg;
 using ElvaTo.Garlatia.Dependencies;
 using ElvaTo.Models;

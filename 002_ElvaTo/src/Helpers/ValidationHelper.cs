@@ -13,7 +13,7 @@ namespace ElvaTo.Helpers
         /// A missing key, empty text or unparsable text all return defaultValue, because exceptions
         /// are suppressed here.
         /// </summary>
-        public static T GetValue<T>(this IDictionary<string, string> dic, string key, T defaultValue)
+        public static T GetValue<T>(this IDictionary<string, string> dic, string key, T defaultValue = default(T))
         {
             if (!dic.TryGetValue(key, out var s))
                 return defaultValue;

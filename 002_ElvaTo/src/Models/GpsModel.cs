@@ -5,6 +5,7 @@ namespace ElvaTo.Models
     using System;
     using Core;
     using Resources;
+    using Misc = Net.Shared.Helpers.Misc;
 
     /// <summary>
     /// Gps tag model

@@ -8,6 +8,7 @@ namespace ElvaTo.Models
     using SQLite;
     using Net.Shared.Helpers;
     using Resources;
+    using Misc = Net.Shared.Helpers.Misc;
 
     /// <summary>
     /// QrCode tag model

@@ -22,7 +22,7 @@ namespace ElvaTo.Models
         /// Gets the features.
         /// </summary>
         /// <value>The features.</value>
-        public List<FeatureStatus> Features => AllFeatures.Intersect(AppContext.SupportedFeatures).ToList();
+        public List<FeatureStatus> Features => AllFeatures.Intersect(ElvaTo.AppContext.SupportedFeatures).ToList();
         /// <summary>
         /// Gets the tracking.
         /// </summary>
@@ -80,7 +80,7 @@ namespace ElvaTo.Models
         {
             // This checks the app's supported list, not AllFeatures, so it works before any
             // service has been set up.
-            return AppContext.SupportedFeatures.Any(q => q.ResourceKey == key);
+            return ElvaTo.AppContext.SupportedFeatures.Any(q => q.ResourceKey == key);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace ElvaTo.Models
             OnPropertyChanged(nameof(Features));
             OnPropertyChanged(nameof(AnyServiceAccessible));
             OnPropertyChanged(nameof(StatusInformation));
-            // Events are attached only to features that are also in AppContext.SupportedFeatures,
+            // Events are attached only to features that are also in ElvaTo.AppContext.SupportedFeatures,
             // which is the same set Features uses.
             foreach (var feature in Features.ToList())
                 feature.PropertyChanged += FeaturePropertyChanged;

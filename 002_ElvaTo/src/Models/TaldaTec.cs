@@ -11,20 +11,10 @@ using ElvaTo.Authenticator;
 using ElvaTo.Core.RegistryService;
 
 using Net.Shared;
-using ElvaTo.WebServices.Identity.Messages;
 using ElvaTo.Authentication.Interfaces;
 using ElvaTo.Alarming.Inbox.Interfaces;
-using ElvaTo.WebServices.User.Models;
 using Net.Shared.Helpers;
-using static ElvaTo.Tasks.Services.BackgroundServiceTask;
-using Net.Shared.States;
 using Net.Shared.Property;
-using ElvaTo.Ntx.Models;
-using ElvaTo.Async.Utility;
-using ElvaTo.Ntx.Worker.QueueStore.Services;
-using ElvaTo.Ntx.Worker.Impl.RendererWorker.Interfaces;
-using ElvaTo.Ntx.Worker.Impl.RendererWorker.Services;
-using ElvaTo.Database;
 using ElvaTo.Garlatia.Models;
 
 namespace ElvaTo.Models
@@ -246,7 +236,7 @@ namespace ElvaTo.Models
 			Authenticator.AuthError += (string serverId, string message) =>
 			{
 				Messager.LogInfo("[Authenticator]", "Sending auth notification for server: " + serverId);
-				Kernel.Get<IAuthNotificationClient>(false)?.Send(Alias, serverId, message);
+				Kernel.Get<IAuthNotificationClient>(false)?.SendNotification(Alias, serverId, message);
 			};
 			Authenticator.LoggedOut += (sender, args) =>
 			{

@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Xamarin.Forms;
+using TrendValueQuality = ElvaTo.Core.Const.Quality;
+using Misc = Net.Shared.Helpers.Misc;
 
 namespace ElvaTo.Trend
 {

@@ -14,7 +14,6 @@ using ElvaTo.Exceptions;
 using ElvaTo.Helpers;
 using ElvaTo.Models;
 using ElvaTo.Trend.Dependencies;
-using ElvaTo.Trend.Extensions;
 using ElvaTo.Trend.Interfaces;
 using ElvaTo.Trend.Models;
 using ElvaTo.WebClient.Const;

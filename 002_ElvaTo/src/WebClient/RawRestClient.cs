@@ -10,7 +10,6 @@ using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using static Net.Shared.SharedData;
 
 namespace ElvaTo.WebClient
 {

@@ -463,7 +463,7 @@ namespace ElvaTo.WebClient
                         {
                             Extension = extention,
                             FilePath = path,
-                            Type = extention.ToMediaType(),
+                            Type = Extensions.ToMediaType(extention),
                             Temporary = true
                         };
                     }

@@ -5,7 +5,6 @@ using Android.App;
 using Android.Content;
 using Android.Net.Wifi;
 using Net.Shared.Helpers;
-using ElvaTo.Extensions;
 using ElvaTo.Interfaces;
 using ElvaTo.Interfaces.Positioning;
 using ElvaTo.Models;

@@ -94,8 +94,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 OpenPage = (serverId) =>
                 {
                     if (AppConfiguration.Config.IsAlarmNotificationOverwritten(serverId, out var appId))
-                        return ApplicationPages.Chat;
-                    return ApplicationPages.Active;
+                        return ApplicationPages.Messages;
+                    return ApplicationPages.AlarmingInbox;
                 },
                 CustomHandler = ReadAlarms
             });
@@ -106,10 +106,10 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 OpenPage = (serverId) =>
                 {
                     if (AppConfiguration.Config.IsAlarmNotificationOverwritten(serverId, out var appId))
-                        return ApplicationPages.Chat;
-                    if (AppConfiguration.Config.ClientID == "TouchVue") return ApplicationPages.Alarms;
+                        return ApplicationPages.Messages;
+                    if (AppConfiguration.Config.ClientID == "TouchVue") return ApplicationPages.Alarming;
 
-                    return ApplicationPages.Active;
+                    return ApplicationPages.AlarmingInbox;
                 },
                 CustomHandler = ReadAlarms
             });
@@ -119,8 +119,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 OpenPage = (serverId) =>
                 {
                     if (AppConfiguration.Config.IsAlarmNotificationOverwritten(serverId, out var appId))
-                        return ApplicationPages.Chat;
-                    return ApplicationPages.Alarms;
+                        return ApplicationPages.Messages;
+                    return ApplicationPages.Alarming;
                 },
                 CustomHandler = ReadAlarms
             });
@@ -129,7 +129,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 OpenPage = (s) =>
                {
-                   return ApplicationPages.ActiveDetails;
+                   return ApplicationPages.VariableDetails;
                },
                 CustomHandler = ReadAlarms
             });
@@ -140,7 +140,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 OpenPage = (s) =>
                 {
-                    return ApplicationPages.Active;
+                    return ApplicationPages.AlarmingInbox;
                 },
                 CustomAsyncHandler = async (serverId, d) =>
                 {

@@ -10,8 +10,6 @@ using Environment = System.Environment;
 
 using ElvaTo.Logging.Interfaces;
 using Net.Shared.Interfaces;
-using Net.Shared.Logging;
-using Net.Shared.Services;
 
 namespace ElvaTo.Lib.Droid.Dependencies
 {

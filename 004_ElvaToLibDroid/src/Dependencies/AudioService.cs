@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Net.Shared;
-using Net.Shared.Dependencies;
 using Net.Shared.Helpers;
 using Net.Shared.Interfaces;
 using Net.Shared.Property;

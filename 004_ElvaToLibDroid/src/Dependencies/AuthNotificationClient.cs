@@ -67,7 +67,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             NotificationClient.SetHandler(VIEW_SERVERSPAGE,
                 new NotificationClickHandler
                 {
-                    OpenPage = s => ApplicationPages.ServersPage,
+                    OpenPage = s => ApplicationPages.Servers,
                     CustomHandler = (s, d) =>
                     {
                         // A tap clears the pending server, or every pending server when the ID is

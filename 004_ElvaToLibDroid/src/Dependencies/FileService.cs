@@ -326,6 +326,19 @@ namespace ElvaTo.Lib.Droid.Dependencies
             return Path.GetExtension(filePath);
         }
 
+        /// <summary>
+        /// Copies a photo or a video into the device's pictures or movies folder and returns the
+        /// copy's path.
+        /// </summary>
+        public Task<string> CopyMediaToAlbum(string fileName, bool isPhoto)
+        {
+            var folder = Application.Context.GetExternalFilesDir(isPhoto ? Environment.DirectoryPictures : Environment.DirectoryMovies)?.AbsolutePath;
+            Directory.CreateDirectory(folder);
+            var target = Path.Combine(folder, Path.GetFileName(fileName));
+            File.Copy(fileName, target, true);
+            return Task.FromResult(target);
+        }
+
         public long GetFileSize(string filePath)
         {
             if (!string.IsNullOrEmpty(filePath))

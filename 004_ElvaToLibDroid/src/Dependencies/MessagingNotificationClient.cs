@@ -65,7 +65,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 OpenPage = (s) =>
                {
-                   return ApplicationPages.Chat;
+                   return ApplicationPages.Messages;
                },
                 CustomHandler = (s, c) =>
                 {
@@ -78,7 +78,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 OpenPage = (s) =>
                {
-                   return ApplicationPages.Chat;
+                   return ApplicationPages.Messages;
                },
                 CustomHandler = (s, c) =>
                 {

@@ -1,5 +1,4 @@
 using Net.Shared.Interfaces;
-using ElvaTo.Log;
 using System;
 using System.Runtime.CompilerServices;
 

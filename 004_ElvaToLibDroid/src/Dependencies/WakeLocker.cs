@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Net.Shared.Dependencies;
 using Android.App;
 using Android.Content;
 using Android.Net;

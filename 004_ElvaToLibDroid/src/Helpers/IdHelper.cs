@@ -3,6 +3,7 @@ using System.Reflection;
 using Android.Views;
 using Net.Shared.Helpers;
 using Xamarin.Forms;
+using View = Android.Views.View;
 
 namespace ElvaTo.Lib.Droid.Helpers
 {

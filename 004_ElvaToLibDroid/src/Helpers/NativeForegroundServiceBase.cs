@@ -12,7 +12,6 @@ using Net.Shared.Helpers;
 using ElvaTo.Core;
 using ElvaTo.Interfaces;
 using ElvaTo.Lib.Droid.Dependencies;
-using ElvaTo.Interfaces.Helpers;
 
 namespace ElvaTo.Lib.Droid.Helpers
 {

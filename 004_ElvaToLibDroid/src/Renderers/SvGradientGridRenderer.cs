@@ -6,6 +6,7 @@ using Xamarin.Forms.Platform.Android;
 using ALinearGradient = Android.Graphics.LinearGradient;
 using Canvas = Android.Graphics.Canvas;
 using Shader = Android.Graphics.Shader;
+using Color = Xamarin.Forms.Color;
 
 namespace ElvaTo.Lib.Droid.Renderers
 {

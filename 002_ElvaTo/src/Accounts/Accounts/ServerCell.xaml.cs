@@ -87,7 +87,7 @@ namespace ElvaTo.Accounts.Accounts
 				{
 					return;
 				}
-				var page = new Accounts.EditAccount.ServerLoginPage(account);
+				var page = new ElvaTo.Accounts.EditAccount.ServerLoginPage(account);
 				await Core.Misc.FindNavigation(this).PushAsync(page);
 			}
 			finally

@@ -1,7 +1,5 @@
 using Net.Shared;
-using Net.Shared.Extensions;
 using Net.Shared.Helpers;
-using Net.Shared.Models;
 using ElvaTo.Accounts.EditAccount;
 using ElvaTo.Authentication.Interfaces;
 using ElvaTo.Core;

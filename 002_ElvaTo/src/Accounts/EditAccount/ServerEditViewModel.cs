@@ -2,7 +2,7 @@ using System ;
 using System.Linq ;
 using System.Threading.Tasks ;
 using Net.Shared.Helpers ;
-using Net.Shared.Kernel ;
+using Net.Shared ;
 using Net.Shared.Property ;
 using ElvaTo.Authentication.Interfaces ;
 using ElvaTo.Core ;
@@ -11,6 +11,7 @@ using ElvaTo.Models ;
 using ElvaTo.Resources ;
 using ElvaTo.WebServices ;
 using Xamarin.Forms ;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Accounts.EditAccount
 {

@@ -1,8 +1,7 @@
 using System;
 using Net.Shared.Helpers;
-using Net.Shared.Kernel;
+using Net.Shared;
 using Net.Shared.Property;
-using ElvaTo.Accounts.ServerConfiguration;
 using ElvaTo.Authentication.Interfaces;
 using ElvaTo.Core;
 using ElvaTo.Core.Converters;
@@ -13,6 +12,7 @@ using ElvaTo.Models;
 using ElvaTo.Resources;
 using ElvaTo.WebServices;
 using Xamarin.Forms;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Accounts.EditAccount
 {

@@ -1,6 +1,6 @@
 using System;
 using Net.Shared.Helpers;
-using Net.Shared.Kernel;
+using Net.Shared;
 using ElvaTo.Authentication.Interfaces;
 using ElvaTo.CustomControls;
 using ElvaTo.Exceptions;

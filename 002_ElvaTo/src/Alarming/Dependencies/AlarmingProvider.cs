@@ -1,5 +1,3 @@
-using Net.Shared.Configuration;
-using Net.Shared.ExtensionMethods;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
 

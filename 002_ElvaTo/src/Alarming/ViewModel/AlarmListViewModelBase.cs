@@ -8,6 +8,7 @@ using ElvaTo.WebServices.RealtimeAlarm.Models;
 using ElvaTo.Alarming.Interfaces;
 using ElvaTo.Alarming.List.ViewModel;
 using System.Collections.Specialized;
+using System.Threading.Tasks;
 
 namespace ElvaTo.Alarming.ViewModel
 {
@@ -70,6 +71,22 @@ namespace ElvaTo.Alarming.ViewModel
         /// Does nothing here; derived screens fill the list.
         /// </summary>
         public virtual void UpdateList(IEnumerable<Alarm> alarms, Boolean isSelected)
+        {
+        }
+
+        /// <summary>
+        /// Keeps the navigation used to open pages and initializes the provider.
+        /// </summary>
+        public virtual Task<bool> InitializeAsync(INavigation navigation)
+        {
+            Navigation = navigation;
+            return _baseProvider.InitializeAsync();
+        }
+
+        /// <summary>
+        /// Does nothing here; derived screens set the header text.
+        /// </summary>
+        public virtual void UpdateHeader()
         {
         }
 

@@ -40,7 +40,7 @@ namespace ElvaTo.BrareTro.MainPage
 
         private void View_LoadingSuccess(object sender, EventArgs e)
         {
-            _viewModel.StopLoading(success: true, message: "");
+            _viewModel.StopLoading(true, "");
             
         }
     }

@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Browsing.ViewModel
 {

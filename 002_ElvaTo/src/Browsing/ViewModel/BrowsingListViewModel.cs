@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Net.Shared;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
-using Net.Shared.ViewModel;
 using ElvaTo.Browsing.EventArgs;
 using ElvaTo.Browsing.Interfaces;
 using ElvaTo.Core.Const;

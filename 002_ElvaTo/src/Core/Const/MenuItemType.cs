@@ -1,13 +1,14 @@
 namespace ElvaTo.Core.Const
 {
     /// <summary>
-    /// Kinds of menu entry: a server, a single-server page, a multi-server page, or an action.
+    /// Kinds of menu entry: a server, a single-server page, a multi-server page, an action, or a category heading.
     /// </summary>
     public enum MenuItemType
     {
         Server,
         ApplicationPage,
         MultiserverApplicationPage,
-        Action
+        Action,
+        Category
     }
 }

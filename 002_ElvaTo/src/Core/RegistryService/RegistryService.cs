@@ -143,11 +143,11 @@ namespace ElvaTo.Core.RegistryService
                 Messager.LogDebug("[REGISTRY]", $"[{frame}] RegistryService call to {url}");
                 var result = await _rawRestClient.RawRequest(
                     new KeyValuePair<HttpMethod, string>(HttpMethod.Get, url),
-                    isTrusted: true,
-                    headers: new KeyValuePair<string, string>(),
-                    content: null,
-                    func: (x) => WebClient.WebClient.JsonResponse<List<Service>>(x, frame),
-                    token: token
+                    ignoreCertificateErrors: true,
+                    authenticationHeaderToValue: new KeyValuePair<string, string>(),
+                    body: null,
+                    handleResponse: (x) => WebClient.WebClient.JsonResponse<List<Service>>(x, frame),
+                    cancellationToken: token
                 );
                 // An empty or missing result counts as a failure and clears every endpoint.
                 if (result == null || result.Count == 0) throw new NotSupportedException("Registry");

@@ -75,7 +75,7 @@ namespace ElvaTo.Core.ServerManagement
             if (ex is System.Threading.Tasks.TaskCanceledException || ex is SvRequestCancelledException || ex is OperationCanceledException)
             {
                 // server is dereferenced here without a null check, unlike OnStatusChanged.
-                if (server.State != ElvaTo.Models.TaldaTecState.Ready)
+                if (server.State != ElvaTo.Models.AuthenticationState.Working)
                 {
                     OnStatusChanged(null, server, AppResources.LabelNoServersConnected);
                 }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 
-using Net.Shared.Models;
 using ElvaTo.Core;
 using ElvaTo.Interfaces;
 using Xamarin.Forms;

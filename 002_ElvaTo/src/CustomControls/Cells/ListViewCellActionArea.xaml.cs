@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ElvaTo.Views;
 using ElvaTo.ViewModels;
 using ElvaTo.ViewModels.Cells;
 

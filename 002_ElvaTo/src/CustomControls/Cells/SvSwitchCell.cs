@@ -45,7 +45,7 @@ namespace ElvaTo.CustomControls.Cells
 		{
 			// Two-way binding keeps the switch and On in step whether the user flips the switch or
 			// taps the cell.
-			return Misc.Bind(new Switch
+			return Core.Misc.Bind(new Switch
 			{
 				AutomationId= "SvSwitch",
 				HorizontalOptions = LayoutOptions.End

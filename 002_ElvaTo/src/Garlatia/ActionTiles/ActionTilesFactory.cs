@@ -3,6 +3,7 @@ using ElvaTo.WebServices.GeoServices.Models;
 using Xamarin.Forms;
 using ElvaTo.Helpers;
 using ElvaTo.Resources;
+using ElvaTo.Garlatia.ActionTiles.SymbolTileViews;
 
 namespace ElvaTo.Garlatia.ActionTiles
 {

@@ -1,6 +1,4 @@
 using Net.Shared;
-using Net.Shared.CommonTypes;
-using Net.Shared.EventArg;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
 using ElvaTo.Core;
@@ -12,7 +10,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using TGateLogger;
 
 namespace ElvaTo.Garlatia.Dependencies
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using Net.Shared.Property;
 using ElvaTo.Models;
 using ElvaTo.Properties;
+using Net.Shared.Annotations;
 
 namespace ElvaTo.Garlatia.Dependencies
 {

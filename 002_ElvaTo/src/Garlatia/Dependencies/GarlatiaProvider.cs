@@ -1,6 +1,5 @@
 using ElvaTo.Garlatia.Interfaces;
 using Net.Shared.Property;
-using ElvaTo.Core.AppInstantiation;
 using ElvaTo.Authentication.Interfaces;
 using System.Diagnostics;
 
@@ -20,7 +19,7 @@ namespace ElvaTo.Garlatia.Dependencies
 	using WebServices.GeoServices.Models;
 	using WebServices.GeoServices.Tracking;
 	using ElvaTo.Interfaces;
-	using Models;
+	using ElvaTo.Models;
 
 	public class GarlatiaProvider : IGarlatiaProvider
 	{

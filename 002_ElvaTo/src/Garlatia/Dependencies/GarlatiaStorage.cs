@@ -4,7 +4,7 @@ namespace ElvaTo.Garlatia.Dependencies
 	using System;
 	using System.Collections.Concurrent;
 	using System.Collections.Generic;
-	using Models;
+	using ElvaTo.Models;
 	using Interfaces;
 	using WebServices.GeoServices.Models;
 	using Net.Shared.Helpers;

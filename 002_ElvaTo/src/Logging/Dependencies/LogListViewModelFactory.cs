@@ -7,9 +7,6 @@ using ElvaTo.Logging.Const;
 using ElvaTo.Logging.Interfaces;
 using ElvaTo.Logging.ViewModel;
 using ElvaTo.Services;
-using ElvaTo.Services.VariableDetailsService;
-using ElvaTo.VariableDetails.ViewModel.VarDetailCellModels;
-using ElvaTo.VariableList;
 using ElvaTo.WebServices.HistoricalData.Models.Log;
 
 namespace ElvaTo.Logging.Dependencies

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Net.Shared.Helpers;
 using ElvaTo.Core;
 using ElvaTo.Core.ServerManagement;
-using ElvaTo.ErrorHandling;
 using ElvaTo.Logging.Const;
 using ElvaTo.Logging.Interfaces;
 using ElvaTo.Logging.Models;

@@ -5,7 +5,7 @@ using SvLogs = ElvaTo.WebServices.HistoricalData.Models.Log;
 
 namespace ElvaTo.Logging.Filtering
 {
-	public class LogFiltersChangedArgs : EventArgs
+	public class LogFiltersChangedArgs : System.EventArgs
 	{
 		public SvLogs.LogRequestParameters Parameters { get; set; }
 		public LogFiltersChangedArgs([NotNull] SvLogs.LogRequestParameters parameters) => Parameters = parameters;

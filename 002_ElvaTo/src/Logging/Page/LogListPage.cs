@@ -13,7 +13,7 @@ using ElvaTo.Logging.View;
 using ElvaTo.Models;
 using Xamarin.Forms;
 
-using Resources = ElvaTo.Resources.AppResources;
+using ElvaTo.Resources;
 
 namespace ElvaTo.Logging.Page
 {
@@ -33,7 +33,7 @@ namespace ElvaTo.Logging.Page
 			this.ToolbarItems.Clear();
 
 			if (_allowSelection)
-				ToolbarItems.Add(new ToolbarItem(Resources.ButtonChange, String.Empty, ChangeList).SetOnAppTheme(
+				ToolbarItems.Add(new ToolbarItem(AppResources.ButtonChange, String.Empty, ChangeList).SetOnAppTheme(
 					MenuItem.IconImageSourceProperty, (ImageSource)"ActionOpenDocument.png", (ImageSource)"ActionOpenDocument_dark.png"));
 
 			foreach (var item in _page.ToolbarItemsForView)
@@ -50,11 +50,11 @@ namespace ElvaTo.Logging.Page
 			var loglists = await ConfigurationLoader.Instance.LogConfigurationLoader.Get(_account);
 			if (loglists == null || loglists.Count == 0)
 			{
-				AddErrorPage(Resources.ExceptionNoLogListAvailable);
+				AddErrorPage(AppResources.ExceptionNoLogListAvailable);
 				return;
 			}
 
-			QuickTimePicker.CalculateStartAndEnd(AppConfiguration.Config.LogTimePreference, out var begin, out var end,
+			QuickTimePicker.CalculateStartAndEnd(AppConfiguration.Config.LogTimePreference, out DateTime? begin, out DateTime? end,
 				out var running);
 			await Init(new LogProviderSubscription(_account)
 			{
@@ -81,18 +81,18 @@ namespace ElvaTo.Logging.Page
 		{
 			var loglists = await ConfigurationLoader.Instance.LogConfigurationLoader.Get(_account);
 			var selection =
-				await Messager.ActionSheet(Resources.TitleLogViewer, Resources.ButtonCancel, null,
+				await Messager.ActionSheet(AppResources.TitleLogViewer, AppResources.ButtonCancel, null,
 					loglists.Select(x => x.LogListName).ToArray());
-			if (selection == Resources.ButtonCancel) return;
+			if (selection == AppResources.ButtonCancel) return;
 
 			var parameters = loglists.FirstOrDefault(x => x.LogListName.Equals(selection));
 			if (parameters == null)
 			{
-				Messager.Toast(Resources.ExceptionCouldNotInitialize);
+				Messager.Toast(AppResources.ExceptionCouldNotInitialize);
 				return;
 			}
 
-			QuickTimePicker.CalculateStartAndEnd(AppConfiguration.Config.LogTimePreference, out var begin, out var end,
+			QuickTimePicker.CalculateStartAndEnd(AppConfiguration.Config.LogTimePreference, out DateTime? begin, out DateTime? end,
 				out var running);
 			await Init(new LogProviderSubscription(_account)
 			{
@@ -105,7 +105,7 @@ namespace ElvaTo.Logging.Page
 
 		private void AddErrorPage(string error)
 		{
-			Title = Resources.TitleLogViewer;
+			Title = AppResources.TitleLogViewer;
 			Content = new ErrorPage(error);
 		}
 

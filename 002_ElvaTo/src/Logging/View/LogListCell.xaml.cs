@@ -28,12 +28,12 @@ namespace ElvaTo.Logging.View
             TouchSupportFrameLogList.Tapped += TouchSupportFrame_Tapped;
         }
 
-        void TouchSupportFrame_Tapped(object sender, EventArgs e)
+        void TouchSupportFrame_Tapped(object sender, System.EventArgs e)
         {
             this.ViewModel.OpenItem();
         }
 
-        void TouchSupportFrame_LongPress(object sender, EventArgs e)
+        void TouchSupportFrame_LongPress(object sender, System.EventArgs e)
         {
             this.ViewModel.ReverseSelected();
         }

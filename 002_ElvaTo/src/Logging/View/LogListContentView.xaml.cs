@@ -5,7 +5,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using EnumExT;
 using Net.Shared.Helpers;
 
 using ElvaTo.Logging.ViewModel;
@@ -99,7 +98,7 @@ namespace ElvaTo.Logging.View
             }
             else
             {
-                QuickTimePicker.CalculateStartAndEnd(action, out var timeStart, out var timeEnd, out var isRunning);
+                QuickTimePicker.CalculateStartAndEnd(action, out DateTime? timeStart, out DateTime? timeEnd, out bool isRunning);
                 ViewModel.ChangeSubscription(timeStart.Value, timeEnd.Value, isRunning);
             }
 

@@ -5,6 +5,7 @@ using ElvaTo.Models;
 using ElvaTo.Logging.Const;
 using ElvaTo.Logging.ViewModel;
 using Net.Shared.Helpers;
+using Misc = Net.Shared.Helpers.Misc;
 
 namespace ElvaTo.Logging.ViewModel
 {

@@ -6,22 +6,20 @@ using System.Threading.Tasks;
 using Net.Shared.Annotations;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
-using Net.Shared.ViewModels.Base;
 using ElvaTo.Core;
 using ElvaTo.Logging.Const;
 using ElvaTo.Logging.Dependencies;
 using ElvaTo.Logging.Interfaces;
 using ElvaTo.Logging.Models;
 using ElvaTo.ViewModels.Lists;
-using ElvaTo.ViewModels.Tables;
 using ElvaTo.WebServices.HistoricalData.Models.Log;
 using Xamarin.Forms;
 using SvLogs = ElvaTo.WebServices.HistoricalData.Models.Log;
 
-using Resources = ElvaTo.Resources.AppResources;
 
 namespace ElvaTo.Logging.ViewModel
 {
+	using Resources = ElvaTo.Resources.AppResources;
 	public class LogListViewModel : ListViewBaseViewModel<LogListCellViewModel>
 	{
 		public ValueProperty<string> Error { get; set; }

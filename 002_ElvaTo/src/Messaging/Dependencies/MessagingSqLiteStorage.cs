@@ -218,9 +218,9 @@ namespace ElvaTo.Messaging.Dependencies
                     .Where(m => m.ChatID == chatId && m.ServerID == serverId && m.Date >= f.BeginDate.Value && m.Date <= f.EndDate.Value)
                     .Where(m => allusers || selectedUsers.Contains(m.Sender.ToLower()));
 
-                // Forward takes the messages closest to BeginDate. Any other direction takes the
+                // Next takes the messages closest to BeginDate. Any other direction takes the
                 // ones closest to EndDate and re-sorts them ascending.
-                if (f.Direction == MessageFilter.FilterDirection.Forward) {
+                if (f.Direction == Directions.Next) {
                     return await query
                         .OrderBy(q => q.Date)
                         .Take(f.MaxCount)

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Messaging.Pages
 {

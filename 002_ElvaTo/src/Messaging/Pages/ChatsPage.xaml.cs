@@ -11,7 +11,6 @@ using Messaging.Shared.ViewModels;
 
 using Net.Shared;
 using Net.Shared.Helpers;
-using Net.Shared.ViewModels;
 
 using Xamarin.Forms;
 
@@ -332,7 +331,7 @@ namespace ElvaTo.Messaging.Pages
 			{
 				try
 				{
-					var chatName = _actionToHandle.ActionParameters.GetValueOrDefault("chatName");
+					var newChatName = _actionToHandle.ActionParameters.GetValueOrDefault("chatName");
 					var chatDescription = _actionToHandle.ActionParameters.GetValueOrDefault("chatDescription");
 					var chatColor = _actionToHandle.ActionParameters.GetValueOrDefault("chatColor");
 					var timeOfMessages = _actionToHandle.ActionParameters.GetValueOrDefault("storageTimeOfMessages");
@@ -358,7 +357,7 @@ namespace ElvaTo.Messaging.Pages
 					// An unparsable or missing storage time gives Chat.None, while an explicit "0"
 					// gives null.
 					var timeOfMessage = !string.IsNullOrEmpty(timeOfMessages) && int.TryParse(timeOfMessages, out timeOfMessagesValue) ? (timeOfMessagesValue != 0 ? (int?) timeOfMessagesValue : null) : Chat.None;
-					var _chat = await CreateChatPage.CreateChat(_actionToHandle.Source, chatName, chatName, chatDescription, chatColor, users, timeOfMessage);
+					var _chat = await CreateChatPage.CreateChat(_actionToHandle.Source, newChatName, newChatName, chatDescription, chatColor, users, timeOfMessage);
 					// The action is cleared before any later await so that the chat is never
 					// created twice.
 					_actionToHandle = null;

@@ -2,7 +2,6 @@ using Messaging.Shared.Interfaces;
 using Messaging.Shared.ViewModels;
 using Net.Shared.Helpers;
 
-using Svi.MobileSupport;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ElvaTo.Models;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Messaging.Pages
 {
@@ -199,7 +200,7 @@ namespace ElvaTo.Messaging.Pages
                 user.CreationDate = DateTime.UtcNow;
             }
 
-            chatColorHex = !string.IsNullOrWhiteSpace(chatColorHex) ? chatColorHex : description.ToLower().FindColor().Convert();
+            chatColorHex = !string.IsNullOrWhiteSpace(chatColorHex) ? chatColorHex : ColorConverter.Convert(UserColorConverter.FindColor(description.ToLower()));
 
             Chat chat = new Chat
             {
@@ -209,7 +210,7 @@ namespace ElvaTo.Messaging.Pages
                 ChatAccess = users,
                 Description = description,
                 ColorString = chatColorHex,
-                UserAccessLevel = (int)ChatAccessPermission.Admin,
+                UserAccessLevel = (int)PermissionLevels.Admin,
                 StorageTimeOfMessages = storageTimeOfMessages,
             };
 
@@ -221,12 +222,12 @@ namespace ElvaTo.Messaging.Pages
                 {
                     ChatId = id,
                     UserId = server.Username,
-                    Access = (int)ChatAccessPermission.Admin,
+                    Access = (int)PermissionLevels.Admin,
                 });
             }
-            else if (!chat.ChatAccess.Any(q => q.Access == (int)ChatAccessPermission.Admin))
+            else if (!chat.ChatAccess.Any(q => q.Access == (int)PermissionLevels.Admin))
             {
-                chatAccess.Access = (int)ChatAccessPermission.Admin;
+                chatAccess.Access = (int)PermissionLevels.Admin;
             }
 
             if (chat.ChatAccess.Count < 1)

@@ -287,5 +287,31 @@ namespace ElvaTo.Messaging.Pages
 
 			Content = root;
 		}
+
+		MessagesListView Page;
+		RecycleListView messagesList;
+		ContentView AttachmentBox;
+		ImageButton scrollDownButton;
+
+		/// <summary>
+		/// Loads the cell of a list template from the template factories of this view.
+		/// </summary>
+		abstract class TemplateLoader
+		{
+			public object[] parentValues;
+			public MessagesListView root;
+			protected abstract DataTemplate Template { get; }
+			public object LoadDataTemplate() => Template.CreateContent();
+		}
+
+		class TextMessageCellTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.CreateTextMessageTemplate(); }
+		class AudioMessageCellTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.CreateAudioMessageTemplate(); }
+		class PhotoMessageCellTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.PhotoMessageTemplate; }
+		class VideoMessageCellTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.VideoMessageTemplate; }
+		class AttachmentMessageCellTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.AttachmentMessageTemplate; }
+		class LoadPrevTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.CreatePrevMessagesTemplate(); }
+		class LoadNextTemplateLoader : TemplateLoader { protected override DataTemplate Template => root.CreateNextMessagesTemplate(); }
+		class NoMoreFilterLoadingTemplatePrevLoader : TemplateLoader { protected override DataTemplate Template => root.NoMorePreviousTemplate; }
+		class NoMoreFilterLoadingTemplateNextLoader : TemplateLoader { protected override DataTemplate Template => root.NoMoreNextTemplate; }
 	}
 }

@@ -12,7 +12,6 @@ using Net.Shared.Helpers;
 using ElvaTo.Core;
 using ElvaTo.Interfaces;
 using ElvaTo.Messaging.Interfaces;
-using ElvaTo.Utils;
 using ElvaTo.Resources;
 
 namespace ElvaTo.Messaging.Pages
@@ -45,19 +44,6 @@ namespace ElvaTo.Messaging.Pages
             // nothing new, so scrolling happens only to an item actually in ItemsSource.
             if ((msg != null) && (messagesList.ItemsSource.OfType<Message> ().Contains (msg))) {
                 messagesList.ScrollTo (msg, ScrollToPosition.MakeVisible, false);
-            }
-        }
-
-        async void GoToLastMessages () {
-            Message lastMessage;
-            // In an inverted list the newest message is the first item, not the last.
-            if (AppConfiguration.Config.InvertedMessages) {
-                lastMessage = messagesList?.ItemsSource?.OfType<Message> ().FirstOrDefault ();
-            } else {
-                lastMessage = messagesList?.ItemsSource?.OfType<Message> ().LastOrDefault ();
-            }
-            if (lastMessage != null) {
-                await GoToNextMessages (lastMessage);
             }
         }
 

@@ -3,14 +3,12 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ElvaTo.Core;
-using ElvaTo.Core.Extensions;
 using ElvaTo.CustomControls.Lists;
 using ElvaTo.Interfaces;
 using ElvaTo.Messaging.Views;
 
 namespace ElvaTo.Messaging.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MessagesListView : ContentView, IDisappearable, IDisposable
     {
         private DataTemplate CreateTextMessageTemplate()

@@ -9,7 +9,6 @@ using ElvaTo.Messaging.Pages;
 
 namespace ElvaTo.Messaging.Pages
 {
-	[XamlCompilation (XamlCompilationOptions.Compile)]
 	public partial class MessagesListView : ContentView, IDisappearable, IDisposable
 	{
 		/// <summary>

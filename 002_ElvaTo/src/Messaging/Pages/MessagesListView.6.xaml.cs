@@ -6,27 +6,16 @@ using Xamarin.Forms.Xaml;
 
 using Plugin.DeviceInfo;
 using Plugin.Connectivity;
-using ElvaTo.Base;
 using ElvaTo.Core;
-using ElvaTo.Dashboard;
 using ElvaTo.Interfaces;
-using ElvaTo.Messaging.ViewModels;
 using ElvaTo.CustomControls;
-using ElvaTo.CustomControls.Charts;
 using ElvaTo.CustomControls.Lists;
-using ElvaTo.Messaging.Models;
 using ElvaTo.Resources;
 
 namespace ElvaTo.Messaging.Pages
 {
-	[XamlCompilation( XamlCompilationOptions.Compile )]
 	public partial class MessagesListView : ContentView, IDisappearable, IDisposable
 	{
-		public MessagesListView()
-		{
-			InitializeComponent();
-		}
-
 		private DataTemplate CreatePrevMessagesTemplate()
 		{
 			// The template builds a fresh button per cell, each with its own Clicked handler.
@@ -56,16 +45,5 @@ namespace ElvaTo.Messaging.Pages
 
 			return new ViewCell { View = button };
 		}
-
-		private void LoadPrevMessages_Execute( object sender, EventArgs e )
-		{
-			List.LoadPrev();
-		}
-
-		private void LoadNextMessages_Execute( object sender, EventArgs e )
-		{
-			List.LoadNext();
-		}
-
 	}
 }

@@ -11,49 +11,8 @@ using Xamarin.Forms.Xaml;
 
 namespace ElvaTo.Messaging.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MessagesListView : ContentView, IDisappearable, System.IDisposable
     {
-        public MessagesListView()
-        {
-            InitializeComponent();
-            this.listView.RefreshCommand = new Command(this.Refresh);
-
-            this.listView.ItemCommand += (item, view) =>
-            {
-                // Selecting an item passes it to the next-item command rather than handling it
-                // here.
-                this.message.OnNextItem.Execute(item);
-            };
-        }
-
-        public Filtero GetFilter()
-        {
-            return this.listView.ViewModel.Filter;
-        }
-
-        public void Refresh(object obj)
-        {
-            this.listView.Refresh();
-        }
-
-        private void ListView_OnFilterChanged(Filtero obj)
-        {
-            this.listView.Refresh(obj);
-        }
-
-        public void Dispose()
-        {
-            // Removes the filter handler so the list does not keep calling this view after
-            // disposal.
-            this.listView.OnFilterChanged -= this.ListView_OnFilterChanged;
-        }
-
-        void IDisappearable.OnDisappearing(TabbedPage page)
-        {
-            ((IDisappearable)this.listView).OnDisappearing(page);
-        }
-
         /// <summary>
         /// Each read returns a new template, so every cell gets its own label and binding.
         /// </summary>
@@ -71,9 +30,8 @@ namespace ElvaTo.Messaging.Pages
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
                 Margin = new Thickness(20d)
             };
-            // Text colour follows the ChatColor of the element named "Page", looked up when the
-            // cell is created.
-            label.SetBinding(Label.TextColorProperty, new Binding("ChatColor.Value", source: this.FindByName("Page")));
+            // Text colour follows the ChatColor of Page, the view itself.
+            label.SetBinding(Label.TextColorProperty, new Binding("ChatColor.Value", source: Page));
             label.SetDynamicResource(VisualElement.BackgroundColorProperty, "Pearl09");
 
             return new ViewCell { View = label };

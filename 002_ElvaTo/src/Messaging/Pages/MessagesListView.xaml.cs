@@ -55,7 +55,7 @@ namespace ElvaTo.Messaging.Pages
             this.InitializeComponent();
 
             messagesList.ItemSelected += (s, e) => ((ListView)s).SelectedItem = null;
-            messagesList.ItemTapped += MessagesList_ItemTapped;
+            messagesList.ItemTapped += Handle_ItemTapped;
             messagesList.ItemAppearing += MessagesList_ItemAppearing;
             messagesList.ItemDisappearing += MessagesList_ItemDisappearing;
         }
@@ -266,12 +266,12 @@ namespace ElvaTo.Messaging.Pages
 
         public async Task GoToFilteredMessages(MessageFilter filter)
         {
-            await Manager.DownloadMessagesWithinDateRange(filter);
+            await Manager.SearchMessages(filter);
             InitMessageList();
 
             // Without a date filter the view anchors at the beginning of the results. With a
-            // filter, UseFilterStartDate decides which end is shown.
-            var isScrollAtTheBegining = Manager.UserFilter.HasDateFilteringEnabled ? Manager.UseFilterStartDate : true;
+            // filter, a begin date shows the start of the results.
+            var isScrollAtTheBegining = Manager.UserFilter.HasDateFilteringEnabled ? filter.BeginDate != null : true;
 
             if (!AppConfiguration.Config.InvertedMessages)
                 messagesList.ScrollTo(isScrollAtTheBegining
@@ -467,69 +467,6 @@ namespace ElvaTo.Messaging.Pages
 
         }
 
-        private async void MessagesList_ItemTapped(object sender, ItemTappedEventArgs e)
-        {
-            if (e.Item is Message message)
-            {
-                if (message.Type == KnownMessageTypes.File || message.Type == KnownMessageTypes.Image || message.Type == KnownMessageTypes.Audio || message.Type == KnownMessageTypes.Video)
-                {
-                    // Download state is kept on message.Previous, not on the tapped message. A tap
-                    // while a download is running is ignored, and a tap after it finishes opens
-                    // the local copy.
-                    if (message?.Previous != null && message.Previous.LocalStatus == KnownMessageStatus.Downloading)
-                        return;
-                    if (message?.Previous != null && message.Previous.LocalStatus == KnownMessageStatus.Downloaded)
-                    {
-                        await Launcher.OpenAsync(new OpenFileRequest
-                        {
-                            File = new ReadOnlyFile(message.Previous.GetLocalFilePath(Manager.SavingDirectory))
-                        });
-                        return;
-                    }
-                    // Without a Previous entry there is nowhere to keep the download state or the
-                    // data file name, so nothing is downloaded.
-                    if (message?.Previous == null)
-                        return;
-                    // Marks the file as downloading before the first await, so a second tap during
-                    // the transfer returns early at the Downloading check instead of starting a
-                    // second download.
-                    message.Previous.LocalStatus = KnownMessageStatus.Downloading;
-                    MediaFile file = await Manager.MessageApiService.DownloadFile(Manager.ServerId,
-                                                                    Chat.Id.ToString(),
-                                                                    message.Id,
-                                                                    Manager.SavingDirectory,
-                                                                    message.Previous.DataFile,
-                                                                    message.Type,
-                                                                    (s, e2) =>
-                                                                    {
-                                                                        message.Previous.PercentCompleted = e2.ByteProgress;
-                                                                        message.Previous.DownloadingBytes = e2.ByteProgress;
-                                                                        message.Previous.OnPropertyChanged(nameof(message.Previous.FileUrl));
-                                                                    });
-                    message.Previous.DownloadingBytes = 0;
-                    message.Previous.LocalStatus = KnownMessageStatus.Downloaded;
-                    // Keeps only the part of the returned path after SavingDirectory, so the
-                    // stored value is relative and GetLocalFilePath can rebuild it from whatever
-                    // directory is passed later. This assumes the returned path starts with
-                    // SavingDirectory; a shorter path throws here.
-                    message.Previous.LocalFilePath = file.FilePath.Substring(Manager.SavingDirectory.Length);
-                    message.Previous.OnPropertyChanged(nameof(message.Previous.FileUrl));
-                    message.Previous.OnPropertyChanged(nameof(message.Previous.DownloadingBytes));
-                    message.Previous.OnPropertyChanged(nameof(message.Previous.PercentCompleted));
-                    Manager.SaveChanges();
-                    await Launcher.OpenAsync(new OpenFileRequest
-                    {
-                        File = new ReadOnlyFile(message.Previous.GetLocalFilePath(Manager.SavingDirectory))
-                    });
-                    // Progress is reset only after the launcher returns. If the download or launch
-                    // throws, the state stays at Downloading and later taps on this message are
-                    // ignored.
-                    message.Previous.PercentCompleted = 0;
-                    message.Previous.DownloadingBytes = 0;
-                }
-            }
-        }
-
         private void MessagesList_ItemAppearing(object sender, ItemVisibilityEventArgs e)
         {
             // The index is null when ItemsSource is not an IList<Message>, and a null index makes
@@ -562,16 +499,14 @@ namespace ElvaTo.Messaging.Pages
 
         private async void LoadPrevMessages_Execute(object sender, EventArgs e)
         {
-            // If the first displayed entry has no Id, its Parent is used as the lookup key. The
-            // indexer throws if that key is not among the downloaded messages.
-            var id = (Manager.DisplayedMessages.FirstOrDefault() as Message)?.Id ?? (Manager.DisplayedMessages.FirstOrDefault() as Message)?.Parent.ToString();
-            await GoToPrevMessages(Manager.MessageProvider.DownloadedMessages[id]);
+            // Anchors on the oldest real message; the load and "no more" rows are not messages
+            // of the chat.
+            await GoToPrevMessages(Manager.DisplayedMessages.Where(m => m.GetType() == typeof(Message)).OrderBy(m => m.Date).FirstOrDefault());
         }
 
         private async void LoadNextMessages_Execute(object sender, EventArgs e)
         {
-            var id = (Manager.DisplayedMessages.LastOrDefault() as Message)?.Id ?? (Manager.DisplayedMessages.LastOrDefault() as Message)?.Parent.ToString();
-            await GoToNextMessages(Manager.MessageProvider.DownloadedMessages[id]);
+            await GoToNextMessages(Manager.DisplayedMessages.Where(m => m.GetType() == typeof(Message)).OrderBy(m => m.Date).LastOrDefault());
         }
     }
 }

@@ -75,11 +75,11 @@ namespace ElvaTo.Messaging.Views
             _tileType = model.Name == "ImageTile"
                 ? ActionTileTypes.Image
                 : model.Name == "ImageOnVariableTile"
-                ? ActionTileTypes.ImageOnVariable
+                ? ActionTileTypes.RegisterImage
                 : model.Name == "ImageOnBitTile"
-                ? ActionTileTypes.ImageOnBit
+                ? ActionTileTypes.BitImage
                 : model.Name == "VariableTile"
-                ? ActionTileTypes.Variable
+                ? ActionTileTypes.Value
                 : model.Name == "SymbolTile"
                 ? ActionTileTypes.Symbol
                 : model.Name == "OptionPickerTile"

@@ -1,14 +1,7 @@
 namespace ElvaTo.Messaging.Views {
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Messaging\\Views\\AttachmentMessageCell.xaml")]
-    public class AttachmentMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.Messaging.Views.MessageCellBase AttachmentCell;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.CustomControls.DrabeLia imageView;
+    public partial class AttachmentMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
         
         public AttachmentMessageCell() {
             this.InitializeComponent();
@@ -30,28 +23,15 @@ namespace ElvaTo.Messaging.Views {
             base.OnBindingContextChanged();
         }
         
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent() {
-            Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(AttachmentMessageCell));
-            this.AttachmentCell = ((ElvaTo.Messaging.Views.MessageCellBase)(this.FindByName("AttachmentCell")));
-            this.imageView = ((ElvaTo.CustomControls.DrabeLia)(this.FindByName("imageView")));
-        }
     }
 }
 namespace ElvaTo.Messaging.Views {
     using System;
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Messaging\\Views\\AudioMessageCell.xaml")]
-    public class AudioMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
+    public partial class AudioMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
         
         private global::Messaging.Shared.Models.Message message;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.Messaging.Views.MessageCellBase AudioCell;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.CustomControls.DrabeLia imageView;
         
         public AudioMessageCell() {
             this.InitializeComponent();
@@ -88,28 +68,15 @@ namespace ElvaTo.Messaging.Views {
             }
         }
         
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent() {
-            Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(AudioMessageCell));
-            this.AudioCell = ((ElvaTo.Messaging.Views.MessageCellBase)(this.FindByName("AudioCell")));
-            this.imageView = ((ElvaTo.CustomControls.DrabeLia)(this.FindByName("imageView")));
-        }
     }
 }
 namespace ElvaTo.Messaging.Views {
     using System;
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Messaging\\Views\\PhotoMessageCell.xaml")]
-    public class PhotoMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
+    public partial class PhotoMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
         
         private global::Messaging.Shared.Models.Message message;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.Messaging.Views.MessageCellBase PhotoCell;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.CustomControls.DrabeLia imageView;
         
         public PhotoMessageCell() {
             this.InitializeComponent();
@@ -169,12 +136,6 @@ namespace ElvaTo.Messaging.Views {
             return new ElvaTo.Helpers.CustomStreamImageSource() {Key = file, Stream = (System.Threading.CancellationToken token) => System.Threading.Tasks.Task.FromResult(fs.OpenReadFile(file))};
         }
         
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent() {
-            Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(PhotoMessageCell));
-            this.PhotoCell = ((ElvaTo.Messaging.Views.MessageCellBase)(this.FindByName("PhotoCell")));
-            this.imageView = ((ElvaTo.CustomControls.DrabeLia)(this.FindByName("imageView")));
-        }
     }
 }
 namespace ElvaTo.Messaging.Views {
@@ -182,20 +143,7 @@ namespace ElvaTo.Messaging.Views {
     using System.Linq;
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Messaging\\Views\\TextMessageCell.xaml")]
-    public class TextMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private ElvaTo.Messaging.Views.MessageCellBase TextCell;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Xamarin.Forms.ContentView frameText;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Xamarin.Forms.Label labelText;
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private Xamarin.Forms.StackLayout AutoResponseButtonsPanel;
+    public partial class TextMessageCell : ElvaTo.Messaging.Views.MessageCellBase {
         
         public TextMessageCell() {
             this.InitializeComponent();
@@ -290,13 +238,5 @@ namespace ElvaTo.Messaging.Views {
             }
         }
         
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent() {
-            Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(TextMessageCell));
-            this.TextCell = ((ElvaTo.Messaging.Views.MessageCellBase)(this.FindByName("TextCell")));
-            this.frameText = ((Xamarin.Forms.ContentView)(this.FindByName("frameText")));
-            this.labelText = ((Xamarin.Forms.Label)(this.FindByName("labelText")));
-            this.AutoResponseButtonsPanel = ((Xamarin.Forms.StackLayout)(this.FindByName("AutoResponseButtonsPanel")));
-        }
     }
 }

@@ -235,7 +235,7 @@ namespace ElvaTo.Pages.BrareTro
                 return;
 
             // While the device is online and the account is Ready, health changes are not shown.
-            if (ConnectivityHelper.IsConnected && this._server.State == TaldaTec.States.Ready)
+            if (ConnectivityHelper.IsConnected && this._server.State == AuthenticationState.Working)
                 return;
 
             // Offline, reconnecting is false, so the warning icon is shown instead of the spinner.

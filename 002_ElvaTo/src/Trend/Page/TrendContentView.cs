@@ -298,7 +298,7 @@ namespace ElvaTo.Trend.Page
             }
             else
             {
-                QuickTimePicker.CalculateStartAndEnd(result, out var min, out var max, out var isRunning);
+                QuickTimePicker.CalculateStartAndEnd(result, out DateTime min, out DateTime max, out bool isRunning);
                 _openedPanel = 0;
                 _plotModel.CurrentAreaX.Value = new TrendAreaX
                 {

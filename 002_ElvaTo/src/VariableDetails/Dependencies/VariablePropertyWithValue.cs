@@ -16,9 +16,8 @@ namespace ElvaTo.VariableDetails.Dependencies
         public VariablePropertyWithValue(VariablePropertyConfiguration conf)
         {
             Property = conf.Property;
-            // The content type is matched ignoring case. "SMS" maps to SMSAutoDetect, while null
-            // or any unknown text maps to Other.
-            ContentType = conf.ContentType == null ? ContentType.Other :
+            // The content type is matched ignoring case. Null or any unknown text maps to None.
+            ContentType = conf.ContentType == null ? ContentType.None :
                 conf.ContentType.Equals("Email", StringComparison.CurrentCultureIgnoreCase) ?
                 ContentType.Email :
                 conf.ContentType.Equals("WebAddress", StringComparison.CurrentCultureIgnoreCase) ?
@@ -26,10 +25,10 @@ namespace ElvaTo.VariableDetails.Dependencies
                 conf.ContentType.Equals("PhoneNumber", StringComparison.CurrentCultureIgnoreCase) ?
                 ContentType.PhoneNumber :
                 conf.ContentType.Equals("SMS", StringComparison.CurrentCultureIgnoreCase) ?
-                ContentType.SMSAutoDetect :
+                ContentType.SMS :
                 conf.ContentType.Equals("SMSPhoneNumber", StringComparison.CurrentCultureIgnoreCase) ?
                 ContentType.SMSPhoneNumber :
-                ContentType.Other;
+                ContentType.None;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using ElvaTo.Infrastructure;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ElvaTo.VariableDetails.ViewModel;

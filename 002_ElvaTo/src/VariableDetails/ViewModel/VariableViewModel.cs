@@ -381,7 +381,7 @@ namespace ElvaTo.VariableDetails.ViewModel
             Maximum.Value = obj.Maximum;
             CommandMinimum.Value = obj.CommandMinimum;
             CommandMaximum.Value = obj.CommandMaximum;
-            StringFormat.Value = Misc.ConvertFormatString(obj.Format);
+            StringFormat.Value = Core.Misc.ConvertFormatString(obj.Format);
           }
 
           Branch.Value = obj.Branch;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using ElvaTo.ViewModels.ItemTemplates;
 using ElvaTo.Helpers;
 using Xamarin.Forms;
 using Net.Shared.Property;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.ViewModels.Cells
 {
@@ -176,7 +176,6 @@ namespace ElvaTo.ViewModels.Cells
         {
             OnPropertyChanged(nameof(ListItemBackground));
             OnPropertyChanged(nameof(SelectionImagePath));
-            // Raised by string because no ImagePath member exists here for nameof to refer to.
             OnPropertyChanged("ImagePath");
             // Listeners get the new selection state after the bindings above have been told to
             // refresh.
@@ -255,6 +254,11 @@ namespace ElvaTo.ViewModels.Cells
             Title.PropertyChanged -= Title_PropertyChanged;
             Value.PropertyChanged -= Value_PropertyChanged;
         }
+
+        /// <summary>
+        /// The cell's icon; each kind of cell gives its own.
+        /// </summary>
+        public virtual string ImagePath => null;
 
         public ImageSource SelectionImagePath
         {

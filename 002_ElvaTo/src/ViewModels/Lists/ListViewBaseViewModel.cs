@@ -7,10 +7,8 @@ using Net.Shared.Helpers;
 using Net.Shared.Property;
 using ElvaTo.Helpers;
 using ElvaTo.ViewModels.Cells;
-using ElvaTo.ViewModels.Pages.Attachments;
-using ElvaTo.ViewModels.Pages.DeviceData;
-using ElvaTo.ViewModels.Pages.WatchList;
 using Xamarin.Forms;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.ViewModels.Lists
 {

@@ -9,6 +9,7 @@ using Net.Shared.Helpers;
 using ElvaTo.VariableDetails.Dependencies;
 using ElvaTo.VariableDetails.Page;
 using ElvaTo.VariableDetails.ViewModel;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.WatchList.ViewModel
 {

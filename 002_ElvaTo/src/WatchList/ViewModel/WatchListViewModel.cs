@@ -138,7 +138,7 @@ namespace ElvaTo.WatchList.ViewModel {
             foreach (var cell in viewModels.ToList())
             {
                 Cells.Remove(cell);
-                _provider.Remove(cell.Identifier);
+                _provider.Remove(new[] { cell.Identifier });
             }            
         }
 
@@ -175,7 +175,7 @@ namespace ElvaTo.WatchList.ViewModel {
         {
             // The list is copied before removal, after which the count label is refreshed.
             RemoveSelected(viewModels.ToList());
-            HeaderViewModel.Information.Value = Net.Shared.Helpers.Resources.GetNumResource(this.CellsViewModels.Count, AppResources.LabelZeroVariablesToWatch, AppResources.LabelSomeVariablesToWatch);
+            HeaderViewModel.Information.Value = Net.Shared.Helpers.Resources.GetNumResource(this.Cells.Count, AppResources.LabelZeroVariablesToWatch, AppResources.LabelSomeVariablesToWatch);
         }        
     }
 }

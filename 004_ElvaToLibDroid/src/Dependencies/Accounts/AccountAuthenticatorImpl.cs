@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Accounts;
 using Android.App;
@@ -16,7 +17,7 @@ using ElvaTo.WebClient;
 using ElvaTo.WebServices.OAuth;
 using ElvaTo.WebServices.OAuth.Models;
 using ElvaTo.Core.RegistryService;
-using ElvaTo.WebServices.HttpClients;
+using Constants = ElvaTo.Lib.Droid.Dependencies.Accounts.AuthenticationConstants;
 
 namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 {
@@ -69,7 +70,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 				Android.Util.Log.Debug("AccountManager", $"CredentialsTokenRequestParameters set.");
 
 				bool.TryParse(_accountManager.GetUserData(account, Constants.IgnoreCertificateErrors), out var ignoreCerts);
-                var endPoint = _accountManager.GetUserData(account, Constants.EndPoint);
+                var endPoint = _accountManager.GetUserData(account, Constants.AuthEndPoint);
 
 				var parameters = new GetTokenParameters(ignoreCerts)
 				                 {
@@ -109,7 +110,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 			_accountManager = AccountManager.FromContext(_context);
 
 			bool.TryParse(_accountManager.GetUserData(account, Constants.IgnoreCertificateErrors), out var ignoreCerts);
-            var endPoint = _accountManager.GetUserData(account, Constants.EndPoint);
+            var endPoint = _accountManager.GetUserData(account, Constants.AuthEndPoint);
 
 			var parameters = new RefreshTokenParameters(ignoreCerts)
 			                 {
@@ -152,7 +153,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 
                 var authWebClient = GetAuthWebClient(endpoint);
 
-				var result = await authWebClient.RefreshToken(parameters);
+				var result = await authWebClient.RefreshToken(parameters, CancellationToken.None);
 				
                 Android.Util.Log.Debug("AccountManager", "Call finished.");
                 
@@ -219,7 +220,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 
                 var authWebClient = GetAuthWebClient(endPoint);
 
-				var result = await authWebClient.GetToken(parameters);
+				var result = await authWebClient.GetToken(parameters, CancellationToken.None);
 
                 Android.Util.Log.Debug("AccountManager", $"_authWebClient.GetToken completed {result}");
 

@@ -21,6 +21,7 @@ using ElvaTo.WebServices.OAuth.Models;
 using Xamarin.Forms;
 using Application = Android.App.Application;
 using Exception = System.Exception;
+using Constants = ElvaTo.Lib.Droid.Dependencies.Accounts.AuthenticationConstants;
 
 namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 {

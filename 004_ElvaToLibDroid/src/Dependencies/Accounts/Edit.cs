@@ -3,6 +3,7 @@ using Android.Accounts;
 using Android.App;
 using Android.OS;
 using ElvaTo.Models;
+using Constants = ElvaTo.Lib.Droid.Dependencies.Accounts.AuthenticationConstants;
 
 namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 {
@@ -20,7 +21,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
                        accountManager.SetUserData(account, Constants.Host, server.Host);
                        accountManager.SetUserData(account, Constants.Alias, server.Alias);
                        accountManager.SetUserData(account, Constants.UserName, server.Username);
-                       accountManager.SetUserData(account, Constants.EndPoint, server.Hostname);
+                       accountManager.SetUserData(account, Constants.AuthEndPoint, server.Hostname);
                        accountManager.SetUserData(account, Constants.ServerId, server.Id);
                        accountManager.SetUserData(account, Constants.IgnoreCertificateErrors, server.IgnoreCertificateErrors.ToString());
 

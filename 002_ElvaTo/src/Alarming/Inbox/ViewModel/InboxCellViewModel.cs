@@ -13,6 +13,7 @@ using ElvaTo.VariableDetails.ViewModel;
 using ElvaTo.WebServices.RealtimeAlarm.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Alarming.Inbox.ViewModel
 {

@@ -17,6 +17,7 @@ using ElvaTo.Interfaces;
 using ElvaTo.ViewModels;
 using ElvaTo.WebServices.RealtimeAlarm.Models;
 using ElvaTo.Resources;
+using Command = Xamarin.Forms.Command;
 
 namespace ElvaTo.Alarming.Inbox.ViewModel
 {

@@ -88,6 +88,18 @@ namespace ElvaTo.Alarming.List.Dependencies
             return base.Edit(this.Filter);
         }
 
+        /// <summary>
+        /// Full reload: the list is cleared and the subscription renewed with the current filter,
+        /// so the next poll returns every active alarm.
+        /// </summary>
+        public async Task<bool> RefreshAsync()
+        {
+            Clear();
+            var result = await Edit(this.Filter);
+            InvokePoll();
+            return result;
+        }
+
         public void InvokePoll()
         {
             if (_disposed)

@@ -8,9 +8,9 @@ namespace ElvaTo.Alarming.List.Interfaces
     /// </summary>
     public interface IAlarmCommander
     {
-        Task<bool> Ack(string[] alarms);
-        Task<bool> Mask(string[] alarms);
-        Task<bool> UnMask(string[] alarms);
+        Task<bool> Ack(params string[] alarms);
+        Task<bool> Mask(params string[] alarms);
+        Task<bool> UnMask(params string[] alarms);
         Task<bool> SetTakenIntoAccount(string[] alarms);
         Task<bool> ResetTakenIntoAccount(string[] alarms);
     }

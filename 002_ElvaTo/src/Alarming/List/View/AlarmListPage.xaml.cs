@@ -1,18 +1,12 @@
 using XamarinEssentials = Xamarin.Essentials;
 using ElvaTo.Alarming.List.ViewModel;
 using System.Collections.Generic;
-using ElvaTo.Log;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ElvaTo.Security;
-using ElvaTo.EntityViewModel;
 using ElvaTo.Interfaces;
-using ElvaTo.Uplink;
 using Newtonsoft.Json;
 using ElvaTo.CustomControls;
-using ElvaTo.Alarming.List.Repository;
 using ElvaTo.Core;
-using ElvaTo.Config;
 
 namespace ElvaTo.Alarming.List.View
 {

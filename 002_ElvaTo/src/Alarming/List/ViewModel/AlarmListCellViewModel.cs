@@ -15,6 +15,8 @@ using ElvaTo.VariableDetails.Dependencies;
 using ElvaTo.VariableDetails.Page;
 using ElvaTo.VariableDetails.ViewModel;
 using ElvaTo.WebServices.RealtimeAlarm.Models;
+using AlarmCommander = ElvaTo.Alarming.List.Dependencies.AlarmCommander;
+using Misc = Net.Shared.Helpers.Misc;
 
 namespace ElvaTo.Alarming.List.ViewModel
 {
@@ -39,7 +41,7 @@ namespace ElvaTo.Alarming.List.ViewModel
 
         private AlarmSupportedEventCode _eventCode;
         
-        public bool CanAck => EventCode == AlarmSupportedEventCode.AlarmNotAcknowledged
+        public bool CanAck => EventCode == AlarmSupportedEventCode.AlarmOnNotAck
                                 || EventCode == AlarmSupportedEventCode.AlarmOffNotAck;
 
         public bool IsMasked => EventCode == AlarmSupportedEventCode.AlarmUserMasked; 

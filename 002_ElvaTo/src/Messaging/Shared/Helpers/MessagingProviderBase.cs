@@ -151,7 +151,7 @@ namespace Messaging.Shared.Helpers
                 IFileService fs = Kernel.Get<IFileService>(true);
                 // A file counts as complete only when its size on disk equals TotalBytes, e.g.
                 // 2048 bytes on disk against TotalBytes 2048.
-                if (message.MediaType == EMediaType.File || fs.Exists(message.DataFile))
+                if (message.MediaType == MediaTypes.File || fs.Exists(message.DataFile))
                 {
                     long fileSize = fs.GetFileSize(message.DataFile);
                     if (message.TotalBytes == fileSize)
@@ -225,7 +225,7 @@ namespace Messaging.Shared.Helpers
             try
             {
                 IFileService fs = Kernel.Get<IFileService>(true);
-                if (message.MediaType == EMediaType.File || fs.Exists(message.DataFile))
+                if (message.MediaType == MediaTypes.File || fs.Exists(message.DataFile))
                 {
                     long fileSize = fs.GetFileSize(message.DataFile);
                     if (message.TotalBytes == fileSize)
@@ -326,7 +326,7 @@ namespace Messaging.Shared.Helpers
                 {
                     // Progress is posted through Misc.PostReport rather than reported directly,
                     // unlike in Download.
-                    Misc.PostReport(progress, 1.0);
+                    Net.Shared.Helpers.Misc.PostReport(progress, 1.0);
                 }
 
                 await Storage.SaveMessages(message);

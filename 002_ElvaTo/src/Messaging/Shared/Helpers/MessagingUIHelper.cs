@@ -29,7 +29,7 @@ namespace Messaging.Shared.Helpers
                 case "removetiles":
                     return true;
                 // A "file" type on a file-media message is plain data, not a UI instruction.
-                case "file" when m.MediaType == EMediaType.File:
+                case "file" when m.MediaType == MediaTypes.File:
                     return false;
                 default:
                 {
@@ -101,16 +101,16 @@ namespace Messaging.Shared.Helpers
                         // changing viewType.
                         msgsToDisplay.Insert(0, m);
                         break;
-                    case "file" when m.MediaType == EMediaType.File:
+                    case "file" when m.MediaType == MediaTypes.File:
                         continue;
                     default:
                     {
                         // Any other type is shown alone and only if nothing was gathered yet; an
-                        // unparsable type falls back to Text.
+                        // unparsable type falls back to TextInput.
                         if (msgsToDisplay.Count == 0)
                         {
                             bool result = System.Enum.TryParse(msgType, true, out ViewTypes extraType);
-                            viewType = result ? extraType : ViewTypes.Text;
+                            viewType = result ? extraType : ViewTypes.TextInput;
                             msgsToDisplay.Add(m);
                         }
                         return msgsToDisplay;

@@ -10,7 +10,7 @@ namespace Messaging.Shared.Interfaces
     /// <summary>
     /// Messaging operations for one or more servers, each identified by a server id.
     /// </summary>
-    public interface IMessagingProvider
+    public partial interface IMessagingProvider
     {
         List<string> Zones { get; set; }
         bool DisplayAllZones { get; set; }

@@ -10,5 +10,10 @@ namespace Messaging.Shared.Models
         Photo,
         Video = 4,
         Document = 3,
+        // Other names the code uses: File is a document; None, Unknown and Empty carry no media.
+        File = Document,
+        None = Text,
+        Unknown = Text,
+        Empty = Text,
     }
 }

@@ -8,7 +8,6 @@ using ElvaTo.WebServices.GeoServices.Models;
 using Messaging.Shared.Helpers;
 using Plugin.Media.Abstractions;
 using Net.Shared.Interfaces;
-using Net.Shared.Logging;
 using Net.Shared.Property;
 using Net.Shared.Helpers;
 using Newtonsoft.Json;
@@ -142,7 +141,7 @@ namespace Messaging.Shared.Models
 
         [JsonIgnore]
         [Ignore]
-        public MediaTypes MediaType { get { return this.Type.ToMediaType(); } }
+        public MediaTypes MediaType { get { return Extensions.ToMediaType(this.Type); } }
 
         [JsonIgnore]
         [Ignore]

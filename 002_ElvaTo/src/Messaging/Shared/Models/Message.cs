@@ -141,7 +141,7 @@ namespace Messaging.Shared.Models
             return extra?.Element(elementName)?.Value;
         }
         
-        public static double GetDouble(XElement extra, string attributeName, double defaultValue)
+        public static double GetDouble(this XElement extra, string attributeName, double defaultValue = double.NaN)
         {
             var prop = extra?.Attribute(attributeName)?.Value;
             if (prop == null || !double.TryParse(prop, out var value))
@@ -150,7 +150,7 @@ namespace Messaging.Shared.Models
             return value;
         }
 
-        public static int GetInt(XElement extra, string attributeName, int defaultValue = default(int))
+        public static int GetInt(this XElement extra, string attributeName, int defaultValue = default(int))
         {
             var prop = extra?.Attribute(attributeName)?.Value;
             if (prop == null || !int.TryParse(prop, out var value))

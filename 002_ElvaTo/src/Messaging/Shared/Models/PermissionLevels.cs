@@ -19,6 +19,7 @@ namespace Messaging.Shared.Models
         Guest = 0b0001,
         Admin = 0b0000_0111,
         Owner = 0b0000_1111,
+        Full = Owner,
         Super = 0,
     }
 }

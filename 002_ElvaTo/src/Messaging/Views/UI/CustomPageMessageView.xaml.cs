@@ -1,6 +1,5 @@
 using Messaging.Shared.Models;
 using Messaging.Shared.ViewModels;
-using Net.Shared.Dependencies;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
 using ElvaTo;
@@ -24,6 +23,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;

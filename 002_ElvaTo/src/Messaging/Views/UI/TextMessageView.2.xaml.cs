@@ -1,6 +1,5 @@
 using System;
 using SignaturePad.Forms;
-using ElvaTo.Base;
 using ElvaTo.Core.Converters;
 using ElvaTo.CustomControls;
 using ElvaTo.Interfaces;
@@ -8,7 +7,6 @@ using ElvaTo.Resources;
 using ViewTypes = Messaging.Shared.Helpers.ViewTypes;
 
 using ElvaTo.Messaging.Interfaces;
-using ElvaTo.Messaging.ViewModels;
 using Xamarin.Forms;
 
 namespace ElvaTo.Messaging.Views.UI {
@@ -335,5 +333,17 @@ namespace ElvaTo.Messaging.Views.UI {
 
             Content = contentGrid;
         }
+
+        TextMessageView MessageView;
+        DrabeLia imageView;
+        MessagingEntry entryText;
+        SvEntry ValueEntry;
+        SvSlider svSlider;
+        Label minLabel, maxLabel;
+        SignaturePadView signatureView;
+        DatePicker datePicker, datePicker2;
+        TimePicker timePicker, timePicker2;
+        Picker comboPicker;
+        StackLayout AutoResponseButtonsPanel;
     }
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Messaging.Shared.Models;
 using Net.Shared.Helpers;
 using SignaturePad.Forms;
-using ElvaTo.Core.Messaging;
 using ElvaTo.CustomControls;
 using ElvaTo.Interfaces;
 using ElvaTo.Messaging.Interfaces;

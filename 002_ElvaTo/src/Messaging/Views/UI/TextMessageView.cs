@@ -4,7 +4,6 @@ using Messaging.Shared.ViewModels;
 using Net.Shared;
 using Net.Shared.Helpers;
 using Net.Shared.Interfaces;
-using Net.Shared.Models;
 using Net.Shared.Property;
 using SignaturePad.Forms;
 using ElvaTo.CustomControls;
@@ -12,7 +11,6 @@ using ElvaTo.Helpers;
 using ElvaTo.Interfaces;
 using ElvaTo.Messaging.Helpers;
 using ElvaTo.Messaging.Interfaces;
-using ElvaTo.Messaging.Views.Pages;
 using ElvaTo.Models;
 using ElvaTo.Resources;
 using ElvaTo.WebServices.GeoServices.GeoLocation;
@@ -522,7 +520,7 @@ namespace ElvaTo.Messaging.Views.UI
         bool disposed;
         ImageSource _extraImageSource;
 		ImageCacheManager _cacheManager;
-        (string, Guid)? answer;
+        (string Text, Guid QueryId)? answer;
         (MediaFile, Guid)? fileAnswer;
         private bool changingSlider;
         private bool changingText;
@@ -563,7 +561,7 @@ namespace ElvaTo.Messaging.Views.UI
             };
             // ChatColor is the binding source, so the colour follows UpdateChat refreshes.
             b.SetBinding(BackgroundColorProperty, new Binding("Value", source: ChatColor));
-            b.Clicked += AsyncFileButton_Clicked;
+            b.Clicked += BackButton_Attachment_Clicked;
 
             AutoResponseButtonsPanel.Children.Add(b);
 

@@ -10,7 +10,6 @@ using SignaturePad.Forms;
 
 using ElvaTo.CustomControls;
 using ElvaTo.Messaging.Interfaces;
-using ElvaTo.Security;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Messaging.Shared.Helpers;
 using Messaging.Shared.Models;
@@ -15,7 +16,6 @@ using ElvaTo.Garlatia;
 using ElvaTo.Garlatia.ActionTiles;
 using ElvaTo.Garlatia.Interfaces;
 using ElvaTo.Models;
-using ElvaTo.Views.UI;
 using ElvaTo.WebServices.GeoServices.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -24,6 +24,21 @@ namespace Net.Shared.Helpers
         /// <summary>
         /// The file was downloaded, and has been written to the Download folder (Downloads on Android and iOS, or Documents on Windows).
         /// </summary>
-        Downloads
+        Downloads,
+
+        /// <summary>
+        /// The platform's name for Downloads: the external Download folder.
+        /// </summary>
+        External = Downloads,
+
+        /// <summary>
+        /// The platform's name for Data: the user's music, movies, pictures or documents folder.
+        /// </summary>
+        Multimedia = Data,
+
+        /// <summary>
+        /// The platform's name for Temporary, for media being recorded.
+        /// </summary>
+        MediaTemp = Temporary
     }
 }

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using ElvaTo.VariableDetails.ViewModel.Command;
 using SQLite;
 using ElvaTo.Core;
-using ElvaTo.Secure;
 
 namespace ElvaTo.VariableDetails.View.CommandViews
 {

@@ -1,4 +1,3 @@
-using Solvitor_Web_Classes.VariableViewController;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

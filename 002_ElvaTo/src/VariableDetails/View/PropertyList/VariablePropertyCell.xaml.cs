@@ -1,9 +1,7 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
-using ElvaTo.Controls;
 using ElvaTo.CustomControls;
-using Map = ElvaTo.Controls.Map;
 namespace ElvaTo.VariableDetails.View.PropertyList {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class VariablePropertyCell : ViewCell {

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Net.Shared.Property;
 using ElvaTo.VariableDetails.Dependencies;
-using Net.Shared.Log;
 using Net.Shared.Helpers;
 using Xamarin.Forms;
 using ElvaTo.Resources;

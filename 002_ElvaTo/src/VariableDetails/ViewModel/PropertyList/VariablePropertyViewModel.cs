@@ -1,7 +1,6 @@
 using Net.Shared.Helpers;
 using Net.Shared.Property;
 using ElvaTo.Core;
-using ElvaTo.Core.AccessTokens.Models;
 using ElvaTo.Core.Const;
 using ElvaTo.Core.Helpers;
 using ElvaTo.Helpers;

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SQLite;
 using ElvaTo.Core;
-using ElvaTo.Core.Services;
 using ElvaTo.Helpers;
 using Xamarin.Essentials;
 

@@ -11,7 +11,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
     public class KeyValueDataSource : DataSource
     {
         [JsonProperty("items")]
-        public ObservableCollection<ViewModels.BotParameter> Items { get; set; } = new ObservableCollection<ViewModels.BotParameter>();
+        public ObservableCollection<BotParameter> Items { get; set; } = new ObservableCollection<BotParameter>();
 
         [JsonProperty("variables")]
         public List<Variable> Variables { get; set; } = new List<Variable>();
@@ -31,7 +31,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
 
                 foreach (var variable in this.Variables.OfTypeOrNull<Variable>())
                 {
-                    this.Items.Add(new ViewModels.BotParameter
+                    this.Items.Add(new BotParameter
                     {
                         Tag = variable.VariableName,
                         Key = variable.VariableName,

@@ -11,7 +11,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
     public class ListDataSource : DataSource
     {
         [JsonProperty("items")]
-        public ObservableCollection<ViewModels.ListItem> Items { get; set; } = new ObservableCollection<ViewModels.ListItem>();
+        public ObservableCollection<ListItem> Items { get; set; } = new ObservableCollection<ListItem>();
 
         [JsonProperty("variables")]
         public List<Variable> Variables { get; set; } = new List<Variable>();
@@ -34,7 +34,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
         // ------------------------------------------------------------------------------------------------
 
         [JsonIgnore]
-        public List<ViewModels.ListItem> DisplayedItems
+        public List<ListItem> DisplayedItems
         {
             get {
                 var items = !string.IsNullOrWhiteSpace(this.SearchText) ? this.Items.Where(x => x.Match(this.SearchText)) : this.Items;
@@ -60,7 +60,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
 
                 foreach (var variable in this.Variables.OfTypeOrNull<Variable>())
                 {
-                    this.Items.Add(new ViewModels.ListItem {
+                    this.Items.Add(new ListItem {
                         Tag = variable.VariableName,
                         Key = variable.VariableName,
                         Title = variable.VariableName,

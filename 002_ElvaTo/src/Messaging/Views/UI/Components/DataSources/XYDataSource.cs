@@ -2,7 +2,6 @@ using Net.Shared.Property;
 using Newtonsoft.Json;
 using OxyPlot;
 using Net.Shared.Helpers;
-using Net.Shared.Models.Shift;
 using ElvaTo.Core.Const;
 using ElvaTo.Helpers;
 using ElvaTo.Messaging.Views.UI.Components.Models;
@@ -15,8 +14,6 @@ using System.Globalization;
 using System.Linq;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using Xamarin.Forms.Internals;
-using CollectionHelper = ElvaTo.Helpers.CollectionHelper;
 
 namespace ElvaTo.Messaging.Views.UI.Components.DataSources
 {
@@ -87,9 +84,9 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
 
             CropDataPoints(start, end);
             
-            // With ExcludeNS set, only GoodOutOfService and GoodLocalOverride readings are kept,
+            // With ExcludeNS set, only Good and GoodLocalOverride readings are kept,
             // the same as the history filter.
-            if (ExcludeNS && variable.Quality != Quality.GoodOutOfService && variable.Quality != Quality.GoodLocalOverride)
+            if (ExcludeNS && variable.Quality != Quality.Good && variable.Quality != Quality.GoodLocalOverride)
                 return;
             // A fixed period rejects points on both sides. A rolling window only rejects old ones,
             // since its end moves forward.
@@ -150,7 +147,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
             // AddRemoteDataPoint uses for live readings.
             foreach (var group in !dynamicPoints ? values.GroupBy(GetLabel) : values
                 .Where(val => string.Equals(val.VariableName, VariableName, StringComparison.CurrentCultureIgnoreCase))
-                .Where(val => !ExcludeNS || val.Quality == Quality.GoodOutOfService || val.Quality == Quality.GoodLocalOverride)
+                .Where(val => !ExcludeNS || val.Quality == Quality.Good || val.Quality == Quality.GoodLocalOverride)
                 .Where(val => val.Timestamp >= start)
                 .Where(val => UseInterval || val.Timestamp <= end)
                 .GroupBy(GetLabel, p => p))

@@ -3,7 +3,6 @@ using Net.Shared.Helpers;
 using Newtonsoft.Json;
 using ElvaTo.CustomControls;
 using ElvaTo.Helpers;
-using ElvaTo.Messaging.Views.UI.Components.Delegates;
 using ElvaTo.Models;
 using ElvaTo.WebServices.GeoServices.GeoLocation;
 using ElvaTo.WebServices.RealTimeData.Models;

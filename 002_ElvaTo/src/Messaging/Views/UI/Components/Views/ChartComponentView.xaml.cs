@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ElvaTo.Messaging.Views.UI.Components.Models;
 using ZXing.Aztec.Internal;
-using ElvaTo.Messaging.Views.UI.Components.ViewModels;
 
 namespace ElvaTo.Messaging.Views.UI.Components.Views
 {

@@ -136,7 +136,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
 
             if (value)
             {
-                imageView2.Effects.Add(new CustomControls.Effects.TintImageEffect(Helpers.AppHexColors.White10));
+                imageView2.Effects.Add(new CustomControls.Effects.TintImageEffect(ElvaTo.Helpers.AppHexColors.White10));
             }
         }
 
@@ -159,7 +159,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
                 return;
             }
 
-            textButton.BackgroundColor = mixedButton.BackgroundColor = imageButton.BackgroundColor = Color.FromHex(Context?.Color ?? Helpers.AppHexColors.Theme30);
+            textButton.BackgroundColor = mixedButton.BackgroundColor = imageButton.BackgroundColor = Color.FromHex(Context?.Color ?? ElvaTo.Helpers.AppHexColors.Theme30);
 
             // An empty or blank Image gives the text-only button. An image with blank text gives
             // the image-only button, and both together give the mixed one.

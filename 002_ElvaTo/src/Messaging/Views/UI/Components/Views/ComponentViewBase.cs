@@ -10,6 +10,8 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
     {
         protected Component fbn;
 
+        protected Component Context => fbn;
+
         public ComponentViewBase()
         {
             //http://stackoverflow.com/questions/41615658/xamarin-forms-use-grid-and-listview-in-detailsview-template

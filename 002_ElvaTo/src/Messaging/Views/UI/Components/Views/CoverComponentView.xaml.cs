@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ElvaTo.Messaging.Views.UI.Components.ViewModels;
 using ElvaTo.Messaging.Views.UI.Components.Models;
 
 namespace ElvaTo.Messaging.Views.UI.Components.Views

@@ -9,7 +9,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
     {
         public HeaderComponentImageView() => InitializeComponent();
 
-        protected HeaderComponent Context => bindingContext as HeaderComponent;
+        protected HeaderComponent Context => BindingContext as HeaderComponent;
 
         protected override async Task InitComponentAsync()
         {

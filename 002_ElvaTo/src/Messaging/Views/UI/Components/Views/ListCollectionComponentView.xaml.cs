@@ -1,5 +1,4 @@
 using ElvaTo.Messaging.Views.UI.Components.Models;
-using ElvaTo.UI.Components.Views;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

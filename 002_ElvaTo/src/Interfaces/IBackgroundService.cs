@@ -1,0 +1,13 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ElvaTo.Interfaces
+{
+    /// <summary>
+    /// A service that runs in the background until its token is cancelled.
+    /// </summary>
+    public interface IBackgroundService
+    {
+        Task Run(CancellationToken token);
+    }
+}

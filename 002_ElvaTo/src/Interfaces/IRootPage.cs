@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace ElvaTo.Interfaces
+{
+    /// <summary>
+    /// A page that can be opened from the main menu.
+    /// </summary>
+    public interface IRootPage
+    {
+        INavigation Navigation { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using ElvaTo.Logging.ViewModel;
+using ElvaTo.WebServices.HistoricalData.Models.Log;
+
+namespace ElvaTo.Logging.Interfaces
+{
+    public interface ILogListViewModelFactory
+    {
+        LogListCellViewModel Create(LogValue log);
+    }
+}
