@@ -21,7 +21,7 @@ using ElvaTo.Helpers;
 using ElvaTo.Interfaces;
 using ElvaTo.Lib.Droid.Dependencies;
 using ElvaTo.Lib.Droid.Helpers;
-using ElvaTo.Lib.Droid.Helpers.Permissions;
+using static ElvaTo.Lib.Droid.Helpers.Permissions;
 using ElvaTo.Lib.Droid.Push;
 using ElvaTo.Models;
 using Xamarin.Essentials;
@@ -30,6 +30,7 @@ using Xamarin.Forms.Platform.Android;
 using AppContext = ElvaTo.AppContext;
 using Exception = System.Exception;
 using Messager = Net.Shared.Helpers.Messager;
+using Misc = ElvaTo.Lib.Droid.Helpers.Misc;
 using Permissions = Xamarin.Essentials.Permissions;
 
 namespace Garlatia.Droid
@@ -87,8 +88,8 @@ namespace Garlatia.Droid
             CreateServices();
 
             LoadApplication(new App(this, Misc.GetAppName(),
-                ApplicationPages.AlarmsPage | ApplicationPages.ImagePage | ApplicationPages.TagsPage,
-                ApplicationPages.CustomerPage));
+                ApplicationPages.AlarmingInbox | ApplicationPages.Messages | ApplicationPages.Garlatia,
+                ApplicationPages.Garlatia));
 
             // This handles a notification tap that launched the activity. Taps arriving while it
             // is running come through OnNewIntent.
@@ -121,7 +122,7 @@ namespace Garlatia.Droid
             AppConfiguration.Config.ClientDisplayName = "SnapVue";
             AppConfiguration.Config.ClientID = "SnapVue";
             AppConfiguration.Config.ClientPrivateKey = "YOUR_CLIENT_PRIVATE_KEY";
-            AppConfiguration.Config.AppCounter = AppConfiguration.AppCounters.MicrotechImage;
+            AppConfiguration.Config.AppCounter = AppConfiguration.AppCounters.Messaging;
             AppConfiguration.Config.UsesAlarmingServices = true;
             AppConfiguration.Config.UsesLocationsServices = true;
             AppConfiguration.Config.UsesMessagingServices = true;

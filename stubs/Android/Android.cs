@@ -429,7 +429,13 @@ namespace Android.App
         internal static Activity CurrentActivity;
         public Application() => Made();
         public Application(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) => Made();
-        void Made() { if (current == null || current.GetType() == typeof(Application)) current = this; }
+        void Made()
+        {
+            if (current == null || current.GetType() == typeof(Application)) current = this;
+            // A phone always has a locale; a machine without one would leave the app's requests without a language.
+            if (System.Globalization.CultureInfo.CurrentUICulture.Name.Length == 0)
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
+        }
         // The app's [Application] class once the start made it; a plain one before.
         public static Context Context => current ?? new Application();
         public virtual void OnCreate() { }

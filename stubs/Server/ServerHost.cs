@@ -117,7 +117,8 @@ public static partial class ServerHost
             var names = Services.ToList();
             try { if (Q(c, "services") is string q) names = JsonNode.Parse(q, CI).AsArray().Select(x => Name(S(x?["name"]), Services)).Where(Services.Contains).ToList(); }
             catch { return Results.BadRequest(); }
-            return J(names.Select(n => new { name = n, endpoints = new[] { new { url = s.Origin, version = "2.0", area = "Public" } } }));
+            // GeoLocation is at 2.0.1: the client reads it as a 2.0 service, and its tag-commissioning calls need more than 2.0.0.
+            return J(names.Select(n => new { name = n, endpoints = new[] { new { url = s.Origin, version = n == "GeoLocation" ? "2.0.1" : "2.0", area = "Public" } } }));
         });
         app.MapPost("/OAuth/token", async (HttpContext c) =>
         {

@@ -184,6 +184,9 @@ namespace ElvaTo.Authenticator
             var connecting = _connecting = new CancellationTokenSource();
             try
             {
+                // The endpoints are read first; the account's settings reach this authenticator
+                // through posted changes, which have run by the time the token is asked for.
+                await _registryService.EnsureLoaded(connecting.Token);
                 var result = await WebClient.GetToken(new GetTokenParameters(userName, password, IgnoreCertificateErrors.Value), connecting.Token);
                 if (result == null || string.IsNullOrEmpty(result.AccessToken))
                     throw new SvUnauthorizedException(result?.Error);

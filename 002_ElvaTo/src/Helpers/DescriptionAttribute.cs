@@ -14,5 +14,10 @@ namespace ElvaTo.Helpers
         /// The localized text of ResourceKey.
         /// </summary>
         public string Description => Net.Shared.Helpers.Resources.GetString(ResourceKey);
+
+        /// <summary>
+        /// The localized text the enum value's DescriptionAttribute names; null when it has none.
+        /// </summary>
+        public static string GetEnumDescription(Enum value) => AttributeHelper.GetEnumAttribute<DescriptionAttribute>(value.GetType(), value)?.Description;
     }
 }

@@ -261,7 +261,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                     {
                         NotificationChannel notificationChannel = new NotificationChannel(notificationId + "", channelName, NotificationImportance.High);
                         notificationChannel.EnableVibration(true);
-                        if (AppConfiguration.Config.AppCounter != AppConfiguration.AppCounters.AlarmCounter)
+                        if (AppConfiguration.Config.AppCounter != AppConfiguration.AppCounters.Alarms)
                             notificationChannel.SetShowBadge(false);
                         notificationChannel.LockscreenVisibility = NotificationVisibility.Public;
                         notificationManager.CreateNotificationChannel(notificationChannel);
@@ -294,7 +294,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
 
             // Grouping text: only display the last alarm event code if 1, list 2 ~ 5, more than 5: list the qty
             var text = count == 1 ? (first.EventCodeString) :
-                        count <= 5 ? string.Join(Environment.NewLine, notItemsForSource.Select(x => x.DisplayName + ": " + (x.EventCodeString)).ToArray()) :
+                        count <= 5 ? string.Join(System.Environment.NewLine, notItemsForSource.Select(x => x.DisplayName + ": " + (x.EventCodeString)).ToArray()) :
                         count.GetNumResource(AppResources.LabelAlarmsOne, AppResources.LabelAlarmsOne, AppResources.LabelAlarmsFew, AppResources.LabelAlarmsMany);
             if (text == null) text = "You may have new alarms";
 

@@ -10,6 +10,7 @@ using Environment = System.Environment;
 
 using ElvaTo.Logging.Interfaces;
 using Net.Shared.Interfaces;
+using ElvaTo.Lib.Droid.Helpers;
 
 namespace ElvaTo.Lib.Droid.Dependencies
 {

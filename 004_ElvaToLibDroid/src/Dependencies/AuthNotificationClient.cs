@@ -103,7 +103,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
         {
             if (ServiceContext == null)
             {
-                _ = Logger?.Warn("AuthNotificationClient: ServiceContext is null");
+                Logger?.Warn("AuthNotificationClient: ServiceContext is null");
                 return;
             }
 
@@ -149,7 +149,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
 
             if (notificationManager == null)
             {
-                _ = Logger?.Error("AuthNotificationClient: NotificationManager is not accessible...");
+                Logger?.Error("AuthNotificationClient: NotificationManager is not accessible...");
                 return;
             }
 
@@ -168,7 +168,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 }
             }
 
-            _ = Logger?.Debug("AuthNotificationClient: publishing...");
+            Logger?.Debug("AuthNotificationClient: publishing...");
 
             notificationManager.Notify(notificationId, notification);
         }

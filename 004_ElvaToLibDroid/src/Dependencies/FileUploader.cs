@@ -101,7 +101,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                         Log.Info("FileUploader", "Server Response Message: " + response);
                         if (httpCode != HttpStatus.Ok)
                         {
-                            throw new BrareTec(httpCode);
+                            throw new BrareTec((System.Net.HttpStatusCode)httpCode);
                         }
 
                         await dataOutputStream.FlushAsync();

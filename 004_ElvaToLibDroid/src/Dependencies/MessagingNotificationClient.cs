@@ -182,7 +182,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                     if (name == null)
                     {
                         NotificationChannel notificationChannel = new NotificationChannel(channelId, title, NotificationImportance.Default);
-                        if (AppConfiguration.Config.AppCounter != AppConfiguration.AppCounters.ChatCounter)
+                        if (AppConfiguration.Config.AppCounter != AppConfiguration.AppCounters.Messaging)
                             notificationChannel.SetShowBadge(false);
                         notificationManager.CreateNotificationChannel(notificationChannel);
                     }
@@ -203,7 +203,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             // More than one unread shows a count; otherwise the sender and a media label or the
             // message text.
             if (count > 1) text = (count).GetNumResource(AppResources.LabelZeroMessagesReceived, AppResources.LabelOneMessageReceived, AppResources.LabelFewMessagesReceived, AppResources.LabelManyMessagesReceived);
-                else text = $"{lastLbxMsg.Sender}: " + (lastLbxMsg.MediaType == MediaTypes.AudioMessage ? AppResources.MessageAudioMessageReceived :
+                else text = $"{lastLbxMsg.Sender}: " + (lastLbxMsg.MediaType == MediaTypes.Audio ? AppResources.MessageAudioMessageReceived :
                                      lastLbxMsg.MediaType == MediaTypes.Photo ? AppResources.MessagePhotoMessageReceived :
                                      lastLbxMsg.MediaType == MediaTypes.Video ? AppResources.MessageVideoMessageReceived :
                                      lastLbxMsg.MediaType == MediaTypes.File ? AppResources.MessageFileMessageReceived : lastLbxMsg.Text);

@@ -59,13 +59,13 @@ namespace ElvaTo.Lib.Droid.Helpers
         {
             try
             {
-                var socket = new Socket();
+                var socket = new Java.Net.Socket();
                 await socket.ConnectAsync(new InetSocketAddress(address, port), timeoutMs);
                 return true;
             }
             catch
             {
-                throw new System.Exception(Misc.TryFormat(Resources.AppResources.ExceptionServerInaccessible, address));
+                throw new System.Exception(global::Net.Shared.Helpers.Misc.TryFormat(Resources.AppResources.ExceptionServerInaccessible, address));
             }
         }
     }

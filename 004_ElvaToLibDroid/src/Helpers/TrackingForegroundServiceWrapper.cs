@@ -21,7 +21,7 @@ namespace ElvaTo.Lib.Droid.Helpers
         protected readonly object reference = new();
 
         protected override string CHANNEL_ID => "Geolocation";
-        protected override string CHANNEL_NAME => Resources.AppResources.TitleGeoLocationChannel;
+        protected override string CHANNEL_NAME => ElvaTo.Resources.AppResources.TitleGeoLocationChannel;
 
         public override void OnCreate()
         {
@@ -29,7 +29,7 @@ namespace ElvaTo.Lib.Droid.Helpers
 
             base.OnCreate();
 
-            gpsService = Kernel.Get<GpsLocatorService>(throwErrorIfInvalid: false);
+            gpsService = Kernel.Get<GpsLocatorService>(false);
             // GPS updates must be requested before the beacon service is initialized, as the
             // comment on this line says.
             gpsService?.RequestUpdates();    // shoud call before beacon initialization cause of the internal implementation

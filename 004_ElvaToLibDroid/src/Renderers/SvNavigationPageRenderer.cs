@@ -4,6 +4,7 @@ using Xamarin.Forms.Platform.Android.AppCompat;
 using Android.Content;
 using ElvaTo.ApplicationMenu;
 using ElvaTo.CustomControls;
+using ElvaTo.Interfaces;
 
 namespace ElvaTo.Lib.Droid.Renderers
 {

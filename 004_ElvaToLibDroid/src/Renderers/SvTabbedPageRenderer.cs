@@ -9,6 +9,7 @@ using Google.Android.Material.Tabs;
 using ElvaTo.CustomControls;
 using ElvaTo.Helpers;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
 using Color = Xamarin.Forms.Color;
 

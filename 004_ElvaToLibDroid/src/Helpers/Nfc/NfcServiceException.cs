@@ -14,7 +14,7 @@ namespace ElvaTo.Lib.Droid.Helpers.Nfc
         /// The message is the code's description filled with messageArgs; a call with only a code
         /// binds to the overload below instead.
         /// </summary>
-        public NfcServiceException(NfcErrorCodes code, params object[] messageArgs):this(Misc.TryFormat(DescriptionAttribute.GetEnumDescription(code),messageArgs))
+        public NfcServiceException(NfcErrorCodes code, params object[] messageArgs):this(global::Net.Shared.Helpers.Misc.TryFormat(DescriptionAttribute.GetEnumDescription(code),messageArgs))
         {
             ErrorCode = code;
         }

@@ -34,6 +34,22 @@ namespace Net.Shared.Helpers
             items != null && key != null && items.TryGetValue(key, out var value) ? value : defaultValue;
 
         /// <summary>
+        /// The value of key, added as a new instance first when missing.
+        /// </summary>
+        public static TValue GetOrCreate<TKey, TValue>(this IDictionary<TKey, TValue> items, TKey key) where TValue : new()
+        {
+            if (!items.TryGetValue(key, out var value))
+                items[key] = value = new TValue();
+            return value;
+        }
+
+        /// <summary>
+        /// Resources.GetNumResource for this count.
+        /// </summary>
+        public static string GetNumResource(this int count, string zero, string one, string few = null, string many = null) =>
+            Resources.GetNumResource(count, zero, one, few, many);
+
+        /// <summary>
         /// The key of the first entry holding the value.
         /// </summary>
         public static TKey GetKeyOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> items, TValue value, TKey defaultKey = default(TKey))
