@@ -6,7 +6,8 @@ namespace Net.Shared.Helpers
 {
     /// <summary>
     /// Runs one request at a time: a request asked for while another is running is skipped, so
-    /// periodic polls never pile up behind a slow server.
+    /// periodic polls never pile up behind a slow server. A request that throws IgnoreException
+    /// skipped its work on purpose and is no error.
     /// </summary>
     public class BaseRequestScheduler
     {
@@ -19,6 +20,9 @@ namespace Net.Shared.Helpers
             try
             {
                 await loadingFn(data);
+            }
+            catch (Exceptions.IgnoreException)
+            {
             }
             catch (Exception ex)
             {
