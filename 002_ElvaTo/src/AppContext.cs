@@ -189,6 +189,7 @@ namespace ElvaTo
 					Kernel.InitializeDependency<IAlarmingStorage>(new AlarmingSqLiteStorage());
 				if (Kernel.Get<IAlarmNotificationClient>(false) == null)
 					Kernel.InitializeDependency(alarmNotificationClient);
+				Singleton<PushManager>.Instance.Register<AlarmingPushHandler>(PushManager.Types.Alarming);
 
 				AlarmingServicesInitialized = true;
 		    }

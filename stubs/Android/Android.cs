@@ -360,8 +360,9 @@ namespace Android.Service.Notification
 {
     public class StatusBarNotification : Java.Lang.Object
     {
-        internal StatusBarNotification(int id) { Id = id; }
+        internal StatusBarNotification(int id, Android.App.Notification n) { Id = id; Notification = n; }
         public int Id { get; }
+        public Android.App.Notification Notification { get; }
         public string PackageName => Android.App.Application.Context.PackageName;
     }
 }
@@ -432,6 +433,8 @@ namespace Android.App
         void Made()
         {
             if (current == null || current.GetType() == typeof(Application)) current = this;
+            // As Android's runtime does at start, the app's "personal" folder is its files folder (.NET reads it here from XDG_DOCUMENTS_DIR).
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", FilesDir.AbsolutePath);
             // A phone always has a locale; a machine without one would leave the app's requests without a language.
             if (System.Globalization.CultureInfo.CurrentUICulture.Name.Length == 0)
                 System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
@@ -536,6 +539,9 @@ namespace Android.App
     {
         internal string Title, Text, ChannelId;
         internal List<string> Lines = new List<string>();
+        public const string ExtraTitle = "android.title", ExtraText = "android.text";
+        public Bundle Extras { get { var b = new Bundle(); b.PutString(ExtraTitle, Title); b.PutString(ExtraText, Text); return b; } }
+        public PendingIntent ContentIntent { get; set; }
         public class Builder : Java.Lang.Object
         {
             readonly Notification n = new Notification();
@@ -544,7 +550,7 @@ namespace Android.App
             public Builder SetAutoCancel(bool autoCancel) => this;
             public Builder SetContentTitle(string title) { n.Title = title; return this; }
             public Builder SetContentText(string text) { n.Text = text; return this; }
-            public Builder SetContentIntent(PendingIntent intent) => this;
+            public Builder SetContentIntent(PendingIntent intent) { n.ContentIntent = intent; return this; }
             public Builder SetSmallIcon(int icon) => this;
             public Notification Build() => n;
         }
@@ -573,15 +579,23 @@ namespace Android.App
         }
         public void Cancel(int id) => Cancel(null, id);
         public void Cancel(string tag, int id) { lock (active) active.Remove((tag, id)); }
-        public StatusBarNotification[] GetActiveNotifications() { lock (active) return active.Keys.Select(k => new StatusBarNotification(k.Item2)).ToArray(); }
+        public StatusBarNotification[] GetActiveNotifications() { lock (active) return active.Select(p => new StatusBarNotification(p.Key.Item2, p.Value)).ToArray(); }
     }
 
     [Flags] public enum PendingIntentFlags { CancelCurrent = 0x10000000, UpdateCurrent = 0x8000000, Immutable = 0x4000000, Mutable = 0x2000000 }
-    // Nothing here taps notifications, so a pending intent is never sent.
+    // Sending one (a tap on its notification) hands its intent to the running activity of its class through OnNewIntent
+    // (the app's activity is single-instance), else starts it as StartActivity does.
     public class PendingIntent : Java.Lang.Object
     {
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
+        Intent intent;
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent { intent = intent };
         public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
+        public void Send()
+        {
+            var a = Application.CurrentActivity;
+            if (a != null && a.GetType() == intent.ComponentType) Xamarin.Forms.Forms.Loop.Post(_ => a.PerformNewIntent(intent), null);
+            else Activity.Launch(intent, null, 0);
+        }
     }
 
     // Dialogs have no screen here: showing one prints it.

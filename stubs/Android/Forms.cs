@@ -42,10 +42,17 @@ namespace Xamarin.Forms
             MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Forms), Page.AlertSignalName, (p, a) => { Console.WriteLine($"[Alert] {a.Title}: {a.Message} [{a.Accept}|{a.Cancel}]"); a.SetResult(false); });
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName, (p, a) => { Console.WriteLine($"[ActionSheet] {a.Title}: {string.Join("|", a.Buttons)}"); a.SetResult(a.Cancel); });
             MessagingCenter.Subscribe<Page, PromptArguments>(typeof(Forms), Page.PromptSignalName, (p, a) => { Console.WriteLine($"[Prompt] {a.Title}: {a.Message}"); a.SetResult(null); });
-            // Forms finds [assembly: Dependency/ExportRenderer] in loaded assemblies: load the ones the activity's assembly names.
-            foreach (var n in activity?.GetType().Assembly.GetReferencedAssemblies() ?? new AssemblyName[0])
-                try { Assembly.Load(n); } catch { }
+            // Forms finds [assembly: Dependency/ExportRenderer] in loaded assemblies: load all that the activity's assembly
+            // needs (an app ships them all), e.g. Xamarin.Forms.Xaml, whose resource loader XAML style sheets use.
+            if (activity != null) Load(activity.GetType().Assembly, new System.Collections.Generic.HashSet<string>());
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
+        }
+
+        static void Load(Assembly a, System.Collections.Generic.HashSet<string> seen)
+        {
+            foreach (var n in a.GetReferencedAssemblies())
+                if (seen.Add(n.Name))
+                    try { Load(Assembly.Load(n), seen); } catch { }
         }
 
         /// <summary>Runs f on the main thread; the task ends when f's task ends.</summary>

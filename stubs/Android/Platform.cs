@@ -180,7 +180,7 @@ namespace AndroidX.Core.App
             public Builder SetOngoing(bool ongoing) => this;
             public Builder SetAutoCancel(bool autoCancel) => this;
             public Builder SetNumber(int number) => this;
-            public Builder SetContentIntent(PendingIntent intent) => this;
+            public Builder SetContentIntent(PendingIntent intent) { n.ContentIntent = intent; return this; }
             public Builder AddAction(Action action) => this;
             public Notification Build() { n.Lines.Clear(); style?.Apply(n); return n; }
         }

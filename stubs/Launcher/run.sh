@@ -19,4 +19,6 @@ cat > "$settings" <<JSON
   "DefaultAccountUser": "operator", "DefaultAccountPass": "operator", "DefaultAccountIgnoreCertificateErrors": true}}}
 JSON
 echo "Server stand-in on port $port; app data in $ELVATO_HOME"
-dotnet stubs/Launcher/bin/Debug/net10.0/Launcher.dll "$settings"
+# On Android the app's "personal" folder is its files folder; .NET takes it from HOME.
+mkdir -p "$ELVATO_HOME/files"
+HOME="$ELVATO_HOME/files" dotnet stubs/Launcher/bin/Debug/net10.0/Launcher.dll "$settings"

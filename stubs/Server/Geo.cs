@@ -8,8 +8,12 @@ public static partial class ServerHost
     /// <summary>A 1x1 PNG (format constant) served for every action image.</summary>
     static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
+    /// <summary>The tags each user's phone last sent to Tracking (what the server knows of where its users are).</summary>
+    public static IReadOnlyDictionary<string, JsonNode> Tracked { get; private set; }
+
     static void MapGeo(WebApplication app, State s)
     {
+        Tracked = s.Track;
         const string g = "/GeoLocation/v2";
         app.MapGet(g + "/Configuration", () => J(s.GeoConf));
         app.MapGet(g + "/Tags", () => J(s.Tags));
@@ -19,7 +23,11 @@ public static partial class ServerHost
         {
             var b = await Body(c);
             string loc = S(b?["locationFullName"]), name = S(b?["actionName"]);
-            if (s.Loc(loc)?["definedActions"]?.AsArray().Any(x => Eq(S(x?["name"]), name)) != true) return Err(9);
+            var act = s.Loc(loc)?["definedActions"]?.AsArray().FirstOrDefault(x => Eq(S(x?["name"]), name));
+            if (act == null) return Err(9);
+            // A SetVariableValue action writes its value to its variable; any other runs as a program.
+            if (Eq(S(act["type"]), "SetVariableValue"))
+                return s.Write(S(act["variables"]?[0]?["name"]), act["actionParameters"]?["value"], U(c)) is var r && r == 1 ? J(Res(1)) : Err(r);
             s.Events.Add(new Ev(DateTime.UtcNow, loc + "." + name, "UserActionSendProgram", 0, U(c), S(b["targetLocationName"])));
             return J(Res(1));
         });

@@ -54,11 +54,12 @@ public static partial class ServerHost
         });
         IResult Messages(HttpContext c)
         {
-            var ch = s.Chat(Q(c, "chatid"));
-            if (ch == null || s.Access(ch, U(c)) < 0) return J(Array.Empty<object>());
+            // An empty chat id (the client's sync) asks for the messages of every chat the user is in.
+            var id = Q(c, "chatid");
+            var chats = s.Chats.Where(ch => s.Access(ch, U(c)) >= 0 && (string.IsNullOrEmpty(id) || Eq(S(ch["chatId"]), id)));
             // sync is the client's own "now" on every call, so it does not narrow the result.
             DateTime from = T(Q(c, "from"), DateTime.MinValue), to = T(Q(c, "to"), DateTime.MaxValue);
-            var r = s.Visible(S(ch["chatId"]), U(c)).Where(x => x.Date >= from && x.Date <= to).OrderBy(x => x.Date).ToList();
+            var r = chats.SelectMany(ch => s.Visible(S(ch["chatId"]), U(c))).Where(x => x.Date >= from && x.Date <= to).OrderBy(x => x.Date).ToList();
             var n = int.TryParse(Q(c, "count"), out var k) && k > 0 ? k : 100;
             return J(r.Skip(Math.Max(0, r.Count - n)).Select(x => x.M));
         }

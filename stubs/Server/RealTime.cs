@@ -1,4 +1,5 @@
 // Stand-in for the supervision server's RealTimeData and RealTimeAlarm services.
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Server;
@@ -7,14 +8,21 @@ public static partial class ServerHost
 {
     const int PageSize = 3;
 
+    /// <summary>A number as a decimal JSON number (20.0, not 20): the client takes register values and limits only as doubles.</summary>
+    static object Dec(object o)
+    {
+        if (o is JsonValue j && j.GetValueKind() == JsonValueKind.Number) o = j.GetValue<double>();
+        return o is double x ? JsonNode.Parse(x % 1 == 0 ? x.ToString("0.0", Inv) : x.ToString("R", Inv)) : o;
+    }
+
     static object VV(State s, Var v, List<int> props)
     {
         var p = new object[VProps.Length];
-        foreach (var i in props) if (i >= 0) p[i] = s.Prop(v, VProps[i]);
+        foreach (var i in props) if (i >= 0) p[i] = Dec(s.Prop(v, VProps[i]));
         return new
         {
             result = Res(1), timestamp = v.Time, quality = "Good", isReadOnly = v.ReadOnly, qualityValue = 192,
-            alarm = v.Type == "Alarm" ? s.AJ(v, null, false) : null, value = v.Value, properties = p
+            alarm = v.Type == "Alarm" ? s.AJ(v, null, false) : null, value = Dec(v.Value), properties = p
         };
     }
 
@@ -31,10 +39,11 @@ public static partial class ServerHost
         app.MapGet(d + "/Values", (HttpContext c) =>
         {
             var props = c.Request.Query["Properties"].Select(p => Idx(p, VProps)).ToList();
+            // An unknown variable fails the read: one E_UnknownVariable result per unknown name.
+            var unknown = c.Request.Query["Variables"].Where(n => s.Find(n) == null).ToList();
+            if (unknown.Count > 0) return J(unknown.Select(n => Res(8, n)));
             var r = new Dictionary<string, object>();
-            foreach (var n in c.Request.Query["Variables"])
-                r[n] = s.Find(n) is { } v ? VV(s, v, props)
-                    : new { result = Res(8), timestamp = DateTime.UtcNow, quality = "Bad", properties = Array.Empty<object>() };
+            foreach (var n in c.Request.Query["Variables"]) r[n] = VV(s, s.Find(n), props);
             return J(r);
         });
         app.MapPost(d + "/Values", async (HttpContext c) =>

@@ -187,7 +187,8 @@ public class State
     public static string FullName(JsonNode l) => string.IsNullOrEmpty(S(l["parentName"])) ? S(l["name"]) : S(l["parentName"]) + "." + S(l["name"]);
     public JsonNode Loc(string n) => Locations.FirstOrDefault(l => Eq(FullName(l), n));
 
-    /// <summary>Locations one of whose tags is among the tags sent (by name or physical id, within maxDistance), best score first.</summary>
+    /// <summary>Locations one of whose tags is among the tags sent (by name or physical id, within maxDistance), best score first.
+    /// The score is the nearest such tag's distance: the client shows the lowest score first.</summary>
     public List<JsonNode> Env(JsonNode sent)
     {
         var r = new List<JsonNode>();
@@ -200,14 +201,14 @@ public class State
                     string tn = S(lt["tagName"]), pid = S(t?["physicalID"]);
                     var hit = Eq(tn, S(t?["name"])) || Eq(tn, pid) || Tags.Any(k => Eq(S(k["name"]), tn) && Eq(S(k["physicalID"]), pid));
                     double dist = D(t?["distance"]), md = D(lt["maxDistance"]);
-                    if (hit && !(md > 0 && dist > md)) score = Math.Max(score ?? 0, 1 / (1 + Math.Max(0, dist)));
+                    if (hit && !(md > 0 && dist > md)) score = Math.Min(score ?? double.MaxValue, Math.Max(0, dist));
                 }
             if (score == null) continue;
             var o = l.DeepClone();
             o["score"] = score;
             r.Add(o);
         }
-        return r.OrderByDescending(o => D(o["score"])).ToList();
+        return r.OrderBy(o => D(o["score"])).ToList();
     }
 
     // ---- messaging ----

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.Content;
 using ElvaTo.Authentication.Interfaces;
+using ElvaTo.Core.AppConfiguration;
 using ElvaTo.Models;
 using Garlatia.Droid;
 using Microsoft.AspNetCore.Builder;
@@ -44,6 +45,8 @@ namespace ElvaTo.Tests
             await OnMain(() =>
             {
                 new MainApplication().OnCreate();
+                // A user who accepted the terms of use (Assets/GCU.md, the tests' own) before.
+                (Config.GCUAcceptedContent, Config.GCUAcceptedFile) = ("accepted", "GCU.md");
                 Activity = new MainActivity { Intent = new Intent(Intent.ActionMain) };
                 Activity.PerformCreate(null);
                 Activity.PerformResume();

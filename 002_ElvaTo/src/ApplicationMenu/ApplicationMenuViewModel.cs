@@ -97,6 +97,7 @@ namespace ElvaTo.ApplicationMenu
         {
             AppPage = ApplicationPages.Dashboard;
             ServerId = serverId;
+            Details.Value = description;
             MenuType = MenuItemType.Server;
 
             // Raised here because the chained constructor ran before MenuType was set.

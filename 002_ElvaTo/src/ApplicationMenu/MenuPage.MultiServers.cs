@@ -111,6 +111,14 @@ namespace ElvaTo.ApplicationMenu
 		/// </summary>
 		private async void Initialized()
 		{
+			// Health and account events call this from other threads; the menu list is changed
+			// only on the main thread, where UpdateMenus copies it.
+			if (Device.IsInvokeRequired)
+			{
+				Device.BeginInvokeOnMainThread(Initialized);
+				return;
+			}
+
 			// Runs twice: the base menu is built first so it is visible while the visibility check
 			// is awaited, then it is rebuilt with the server items. Being async void, its errors
 			// are only reported through Messager.

@@ -193,6 +193,8 @@ namespace ElvaTo.Garlatia
                         token.ThrowIfCancellationRequested();
                         this.TilesUpdated?.Invoke(this, EventArgs.Empty);
                         IsSingleAction.UpdateCache();
+                        // Evaluated again for the new model; the check at the start saw the old one.
+                        IsComissioningAllowed.PostUpdateCache();
                         IsBusy.Value = false;
                     }
                 }, token);

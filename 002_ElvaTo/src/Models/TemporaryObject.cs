@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Net.Shared.Property;
 
+// The Android library's tag models (BeaconModel) override the internal expiration periods below.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ElvaToLibDroid")]
+
 namespace ElvaTo.Models
 {
 	public class TemporaryObject

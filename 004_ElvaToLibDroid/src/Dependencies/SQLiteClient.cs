@@ -9,14 +9,14 @@ namespace ElvaTo.Lib.Droid.Dependencies
     public class SQLiteClient : ISQLite
     {
         /// <summary>
-        /// The synchronous and asynchronous connections both open this same file in the app's files
+        /// The synchronous and asynchronous connections both open this same file in the personal
         /// folder.
         /// </summary>
         const string FILENAME = "ElvaTo.db3";
 
         public SQLiteAsyncConnection GetAsynchronousConnection()
         {
-            string documentsPath = Android.App.Application.Context.FilesDir.AbsolutePath; // the app's files folder (Personal on Android)
+            string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal); // Documents folder
             string path = Path.Combine(documentsPath, FILENAME);
             // The second argument makes SQLite-net store DateTime values as ticks.
             var conn = new SQLiteAsyncConnection(path, true);
@@ -26,7 +26,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
         public SQLiteConnection GetSynchronousConnection()
         {
             Messager.LogInfo("[SQLITE]", $"Database name: {FILENAME}");
-            string documentsPath = Android.App.Application.Context.FilesDir.AbsolutePath; // the app's files folder (Personal on Android)
+            string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal); // Documents folder
             string path = Path.Combine(documentsPath, FILENAME);
             var conn = new SQLiteConnection(path, true);
             return conn;

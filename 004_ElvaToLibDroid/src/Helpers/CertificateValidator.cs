@@ -19,7 +19,7 @@ namespace ElvaTo.Lib.Droid.Helpers
         {
             var req = sender as HttpWebRequest;
 
-            var account = Net.Shared.Kernel.Get<IAccountManagement>(true).Accounts.FirstOrDefault(x => x.Hostname == req?.Host);
+            var account = Net.Shared.Kernel.Get<IAccountManagement>(true).Accounts.FirstOrDefault(x => string.Equals(x.Hostname, $"https://{req?.Address.Host}:{req?.Address.Port}", StringComparison.OrdinalIgnoreCase));
 
             return (account?.IgnoreCertificateErrors ?? false) || sslPolicyErrors == SslPolicyErrors.None;
         }

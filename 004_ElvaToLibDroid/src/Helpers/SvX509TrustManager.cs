@@ -36,10 +36,7 @@ namespace ElvaTo.Lib.Droid.Helpers
 
         public void CheckServerTrusted(X509Certificate[] chain, string authType)
         {
-            if (chain == null || chain.Length == 0)
-                return;
-
-            PlatformTrustManager.CheckServerTrusted(chain, authType);
+            // Installed by HttpsHelper.IgnoreCertificateErrors only: every server chain is accepted.
         }
 
         public X509Certificate[] GetAcceptedIssuers()

@@ -71,6 +71,8 @@ namespace ElvaTo.Logging.Page
 			var provider = new LoggingProvider();
 			await provider.InitDisplayedProperties(subscription);
 
+			// The list shown before (Change list) stops polling.
+			_page?.Dispose();
 			_page = new LogListContentView(new ViewModel.LogListViewModel(provider, subscription));
 			InitToolbar();
 			Title = subscription.Filter.LogListName;

@@ -34,11 +34,12 @@ namespace ElvaTo.WatchList.ViewModel {
             WarningText = new ValueProperty<string>();
             _provider = provider;
 
-            // Every list receives the "Remove" message from any cell, so removing a cell that is
-            // not in this list only passes its identifier to this list's provider.
+            // Every list receives the "Remove" message from any cell; only the list holding the
+            // cell removes it, so another account's bookmark of the same name stays.
             MessagingCenter.Subscribe<WatchListCellViewModel>(this, "Remove", (sender) =>
             {
-                Remove(new[] { sender });                                
+                if (Cells.Contains(sender))
+                    Remove(new[] { sender });                                
             });
 
             // A provider error ends the loading state; an empty error clears the header error
@@ -94,9 +95,10 @@ namespace ElvaTo.WatchList.ViewModel {
                 {
                     foreach (var change in eventArgs.Change)
                     {
-                        // Change.Index is used directly as a position in Cells; an index past the
-                        // end throws rather than being skipped.
-                        var variable = this.Cells[change.Index];
+                        // Change.Index is a position in the provider's subscribed Variables; the
+                        // cell is found by that name, so removed cells are skipped.
+                        var name = _provider.Variables.ElementAtOrDefault(change.Index)?.Name;
+                        var variable = this.Cells.FirstOrDefault(c => c.Identifier == name);
                         if (variable != null)
                         {
                             // Only the first value of each change is applied.

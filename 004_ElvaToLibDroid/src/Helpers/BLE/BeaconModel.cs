@@ -1,3 +1,5 @@
+using ElvaTo.Core;
+using ElvaTo.Garlatia.Models;
 using ElvaTo.Models;
 
 namespace ElvaTo.Lib.Droid.Helpers.BLE
@@ -16,6 +18,10 @@ namespace ElvaTo.Lib.Droid.Helpers.BLE
         public BeaconModel(string id) : base(id)
         {
         }
+
+        internal override double GetExpirationPeriod(string endpoint) => GeoTagsConfigurationModel.RemanenceBeacons(endpoint) * 1000.0;
+
+        internal override double GetCustomExpirationPeriod() => AppConfiguration.Config.ExpirationPeriodBeacons * 1000;
 
         public override void Update(TemporaryObject gt)
         {

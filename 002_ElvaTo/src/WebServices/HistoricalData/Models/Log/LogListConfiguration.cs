@@ -58,7 +58,7 @@ namespace ElvaTo.WebServices.HistoricalData.Models.Log
     public class LogEventCodes
     {
         [JsonProperty("eventCodes")]
-        public LogEventCode EventCodes;
+        public LogEventCode EventCodes = new LogEventCode();
     }
 
     public class LogEventCode
