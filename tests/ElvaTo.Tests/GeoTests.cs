@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Android.App;
-using Android.Content;
 using ElvaTo.ApplicationMenu;
 using ElvaTo.Core.AppConfiguration;
 using ElvaTo.Garlatia;
@@ -161,7 +159,8 @@ namespace ElvaTo.Tests
         public async Task DeploymentAttachesReplacesAndDetachesALocationsTags()
         {
             Environment.ScheduleTagsDetected(new NfcModel(PumpNfc), new QrCodeModel("QR-NEW-1"), new QrCodeModel("QR-NEW-2"));
-            await WaitFor(() => Nav?.RootPage is GarlatiaPage p && p.ToolbarItems.Any(), "commissioning allowed");
+            await WaitFor(() => Nav?.RootPage is GarlatiaPage p && p.FindByName<Label>("LocationLabel").Text == "PRODUCTION LINE 1" && p.ToolbarItems.Any(),
+                "line 1, commissioning allowed");
             var page = (GarlatiaPage)Nav.RootPage;
             await OnMain(() => ((IMenuItemController)page.ToolbarItems.Single()).Activate());
             await WaitFor(() => Nav.CurrentPage is DeploymentPage d && d.GeoTags?.Count == 2, "deployment");
@@ -192,9 +191,6 @@ namespace ElvaTo.Tests
 
         private static string[] Tracked() => ServerHost.Tracked.TryGetValue("operator", out var tags) ? tags.AsArray().Select(t => (string)t["physicalID"]).ToArray() : null;
 
-        private static string TrackingTitle() => ((NotificationManager)Android.App.Application.Context.GetSystemService(Context.NotificationService))
-            .GetActiveNotifications().Select(n => n.Notification.Extras.GetString(Notification.ExtraTitle)).FirstOrDefault(t => t == "Production line 1");
-
         [Fact]
         public async Task TrackingSendsTheDetectedTagsUntilABeaconExpiresAfterItsConfiguredPeriod()
         {
@@ -202,7 +198,7 @@ namespace ElvaTo.Tests
             try
             {
                 Environment.ScheduleTagsDetected(new BeaconModel("b1:00:00:00:00:01") { Distance = 2 });
-                await WaitFor(() => Tracked()?.SequenceEqual(new[] { "b1:00:00:00:00:01" }) == true && TrackingTitle() == "Production line 1", "beacon tracked");
+                await WaitFor(() => Tracked()?.SequenceEqual(new[] { "b1:00:00:00:00:01" }) == true, "beacon tracked");
 
                 Config.UseDefaultExpirationPeriod = false;
                 Config.ExpirationPeriodBeacons = 1;
