@@ -18,7 +18,6 @@ using ElvaTo.Lib.Droid.Dependencies;
 using ElvaTo.Lib.Droid.Helpers;
 using ElvaTo.Lib.Droid.Push;
 using ElvaTo.MaintenanceBoard;
-using ElvaTo.WebServices.RealTimeData;
 using ElvaTo.WebServices.RealtimeAlarm.Models;
 using Firebase.Messaging;
 using Net.Shared;
@@ -48,8 +47,7 @@ namespace ElvaTo.Tests
         /// <summary>
         /// Raises or clears an alarm on the server, as the plant does.
         /// </summary>
-        private Task SetAlarm(string name, bool on) => new RealTimeDataWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService)
-            .WriteVariables(new[] { name }, new object[] { on }, default);
+        private Task SetAlarm(string name, bool on) => _app.Write(name, on);
 
         [Fact]
         public async Task TheAlarmListShowsFiltersAcknowledgesMasksAndUnmasksAlarms()

@@ -65,6 +65,14 @@ namespace ElvaTo.Tests
         }
 
         /// <summary>
+        /// Writes a variable on the server through the default account, as the plant or another
+        /// client changes it.
+        /// </summary>
+        public Task Write(string variable, object value) =>
+            new WebServices.RealTimeData.RealTimeDataWebClient(DefaultAccount.Authenticator, DefaultAccount.RegistryService)
+                .WriteVariables(new[] { variable }, new[] { value }, default);
+
+        /// <summary>
         /// Runs code on the app's main thread, as the app's own UI code runs.
         /// </summary>
         public static Task OnMain(Action action) => Forms.RunOnMainThread(() => { action(); return Task.CompletedTask; });

@@ -16,7 +16,6 @@ using ElvaTo.Models;
 using ElvaTo.VariableDetails.Page;
 using ElvaTo.WebServices.GeoServices.GeoLocation;
 using ElvaTo.WebServices.GeoServices.Models;
-using ElvaTo.WebServices.RealTimeData;
 using Net.Shared;
 using Server;
 using Xamarin.Forms;
@@ -56,8 +55,7 @@ namespace ElvaTo.Tests
 
         private static Task Tap(string title) => OnMain(() => ((TapGestureRecognizer)Tiles()[title].GestureRecognizers[0]).SendTapped(Tiles()[title]));
 
-        private Task Write(string variable, object value) =>
-            new RealTimeDataWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService).WriteVariables(new[] { variable }, new[] { value }, default);
+        private Task Write(string variable, object value) => _app.Write(variable, value);
 
         /// <summary>
         /// Forgets the detected tags, as when they expire, and waits until the server's locations go.

@@ -11,7 +11,6 @@ using ElvaTo.Resources;
 using ElvaTo.Trend;
 using ElvaTo.Trend.Page;
 using ElvaTo.WebServices.HistoricalData;
-using ElvaTo.WebServices.RealTimeData;
 using Net.Shared;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -53,9 +52,7 @@ namespace ElvaTo.Tests
             }
         }
 
-        private Task Write(string variable, object value) =>
-            new RealTimeDataWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService)
-                .WriteVariables(new[] { variable }, new[] { value }, default);
+        private Task Write(string variable, object value) => _app.Write(variable, value);
 
         [Fact]
         public async Task LogViewerShowsTheEntriesOfTheChosenListTimeFrameAndFilter()

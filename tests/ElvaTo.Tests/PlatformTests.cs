@@ -18,7 +18,6 @@ using ElvaTo.Lib.Droid.Dependencies.Accounts;
 using ElvaTo.Lib.Droid.Helpers;
 using ElvaTo.Models;
 using ElvaTo.Resources;
-using ElvaTo.WebServices.RealTimeData;
 using Net.Shared;
 using Net.Shared.Helpers;
 using Net.Shared.Interfaces;
@@ -53,11 +52,7 @@ namespace ElvaTo.Tests
             ((NotificationManager)Application.Context.GetSystemService(Context.NotificationService)).GetActiveNotifications()
                 .Select(n => n.Notification).FirstOrDefault(n => (n.Extras.GetString(Notification.ExtraTitle) + ": " + n.Extras.GetString(Notification.ExtraText)).Contains(text));
 
-        private Task WriteLowPressure(bool on)
-        {
-            var account = _app.DefaultAccount;
-            return new RealTimeDataWebClient(account.Authenticator, account.RegistryService).WriteVariables(new[] { "Plant.Alarms.LowPressure" }, new object[] { on }, default);
-        }
+        private Task WriteLowPressure(bool on) => _app.Write("Plant.Alarms.LowPressure", on);
 
         [Fact]
         public void StartBuildsFilesLogsDatabaseAccountsAndNotificationsOnThePlatform()
