@@ -107,16 +107,57 @@ namespace Xamarin.Forms.Platform.Android
         public static int TabLayoutResource { get; set; }
         Application app;
         bool asleep;
-        // Makes the app current and starts it; its pages count as shown (so alerts reach the platform).
+        readonly System.Collections.Generic.HashSet<VisualElement> containers = new System.Collections.Generic.HashSet<VisualElement>();
+        // Makes the app current and starts it. As the renderers do when they attach and detach a page's view: a page that
+        // reaches the screen is platform-enabled (so its alerts reach the platform) and gets Appearing, the page it hides
+        // gets Disappearing (Forms passes both on to a navigation or tabbed page's current page).
         protected void LoadApplication(Application application)
         {
             app = application ?? throw new ArgumentNullException(nameof(application));
             Xamarin.Forms.Application.SetCurrentApplication(application);
-            application.DescendantAdded += (s, e) => Shown(e.Element);
-            if (application.MainPage != null) Shown(application.MainPage);
+            application.DescendantAdded += (s, e) => Attach(e.Element);
+            application.PropertyChanging += (s, e) => { if (e.PropertyName == "MainPage" && Top() == app.MainPage) Hide(app.MainPage); };
+            application.PropertyChanged += (s, e) => { if (e.PropertyName == "MainPage" && Top() == app.MainPage) Show(app.MainPage); };
+            application.ModalPushed += (s, e) => { var m = app.MainPage.Navigation.ModalStack; Hide(m.Count > 1 ? m[m.Count - 2] : app.MainPage); Show(e.Modal); };
+            application.ModalPopped += (s, e) => { Hide(e.Modal); Show(Top()); };
+            if (application.MainPage != null) Attach(application.MainPage);
             application.SendStart();
+            Show(application.MainPage);
         }
-        static void Shown(Element e) { foreach (var v in e.Descendants().Prepend(e).OfType<VisualElement>()) v.IsPlatformEnabled = true; }
+        Page Top() { var m = app.MainPage?.Navigation.ModalStack; return m?.Count > 0 ? m[m.Count - 1] : app.MainPage; }
+        void Show(Page page)
+        {
+            if (page == null) return;
+            Attach(page);
+            page.SendAppearing();
+            if (page is FlyoutPage f) { Show(f.Flyout); Show(f.Detail); }
+        }
+        static void Hide(Page page)
+        {
+            page?.SendDisappearing();
+            if (page is FlyoutPage f) { Hide(f.Flyout); Hide(f.Detail); }
+        }
+        void Attach(Element e)
+        {
+            foreach (var v in e.Descendants().Prepend(e).OfType<VisualElement>())
+            {
+                v.IsPlatformEnabled = true;
+                if ((v is IPageContainer<Page> || v is FlyoutPage) && containers.Add(v))
+                {
+                    v.PropertyChanging += (s, a) => Hide(Shown(v, a.PropertyName));
+                    v.PropertyChanged += (s, a) => Show(Shown(v, a.PropertyName));
+                }
+            }
+        }
+        // The container's page that the property names, when the container is on the screen.
+        Page Shown(VisualElement container, string property)
+        {
+            var page = property == "CurrentPage" ? (container as IPageContainer<Page>)?.CurrentPage : property == nameof(FlyoutPage.Detail) ? (container as FlyoutPage)?.Detail : null;
+            for (Element e = container; page != null && e != null; e = e.Parent)
+                if (e == Top()) return page;
+                else if (e.Parent is IPageContainer<Page> c && c.CurrentPage != e) return null;
+            return null;
+        }
         protected override void OnResume() { base.OnResume(); if (app != null && asleep) { asleep = false; app.SendResume(); } }
         protected override void OnPause() { base.OnPause(); if (app != null && !asleep) { asleep = true; app.SendSleep(); } }
     }

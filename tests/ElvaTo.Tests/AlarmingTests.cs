@@ -66,13 +66,12 @@ namespace ElvaTo.Tests
             var filter = (SvEventFilterViewModel)nav.CurrentPage.BindingContext;
             await OnMain(() =>
             {
-                nav.CurrentPage.SendAppearing();
                 filter.Minimum.Value = 2;
                 filter.Maximum.Value = 3;
                 filter.Events.First(e => (AlarmSupportedEventCode)e.EventCode == AlarmSupportedEventCode.AlarmUnavailable).Selected.Value = true;
             });
-            // Back to the list (the platform tells the page it appeared and disappears).
-            await OnMain(async () => (await nav.PopAsync()).SendDisappearing());
+            // Back to the list.
+            await OnMain(() => nav.PopAsync());
             await WaitFor(() => vm.Cells.Count == 2 && Cell(HighTemp) != null && Cell(LowPressure) != null, "filtered list");
             Assert.Equal(3, account.AlarmFilter.MaxLevel);
             Assert.Contains(nameof(AlarmSupportedEventCode.AlarmInhibited), account.AlarmFilter.EventCodes);
@@ -193,20 +192,16 @@ namespace ElvaTo.Tests
         [Fact]
         public async Task TheEventFilterLocksTheServersEventsKeepsParentAndChildrenInStepAndWritesNothingWhenFilteringIsOff()
         {
-            var nav = await OnMain(() => Task.FromResult(new NavigationPage(new ContentPage())));
+            var nav = (NavigationPage)Menu.Detail;
             var changed = 0;
             async Task<SvEventFilterViewModel> Open(AlarmRequestParameters p)
             {
                 var filterer = new AlarmFilterer(p);
                 filterer.FilterChanged += (s, e) => changed++;
-                await OnMain(async () =>
-                {
-                    await filterer.Open(nav.Navigation);
-                    nav.CurrentPage.SendAppearing();
-                });
+                await OnMain(() => filterer.Open(nav.Navigation));
                 return (SvEventFilterViewModel)nav.CurrentPage.BindingContext;
             }
-            Task Close() => OnMain(async () => (await nav.PopAsync()).SendDisappearing());
+            Task Close() => OnMain(() => nav.PopAsync());
 
             var parameters = new AlarmRequestParameters { AllowFiltering = true, LockedEventCodes = { nameof(AlarmSupportedEventCode.AlarmOnNotAck) } }
                 .InitEventCodes(new[] { AlarmSupportedEventCode.AlarmOnNotAck });

@@ -19,6 +19,7 @@ using ElvaTo.WebServices.GeoServices.Models;
 using Net.Shared;
 using Server;
 using Xamarin.Forms;
+using ZXing.Net.Mobile.Forms;
 using Xunit;
 using static ElvaTo.Tests.AppFixture;
 
@@ -117,11 +118,19 @@ namespace ElvaTo.Tests
                 Assert.All(new AdapterManager().GetAvailableAdapters(), a => Assert.False(a.Enabled.Value, a.Name));
 
                 // Known tags only, then every tag.
-                await OnMain(() => ((IPageController)environment).SendAppearing());
+                await OnMain(() => settings.CurrentPage = environment);
                 IEnumerable<TemporaryObject> Listed() => (IEnumerable<TemporaryObject>)environment.FindByName<ListView>("TagsView").ItemsSource;
                 Assert.Equal(new[] { "NFC tag on pump 1" }, Listed().Select(t => t.DisplayName.Value));
                 await OnMain(() => ((IMenuItemController)environment.ToolbarItems.Last()).Activate());
                 Assert.Equal(new[] { "NFC tag on pump 1", "QR-UNKNOWN" }, Listed().Select(t => t.DisplayName.Value).OrderBy(n => n));
+
+                // The QR item opens the scanner, which scans while it is shown.
+                await OnMain(() => ((IMenuItemController)environment.ToolbarItems.First()).Activate());
+                await WaitFor(() => Nav.CurrentPage is QRScannerPage, "scanner");
+                var scan = Nav.CurrentPage.FindByName<ZXingScannerView>("scanView");
+                Assert.True(scan.IsScanning);
+                await OnMain(() => Nav.PopAsync());
+                Assert.False(scan.IsScanning);
             }
             finally
             {
@@ -147,7 +156,6 @@ namespace ElvaTo.Tests
             await OnMain(() =>
             {
                 var list = Nav.CurrentPage.FindByName<ListView>("TagsView");
-                ((IPageController)Nav.CurrentPage).SendAppearing();
                 list.SelectedItem = ((IEnumerable<TemporaryObject>)list.ItemsSource).Single(t => t.PhysicalID == physicalId);
             });
             await WaitFor(() => !(Nav.CurrentPage is SelectTagPage), "tag picked");

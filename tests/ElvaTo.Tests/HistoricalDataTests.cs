@@ -59,7 +59,12 @@ namespace ElvaTo.Tests
         {
             var account = _app.DefaultAccount;
             var page = await OnMain(() => Task.FromResult((LogListPage)Activator.CreateInstance(typeof(LogListPage), account)));
-            var nav = await OnMain(() => Task.FromResult(new SvNavigationPage(page)));
+            var nav = await OnMain(async () =>
+            {
+                var n = new SvNavigationPage(page);
+                await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(n);
+                return n;
+            });
             await WaitFor(() => page.Content is LogListContentView, "log page");
             var model = ((LogListContentView)page.Content).ViewModel;
             Assert.Equal("AlarmHistory", page.Title);
@@ -83,12 +88,8 @@ namespace ElvaTo.Tests
             await WaitFor(() => nav.CurrentPage is SvEventFilterPage, "filter page");
             await OnMain(async () =>
             {
-                // The platform shows and hides the filter page.
-                var filterPage = nav.CurrentPage;
-                filterPage.SendAppearing();
-                ((SvEventFilterViewModel)filterPage.BindingContext).Events.First(e => (LogSupportedEventCode)e.EventCode == LogSupportedEventCode.BitChangeTo0).Selected.Value = false;
+                ((SvEventFilterViewModel)nav.CurrentPage.BindingContext).Events.First(e => (LogSupportedEventCode)e.EventCode == LogSupportedEventCode.BitChangeTo0).Selected.Value = false;
                 await nav.PopAsync();
-                filterPage.SendDisappearing();
             });
             await Write("Plant.Line1.Pump1Run", 1);
             await WaitFor(() => Logged(LogSupportedEventCode.BitChangeTo1), "the other bit change");
@@ -96,6 +97,7 @@ namespace ElvaTo.Tests
 
             model.Subscription.Filter.InitEventCodes(codes.Select(Enum.Parse<LogSupportedEventCode>));
             await OnMain(() => page.Dispose());
+            await OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync());
         }
 
         [Fact]

@@ -77,18 +77,16 @@ namespace ElvaTo.Tests
             Until(async () => (await user.DownloadMessages(null, new DownloadMessagesParameters { ChatID = "team" }, default)).ToList(), done, what);
 
         /// <summary>
-        /// The chats page, in a navigation page that shows pages as the platform does.
+        /// The chats page, in a navigation page shown over the app.
         /// </summary>
         private async Task<(NavigationPage, ChatsPage)> OpenChats()
         {
-            var (nav, chats) = await OnMain(() =>
+            var (nav, chats) = await OnMain(async () =>
             {
                 var c = new ChatsPage(_app.DefaultAccount);
                 var n = new NavigationPage(c);
-                n.Pushed += (s, e) => { n.Navigation.NavigationStack[n.Navigation.NavigationStack.Count - 2].SendDisappearing(); e.Page.SendAppearing(); };
-                n.Popped += (s, e) => { e.Page.SendDisappearing(); n.CurrentPage.SendAppearing(); };
-                c.SendAppearing();
-                return Task.FromResult((n, c));
+                await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(n);
+                return (n, c);
             });
             await WaitFor(() => chats.BindingContext is ChatsPageContext c && !c.Chats.IsBusy && c.Chats.Items.Any(x => x.ChatId == "team"), "chats");
             return (nav, chats);
@@ -114,7 +112,7 @@ namespace ElvaTo.Tests
         {
             while (nav.Navigation.NavigationStack.Count > 1)
                 await nav.PopAsync();
-            nav.CurrentPage.SendDisappearing();
+            await Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync();
         });
 
         [Fact]

@@ -22,7 +22,9 @@ using ElvaTo.Logging.Page;
 using ElvaTo.MaintenanceBoard;
 using ElvaTo.Pages.BrareTro;
 using ElvaTo.WatchList.Page;
+using Garlatia.Droid;
 using Net.Shared;
+using Net.Shared.Helpers;
 using Net.Shared.Property;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
@@ -50,16 +52,18 @@ namespace ElvaTo.Tests
         private static Page Root(Page menu) => ((menu as MenuPageMultiservers)?.Detail as NavigationPage)?.RootPage;
 
         /// <summary>
-        /// Starts the app again as MainActivity makes it, runs the checks on it and waits for its
-        /// start (login of the default account, start page); then the first app is current again.
+        /// Starts the app again as Android does when it creates the activity anew, runs the checks
+        /// on it and waits for its start (login of the default account, start page); then the
+        /// first app and its activity are current again.
         /// </summary>
-        private static async Task Restart(Func<App, Task> checks)
+        private async Task Restart(Func<App, Task> checks)
         {
             var first = Xamarin.Forms.Application.Current;
-            var caller = new object();
+            var activity = new MainActivity { Intent = new Intent(Intent.ActionMain) };
             try
             {
-                var app = await OnMain(() => Task.FromResult(new App(caller, "Shell", ApplicationPages.AlarmingInbox | ApplicationPages.Messages | ApplicationPages.Garlatia, ApplicationPages.Garlatia)));
+                await OnMain(() => activity.PerformCreate(null));
+                var app = (App)Xamarin.Forms.Application.Current;
                 await checks(app);
                 await WaitFor(() => Root(app.MainPage) is GarlatiaPage or ServersListPage, "started");
             }
@@ -67,9 +71,10 @@ namespace ElvaTo.Tests
             {
                 await OnMain(() =>
                 {
+                    activity.PerformDestroy();
+                    _app.Activity.PerformResume();
                     Xamarin.Forms.Application.Current = first;
                     App.Navigation = first.MainPage.Navigation;
-                    App.Destroy(caller);
                 });
             }
         }
@@ -82,11 +87,7 @@ namespace ElvaTo.Tests
             {
                 var terms = Assert.IsType<GCUPage>(app.MainPage);
                 var accept = terms.FindByName<Button>("acceptButton");
-                await OnMain(() =>
-                {
-                    ((IPageController)terms).SendAppearing();
-                    accept.SendClicked();
-                });
+                await OnMain(() => accept.SendClicked());
                 Assert.Contains("terms of use", terms.FindByName<MarkdownView>("mdView").Markdown);
                 Assert.Same(terms, app.MainPage);
 
@@ -104,6 +105,12 @@ namespace ElvaTo.Tests
                     .SequenceEqual(new[] { ApplicationPages.AlarmingInbox, ApplicationPages.Garlatia, ApplicationPages.Messages })
                     && items.Any(m => m.ServerId == _app.DefaultAccount.Id && m.Title.Value == "Plant" && m.Details.Value == "operator@" + _app.DefaultAccount.Hostname), "menu");
                 await WaitFor(() => Root(menu) is GarlatiaPage, "start page");
+
+                // The new main page's questions reach the platform.
+                Task<bool> asked = null;
+                await Answering(true, () => { asked = Messager.Question(QuestionConfirmLogout); return Task.CompletedTask; });
+                await WaitFor(() => asked.IsCompleted, "answer");
+                Assert.True(asked.Result);
             });
         }
 
@@ -148,8 +155,8 @@ namespace ElvaTo.Tests
         public async Task SettingsAreKeptAfterARestartAndLockedOnesCannotBeChanged()
         {
             var (muted, maintenance) = (Config.MuteAlarmNotifications, Config.MaintenanceMode);
-            var settings = await OnMain(() => Task.FromResult(new AdvancedSettingsPage()));
-            await OnMain(() => ((IPageController)settings).SendAppearing());
+            AdvancedSettingsPage settings = null;
+            await OnMain(() => Menu.Detail.Navigation.PushAsync(settings = new AdvancedSettingsPage()));
             Assert.Equal(new[] { "General", "Messaging", "GeoTag", "Notification" }, settings.Children.Select(c => c.GetType().Name.Replace("SettingsPage", "")));
             await OnMain(() =>
             {
@@ -164,10 +171,10 @@ namespace ElvaTo.Tests
             try
             {
                 Manage(file, text, JObject.Parse("{General: {MaintenanceModeEnabled: false}, Alarms: {MuteAlarmNotifications: " + (muted ? "true" : "false") + ", MuteAlarmNotificationsEnabled: false}}"));
+                var general = await OnMain(() => Task.FromResult(new GeneralSettingsPage()));
+                await OnMain(() => Menu.Detail.Navigation.PushAsync(general));
                 await OnMain(() =>
                 {
-                    var general = new GeneralSettingsPage();
-                    ((IPageController)general).SendAppearing();
                     var locked = Switch(general, LabelMaintenanceMode);
                     locked.On = maintenance;
                     Assert.Equal((false, !maintenance), (locked.IsEnabled, Config.MaintenanceMode));
@@ -177,6 +184,7 @@ namespace ElvaTo.Tests
             }
             finally
             {
+                await OnMain(() => Menu.Detail.Navigation.PopToRootAsync());
                 Manage(file, text, new JObject());
                 Config.MaintenanceMode = maintenance;
                 Config.MuteAlarmNotifications = muted;
