@@ -20,9 +20,10 @@ namespace Garlatia.Droid
                 try
                 {
                     Messager.LogInfo("[BOOTRECEIVER]", "Garlatia BootReceiver: OnReceive");
-                    // A boot broadcast runs without MainActivity.OnCreate, so configuration is
-                    // filled here first. Passing onBoot as true lets configuration keep the alarm
+                    // A boot broadcast runs without MainActivity.OnCreate, so Forms and configuration
+                    // are set up here first. Passing onBoot as true lets configuration keep the alarm
                     // service off at boot.
+                    Xamarin.Forms.Forms.Init(context, null);
                     MainActivity.InitAppParameters(new AppInitializer());
                     await MainActivity.StartServices(context, true);
                 }

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the server stand-in on a free port, writes the managed configuration that points the
-# app's default account at it (user operator), and starts the app through the launcher.
+# app's default account at it (user operator), and starts the app through the launcher
+# (with --boot, boots it as Android does at a phone's start).
 # The app's folders and the server's log go to $ELVATO_HOME (a new temporary folder by default).
 set -euo pipefail
 cd "$(dirname "$0")/../.."
@@ -21,4 +22,4 @@ JSON
 echo "Server stand-in on port $port; app data in $ELVATO_HOME"
 # On Android the app's "personal" folder is its files folder; .NET takes it from HOME.
 mkdir -p "$ELVATO_HOME/files"
-HOME="$ELVATO_HOME/files" dotnet stubs/Launcher/bin/Debug/net10.0/Launcher.dll "$settings"
+HOME="$ELVATO_HOME/files" dotnet stubs/Launcher/bin/Debug/net10.0/Launcher.dll "$@" "$settings"

@@ -1,8 +1,12 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using ElvaTo.ApplicationMenu;
+using ElvaTo.Core.AppConfiguration;
 using ElvaTo.Lib.Droid.Helpers;
 using Garlatia.Droid;
 using Xunit;
@@ -44,24 +48,37 @@ namespace ElvaTo.Tests
         }
 
         [Fact]
-        public async Task BootStartsTheAlarmServiceOnlyWhenAskedTo()
+        public async Task BootStartsTheMessagingServicesAndTheAlarmServiceOnlyWhenAskedTo()
         {
-            var context = Application.Context;
-            var boot = new Intent("android.intent.action.BOOT_COMPLETED");
             foreach (var onBoot in new[] { false, true })
             {
-                // Tracking starts last, after the alarm service's turn.
-                await OnMain(() =>
+                // A phone's boot: a new process where no activity runs, with the app's preferences
+                // kept from before, booted by the launcher against this process's server stand-in.
+                var home = Directory.CreateTempSubdirectory("elvato-boot").FullName;
+                File.WriteAllText(Path.Combine(home, "preferences.txt"), $"{SettingNames.AlarmNotificationsOnBoot}\t{onBoot}");
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+                foreach (var arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Launcher.dll"), "--boot", Path.Combine(_app.Home, "settings.json") })
+                    start.ArgumentList.Add(arg);
+                start.Environment["ELVATO_HOME"] = home;
+                start.Environment["HOME"] = Path.Combine(home, "files");
+                var output = new ConcurrentQueue<string>();
+                using var boot = Process.Start(start);
+                boot.OutputDataReceived += (s, e) => output.Enqueue(e.Data ?? "");
+                boot.BeginOutputReadLine();
+                try
                 {
-                    context.StopService(new Intent(context, typeof(AlarmingBackgroundServiceWrapper)));
-                    context.StopService(new Intent(context, typeof(TrackingForegroundServiceWrapper)));
-                });
-                await WaitFor(() => !IsRunning<AlarmingBackgroundServiceWrapper>() && !IsRunning<TrackingForegroundServiceWrapper>(), "services stopped");
-                ElvaTo.Core.AppConfiguration.Config.AlarmNotificationsOnBoot = onBoot;
-                await OnMain(() => new BootReceiver().OnReceive(context, boot));
-                await WaitFor(() => IsRunning<TrackingForegroundServiceWrapper>(), "tracking started at boot");
-                await OnMain(() => { });
-                Assert.Equal(onBoot, IsRunning<AlarmingBackgroundServiceWrapper>());
+                    bool Printed(string text) => output.Any(line => line.Contains(text));
+                    // Tracking starts last, after the alarm service's turn.
+                    await WaitFor(() => Printed(typeof(TrackingForegroundServiceWrapper).FullName), "tracking started at boot");
+                    Assert.True(Printed("Type=" + typeof(MessagingBackgroundServiceWrapper).FullName));
+                    Assert.True(Printed("Type=" + typeof(MessagingDataUploadServiceWrapper).FullName));
+                    Assert.True(Printed("Type=" + typeof(MessagingDataBackgroundServiceWrapper).FullName));
+                    Assert.Equal(onBoot, Printed("Type=" + typeof(AlarmingBackgroundServiceWrapper).FullName));
+                }
+                finally
+                {
+                    boot.Kill(true);
+                }
             }
         }
     }
