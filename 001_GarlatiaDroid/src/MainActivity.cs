@@ -88,7 +88,7 @@ namespace Garlatia.Droid
             CreateServices();
 
             LoadApplication(new App(this, Misc.GetAppName(),
-                ApplicationPages.AlarmingInbox | ApplicationPages.Messages | ApplicationPages.Garlatia,
+                ApplicationPages.AlarmingInbox | ApplicationPages.Messages | ApplicationPages.Garlatia | ApplicationPages.Servers | ApplicationPages.Configuration | ApplicationPages.About,
                 ApplicationPages.Garlatia));
 
             // This handles a notification tap that launched the activity. Taps arriving while it

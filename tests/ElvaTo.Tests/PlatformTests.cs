@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using ElvaTo.Accounts.Accounts;
 using ElvaTo.Alarming.Inbox.Interfaces;
 using ElvaTo.Alarming.Inbox.View;
 using ElvaTo.ApplicationMenu;
@@ -108,8 +109,16 @@ namespace ElvaTo.Tests
             ((AuthNotificationClient)Kernel.Get<IAuthNotificationClient>()).ClearNotifications(null);
             await Assert.ThrowsAnyAsync<Exception>(() => account.Authenticator.Request((secure, header) => Task.CompletedTask));
             Assert.False(account.IsActive);
-            // The tap opens Servers, which this head's pages leave out, so only the notice is checked.
             await WaitFor(() => Posted(string.Format(AppResources.ExceptionCredentialsRequired, "Old plant", "")) != null, "login notification");
+            try
+            {
+                Posted(string.Format(AppResources.ExceptionCredentialsRequired, "Old plant", "")).ContentIntent.Send();
+                await WaitFor(() => Shown is ServersListPage, "servers page");
+            }
+            finally
+            {
+                await OnMain(() => Menu.OpenPage(ApplicationPages.Garlatia, null));
+            }
         }
 
         [Fact]

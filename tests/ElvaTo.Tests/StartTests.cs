@@ -7,6 +7,9 @@ using Android.App;
 using Android.Content;
 using ElvaTo.ApplicationMenu;
 using ElvaTo.Core.AppConfiguration;
+using ElvaTo.About;
+using ElvaTo.Accounts.Accounts;
+using ElvaTo.Configuration;
 using ElvaTo.Lib.Droid.Helpers;
 using Garlatia.Droid;
 using Xunit;
@@ -38,10 +41,25 @@ namespace ElvaTo.Tests
         {
             Assert.True(_app.DefaultAccount.IsActive);
             await WaitFor(() => Menu?.MenuItems.Any(m => m.AppPage == ApplicationPages.AlarmingInbox) == true, "menu");
-            var pages = await OnMain(() => Task.FromResult(Menu.MenuItems.Select(m => m.AppPage).ToList()));
-            Assert.Contains(ApplicationPages.Messages, pages);
-            Assert.Contains(ApplicationPages.Garlatia, pages);
-            Assert.DoesNotContain(ApplicationPages.Configuration, pages);
+            // The head's pages, the account's dashboard row, then the settings part; each settings entry opens its page.
+            await WaitFor(() => Menu.MenuItems.Select(m => m.AppPage).SequenceEqual(new[] { ApplicationPages.AlarmingInbox, ApplicationPages.Garlatia,
+                ApplicationPages.Messages, ApplicationPages.Dashboard, ApplicationPages.Servers, ApplicationPages.Configuration, ApplicationPages.About }), "menu entries");
+            try
+            {
+                foreach (var (page, type) in new[] { (ApplicationPages.Servers, typeof(ServersListPage)), (ApplicationPages.Configuration, typeof(AdvancedSettingsPage)), (ApplicationPages.About, typeof(AboutPage)) })
+                {
+                    await OnMain(() =>
+                    {
+                        var list = (Xamarin.Forms.ListView)Menu.FindByName("itemListView");
+                        list.NotifyRowTapped(Menu.MenuItems.IndexOf(Menu.MenuItems.Single(m => m.AppPage == page)), null);
+                    });
+                    await WaitFor(() => ((Menu.Parent as MenuPageMultiservers)?.Detail as Xamarin.Forms.NavigationPage)?.RootPage?.GetType() == type, type.Name);
+                }
+            }
+            finally
+            {
+                await OnMain(() => ((MenuPageMultiservers)Menu.Parent).OpenStartPage(null));
+            }
             await WaitFor(() => IsRunning<MessagingBackgroundServiceWrapper>() && IsRunning<MessagingDataUploadServiceWrapper>()
                 && IsRunning<MessagingDataBackgroundServiceWrapper>() && IsRunning<AlarmingBackgroundServiceWrapper>()
                 && IsRunning<TrackingForegroundServiceWrapper>(), "services");
