@@ -18,6 +18,7 @@ using ElvaTo.Lib.Droid.Dependencies;
 using ElvaTo.Lib.Droid.Helpers;
 using ElvaTo.Lib.Droid.Push;
 using ElvaTo.MaintenanceBoard;
+using ElvaTo.WebServices.RealtimeAlarm;
 using ElvaTo.WebServices.RealtimeAlarm.Models;
 using Firebase.Messaging;
 using Net.Shared;
@@ -144,6 +145,13 @@ namespace ElvaTo.Tests
             var reader = new AlarmInboxReader();
             await reader.InitializeAsync();
             Assert.False(reader.Alarms.Single(a => a.Id == id).Unread);
+
+            // Acknowledged, it leaves the notification list: the inbox drops it, with no new unread alarm and no notification.
+            var unread = await storage.UnreadAlarms();
+            Assert.True(await new RealTimeAlarmWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService).Ack(new[] { LowPressure }, default));
+            await WaitFor(() => Cell() == null, "dropped from the inbox");
+            Assert.Equal(unread, await storage.UnreadAlarms());
+            Assert.DoesNotContain(AlarmNotificationClient.AlarmNotifiedItems[_app.DefaultAccount.Id].ToList(), a => a.VariableName == LowPressure && a.eventCode != AlarmSupportedEventCode.AlarmOnNotAck);
             await SetAlarm(LowPressure, false);
             await OnMain(() => Menu.OpenPage(ApplicationPages.Garlatia, null));
         }

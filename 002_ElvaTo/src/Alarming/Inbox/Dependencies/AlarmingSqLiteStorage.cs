@@ -13,7 +13,8 @@ namespace ElvaTo.Alarming.Inbox.Dependencies
 {
     /// <summary>
     /// Alarm inbox kept in the local SQLite database. Alarms already stored (same time, value,
-    /// code, variable and source) are not stored twice; new ones start unread.
+    /// code, variable and source) are not stored twice; new ones start unread. Entries removed
+    /// from the list are stored read (the inbox drops their alarm) and are not reported as new.
     /// </summary>
     public class AlarmingSqLiteStorage : IAlarmingStorage
     {
@@ -58,8 +59,8 @@ namespace ElvaTo.Alarming.Inbox.Dependencies
         public Task<int> Save(params Alarm[] alarms) => Save((IEnumerable<Alarm>)alarms);
 
         /// <summary>
-        /// Returns how many alarms were new; those are reported through AlarmsAdded and
-        /// AlarmsHandled.
+        /// Returns how many entries were stored; the new alarms among them are reported through
+        /// AlarmsAdded and AlarmsHandled.
         /// </summary>
         public async Task<int> Save(IEnumerable<Alarm> alarms)
         {
@@ -75,15 +76,16 @@ namespace ElvaTo.Alarming.Inbox.Dependencies
                         continue;
                     if (await db.ConnectionAsync.FindAsync<Alarm>(alarm.Id) != null)
                         alarm.Id = Guid.NewGuid().ToString();
-                    alarm.Unread = true;
+                    alarm.Unread = !alarm.RemovedFromList;
                     await db.InsertAsync(alarm);
                     added.Add(alarm);
                 }
             }
-            if (added.Count > 0)
+            var news = added.Where(x => x.Unread).ToList();
+            if (news.Count > 0)
             {
-                AlarmsAdded?.Invoke(this, added);
-                AlarmsHandled?.Invoke(this, added);
+                AlarmsAdded?.Invoke(this, news);
+                AlarmsHandled?.Invoke(this, news);
             }
             return added.Count;
         }
