@@ -82,8 +82,24 @@ namespace Xamarin.Essentials
             Shown.Say($"[Email] {message.Subject}: {message.Body} [{string.Join(", ", message.Attachments)}]");
     }
 
-    // No file picker screen here, so a pick ends as cancelled (null).
-    public static class FilePicker { public static Task<FileResult> PickAsync() => Task.FromResult<FileResult>(null); }
+    // The files to pick from are the folder "documents" of the app's data folder: a pick takes its newest
+    // file, and ends as cancelled (null) when it has none.
+    public static class FilePicker
+    {
+        public static Task<FileResult> PickAsync() => Task.FromResult(HomeFolder.Newest("documents") is string path ? new FileResult(path) : null);
+    }
+
+    // A folder of the app's data folder (ELVATO_HOME, else a temp folder), as the phone's gallery or files.
+    static class HomeFolder
+    {
+        // The folder's newest file with one of the extensions given (any file when none are); null when none.
+        internal static string Newest(string folder, params string[] extensions)
+        {
+            var dir = new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("ELVATO_HOME") ?? Path.Combine(Path.GetTempPath(), "ElvaTo"), folder));
+            return dir.Exists ? dir.GetFiles().Where(f => extensions.Length == 0 || extensions.Contains(f.Extension.ToLowerInvariant()))
+                .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName : null;
+        }
+    }
 
     static class Shown
     {

@@ -81,7 +81,8 @@ namespace Plugin.Media
         public static MediaImplementation Current { get; } = new MediaImplementation();
     }
 
-    // No camera here; picking has no gallery to show, so it ends as a cancelled pick (null).
+    // No camera here. The gallery is the folder "gallery" of the app's data folder: a pick takes its
+    // newest picture (or video), and ends as cancelled (null) when it has none.
     public class MediaImplementation
     {
         public bool IsCameraAvailable => false;
@@ -92,10 +93,12 @@ namespace Plugin.Media
 
         public Task<MediaFileResult> TakePhotoAsync(StoreCameraMediaOptions options) => None;
         public Task<MediaFileResult> TakeVideoAsync(StoreVideoOptions options) => None;
-        public Task<MediaFileResult> PickPhotoAsync() => None;
-        public Task<MediaFileResult> PickVideoAsync() => None;
+        public Task<MediaFileResult> PickPhotoAsync() => Pick(".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp", ".heic");
+        public Task<MediaFileResult> PickVideoAsync() => Pick(".mp4", ".3gp", ".mov", ".webm", ".mkv");
 
         static Task<MediaFileResult> None => Task.FromResult<MediaFileResult>(null);
+        static Task<MediaFileResult> Pick(params string[] extensions) =>
+            Xamarin.Essentials.HomeFolder.Newest("gallery", extensions) is string path ? Task.FromResult(new MediaFileResult(path)) : None;
     }
 }
 

@@ -50,7 +50,7 @@ public static partial class ServerHost
         {
             var ch = s.Chat(Q(c, "chatid"));
             return J(s.Users.Where(x => ch == null || s.Access(ch, x.Name) >= 0)
-                .Select(x => new { userName = x.Name, userId = x.Name, displayText = x.Display, chatId = S(ch?["chatId"]), access = s.Access(ch, x.Name) }));
+                .Select(x => new { userName = x.Name, userId = x.Name, displayName = x.Display, chatId = S(ch?["chatId"]), access = s.Access(ch, x.Name) }));
         });
         IResult Messages(HttpContext c)
         {

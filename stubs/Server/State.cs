@@ -219,7 +219,7 @@ public class State
         chat?["chatAccess"]?.AsArray().FirstOrDefault(a => Eq(S(a?["userId"]), user)) is { } a ? I(a["access"]) : -1;
 
     public IEnumerable<Msg> Visible(string chatId, string user) =>
-        Msgs.Where(m => Eq(m.Chat, chatId) && !Eq(m.Sender, user) && m.Date > Cleared.GetValueOrDefault((user.ToLowerInvariant(), chatId.ToLowerInvariant())));
+        Msgs.Where(m => Eq(m.Chat, chatId) && m.Date > Cleared.GetValueOrDefault((user.ToLowerInvariant(), chatId.ToLowerInvariant())));
 
     public JsonNode ChatView(JsonObject c, string user)
     {

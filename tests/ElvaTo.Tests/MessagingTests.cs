@@ -14,6 +14,7 @@ using ElvaTo.Messaging.Views.UI;
 using ElvaTo.Messaging.Views.UI.Components.Views;
 using ElvaTo.Messaging.WebClients;
 using ElvaTo.Models;
+using ElvaTo.Resources;
 using ElvaTo.ViewModels.Cells;
 using Messaging.Shared.Interfaces;
 using Messaging.Shared.Models;
@@ -21,6 +22,7 @@ using Messaging.Shared.Parameters;
 using Messaging.Shared.ViewModels;
 using Net.Shared;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xunit;
 using static ElvaTo.Tests.AppFixture;
 
@@ -66,9 +68,9 @@ namespace ElvaTo.Tests
 
         private static Task Say(MessagesPage page, string text) => OnMain(() => { page.Manager.Text.Value = text; page.Manager.SendCommand.Execute(null); });
 
-        private string NewPhoto()
+        private string NewPhoto(string folder = "")
         {
-            var file = Path.Combine(_app.Home, Guid.NewGuid() + ".png");
+            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_app.Home, folder)).FullName, Guid.NewGuid() + ".png");
             File.WriteAllBytes(file, Guid.NewGuid().ToByteArray());
             return file;
         }
@@ -108,6 +110,31 @@ namespace ElvaTo.Tests
 
         private static Task Tap(ToolbarItem item) => OnMain(() => ((IMenuItemController)item).Activate());
 
+        /// <summary>
+        /// Taps the page's attach button and picks an option of the action sheet it shows.
+        /// </summary>
+        private static async Task Attach(MessagesPage page, string option)
+        {
+            var shown = false;
+            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName);
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName, (p, a) => { shown = true; a.SetResult(option); });
+            try
+            {
+                await OnMain(() =>
+                {
+                    var list = All(page).OfType<MessagesListView>().Single();
+                    var button = All(list).OfType<CustomControls.ImageButton>().Single(b => b.Command == list.AttachFilesCommand);
+                    button.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(button);
+                });
+                await WaitFor(() => shown, option);
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName);
+                MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName, (p, a) => a.SetResult(a.Cancel));
+            }
+        }
+
         private static Task Close(NavigationPage nav) => OnMain(async () =>
         {
             while (nav.Navigation.NavigationStack.Count > 1)
@@ -129,15 +156,13 @@ namespace ElvaTo.Tests
             await Post(maintainer, reply);
             await WaitFor(() => page.Manager.DisplayedMessages.Any(m => m.Text == reply && m.Sender == "maintainer"), "reply shown");
 
-            // Photos go and come through the upload and download services.
-            var photo = NewPhoto();
-            await OnMain(() =>
-            {
-                page.Manager.SetAttachment(new MediaFile { Type = MediaTypes.Photo, FilePath = photo, FileName = photo, Extension = ".png" });
-                page.Manager.SendCommand.Execute(null);
-            });
-            await Stored(photo, m => m.IsSent);
-            var uploaded = (await OnServer(maintainer, l => true, "")).First(m => m.Text == photo);
+            // Photos go and come through the upload and download services; the user picks one from the gallery.
+            var photo = NewPhoto("gallery");
+            await Attach(page, AppResources.LabelPickPhoto);
+            await WaitFor(() => page.Manager.Attachment.Value?.FilePath == photo, "photo picked");
+            await OnMain(() => page.Manager.SendCommand.Execute(null));
+            await Stored(Path.GetFileName(photo), m => m.IsSent);
+            var uploaded = (await OnServer(maintainer, l => true, "")).First(m => m.Text == Path.GetFileName(photo));
             Assert.Equal(File.ReadAllBytes(photo), File.ReadAllBytes(await maintainer.Download(uploaded, null, default)));
 
             var other = NewPhoto();
@@ -202,11 +227,15 @@ namespace ElvaTo.Tests
                 create.ChatName.Value = name;
                 var user = create.UsersViewContext.DisplayedUsers.Value.Single();
                 Assert.Equal("maintainer", user.UserName);
+                Assert.Equal("Maintainer", user.DisplayText);
                 user.Selected.Value = true;
                 user.SelectedAccess.Value = PermissionLevels.Owner;
                 create.SaveCommand.Execute(null);
             });
-            var page = await Opened<MessagesPage>(nav, p => p.Chat.ChatName == name && p.Manager != null);
+            var page = await Opened<MessagesPage>(nav, p => p.Chat.ChatName == name && p.Manager?.IsLoading.Value == false);
+            var first = "Night shift starts " + Guid.NewGuid();
+            await Say(page, first);
+            await WaitFor(() => page.Manager?.DisplayedMessages.Any(m => m.Text == first) == true, "own text shown");
             var chat = (await maintainer.DownloadChats(null, default)).Single(c => c.ChatName == name);
             Assert.Equal(new[] { "maintainer 15", "operator 7" }, chat.ChatAccess.Select(a => a.UserId + " " + a.Access).OrderBy(x => x));
 
@@ -255,6 +284,7 @@ namespace ElvaTo.Tests
             var settings = await Opened<ChatSettingsPage>(nav);
             await Answering(true, () => { settings.ClearChatCommand.Execute(null); return Task.CompletedTask; });
             await OnServer(operatorClient, l => l.Count == 0, "chat cleared");
+            await WaitFor(() => !page.Manager.DisplayedMessages.Any(m => m.GetType() == typeof(Message)), "page cleared");
             await Close(nav);
         }
 

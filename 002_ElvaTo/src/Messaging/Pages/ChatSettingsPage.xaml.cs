@@ -1,6 +1,7 @@
 using Messaging.Shared.Interfaces;
 using Messaging.Shared.Models;
 using Messaging.Shared.ViewModels;
+using Net.Shared;
 using Net.Shared.Converter;
 using Net.Shared.Helpers;
 using Net.Shared.Property;
@@ -335,6 +336,7 @@ namespace ElvaTo.Messaging.Pages
                 if (await Messager.Question(AppResources.QuestionClearChat, _chat.Description))
                 {
                     await _webClient.ClearChat(_chat, _server.LifeToken);
+                    await Kernel.Get<IMessagingStorage>(true).ClearChat(_server.Id, _chat.ChatId, _server.LifeToken);
                 }
             }
             catch (Exception ex)

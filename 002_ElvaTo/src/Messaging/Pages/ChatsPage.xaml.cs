@@ -254,7 +254,7 @@ namespace ElvaTo.Messaging.Pages
 						return;
 					}
 
-					_context.Chats.LoadAsync();
+					await _context.UpdateChats();
 					await OpenChat(chat);
 				};
 
