@@ -196,8 +196,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
 
             // Grouping title. last message chat header + Received messages
             var lastLbxMsg = lastMsg.FirstOrDefault();
-            // Counts unread messages of this chat across every server, compared case-sensitively.
-            var count = _unreadMessages.Count(x => x.ChatID == chatId);
+            // Counts unread messages of this chat on this server, compared case-sensitively.
+            var count = _unreadMessages.Count(x => x.ChatID == chatId && x.ServerID == serverId);
 
             string text;
             // More than one unread shows a count; otherwise the sender and a media label or the
