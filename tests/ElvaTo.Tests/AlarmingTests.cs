@@ -149,7 +149,7 @@ namespace ElvaTo.Tests
             // Acknowledged, it leaves the notification list: the inbox drops it, with no new unread alarm and no notification.
             var unread = await storage.UnreadAlarms();
             Assert.True(await new RealTimeAlarmWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService).Ack(new[] { LowPressure }, default));
-            await WaitFor(() => Cell() == null, "dropped from the inbox");
+            await WaitFor(() => vm.Cells.All(c => c.UniqueId != id), "dropped from the inbox");
             Assert.Equal(unread, await storage.UnreadAlarms());
             Assert.DoesNotContain(AlarmNotificationClient.AlarmNotifiedItems[_app.DefaultAccount.Id].ToList(), a => a.VariableName == LowPressure && a.eventCode != AlarmSupportedEventCode.AlarmOnNotAck);
             await SetAlarm(LowPressure, false);
