@@ -92,6 +92,10 @@ namespace ElvaTo.Tests
                 // The newest scan wins: the control room with its symbol tile.
                 Environment.ScheduleTagsDetected(new QrCodeModel(ControlRoomQr));
                 await WaitFor(() => Tiles().ContainsKey("Plant overview") && Tiles()["Plant overview"].ViewContent is BrowserTileView, "control room");
+
+                // Once the tags have expired, no tile of the lost location stays.
+                await Forget();
+                await WaitFor(() => Tiles().Count == 0, "no tile");
             }
             finally
             {

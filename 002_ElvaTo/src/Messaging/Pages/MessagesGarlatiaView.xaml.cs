@@ -156,8 +156,6 @@ namespace ElvaTo.Messaging.Pages
 		{
 			try
 			{
-				if (Zone == null) return;
-
 				if (_provider == null || _server == null)
 				{
 					Messager.LogTrace("[MIXED]", "GetZoneChats: Update: _provider == null || _server == null");
@@ -243,8 +241,6 @@ namespace ElvaTo.Messaging.Pages
 
 		private async Task UpdateLayout()
 		{
-			if (Zone == null) return;
-
 			if (_provider == null || _server == null)
 			{
 				Messager.LogTrace("[MIXED]", "UpdateLayout: _provider == null || _server == null");
@@ -252,6 +248,8 @@ namespace ElvaTo.Messaging.Pages
 				if (_appeared) await layoutGrid.FadeTo(0, 100);
 				else layoutGrid.Opacity = 0;
 				await ClearUIFrameAsync();
+				tilesFrame.Initialize(_cacheManager, Zone);
+				await tilesFrame.RefreshAsync();
 				return;
 			}
 
