@@ -176,7 +176,13 @@ namespace ElvaTo.Tests
             await OnMain(() => Cell(op).TappedCommand.Execute(null));
             await WaitFor(() => nav.CurrentPage is VariableDetailsPage d && d.ViewModel.VariableName.Value == op, "details");
 
-            await OnMain(() => Cell(setpoint).RemoveCommand.Execute(null));
+            // The user removes the setpoint through its cell's context action.
+            await OnMain(() =>
+            {
+                var cell = (ViewCell)nav.RootPage.Descendants().OfType<ListView>().Single(l => l.ItemsSource == cells).ItemTemplate.CreateContent();
+                cell.BindingContext = Cell(setpoint);
+                ((IMenuItemController)cell.ContextActions.Single()).Activate();
+            });
             Assert.Equal((null, true), (Cell(setpoint), Cell(op) != null));
             Assert.DoesNotContain(setpoint, (await Bookmarks.GetFavorites(Plant.Id)).Select(b => b.Name));
             // The remaining cell still gets its own changes.
