@@ -9,6 +9,7 @@ using ElvaTo.ApplicationMenu;
 using ElvaTo.Core.AppConfiguration;
 using ElvaTo.About;
 using ElvaTo.Accounts.Accounts;
+using ElvaTo.Accounts.EditAccount;
 using ElvaTo.Configuration;
 using ElvaTo.Lib.Droid.Helpers;
 using Garlatia.Droid;
@@ -34,6 +35,8 @@ namespace ElvaTo.Tests
             ((ActivityManager)Application.Context.GetSystemService(Context.ActivityService))
                 .GetRunningServices(100).Any(s => s.Service.ClassName == typeof(T).FullName);
 
+        private static Xamarin.Forms.NavigationPage Detail => (Menu?.Parent as MenuPageMultiservers)?.Detail as Xamarin.Forms.NavigationPage;
+
         private static MenuContentPage Menu => (Xamarin.Forms.Application.Current.MainPage as MenuPageMultiservers)?.Flyout as MenuContentPage;
 
         [Fact]
@@ -53,8 +56,14 @@ namespace ElvaTo.Tests
                         var list = (Xamarin.Forms.ListView)Menu.FindByName("itemListView");
                         list.NotifyRowTapped(Menu.MenuItems.IndexOf(Menu.MenuItems.Single(m => m.AppPage == page)), null);
                     });
-                    await WaitFor(() => ((Menu.Parent as MenuPageMultiservers)?.Detail as Xamarin.Forms.NavigationPage)?.RootPage?.GetType() == type, type.Name);
+                    await WaitFor(() => Detail?.RootPage?.GetType() == type, type.Name);
                 }
+
+                // The servers page's "+" opens a new account's editing page.
+                await OnMain(() => ((MenuPageMultiservers)Menu.Parent).OpenPage(ApplicationPages.Servers, null));
+                await WaitFor(() => Detail.RootPage is ServersListPage, "servers page");
+                await OnMain(() => ((Xamarin.Forms.IMenuItemController)Detail.RootPage.ToolbarItems.Single(t => t.AutomationId == "ToolbarItem_AddServer")).Activate());
+                await WaitFor(() => Detail.CurrentPage is ServerEditingPage, "editing page");
             }
             finally
             {
