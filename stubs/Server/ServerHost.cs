@@ -132,12 +132,19 @@ public static partial class ServerHost
                 var access = NewId() + NewId();
                 s.Tokens[access] = user;
                 if (grant == "password") s.Refresh[refresh = NewId() + NewId()] = user;
+                s.Sessions[access] = refresh;
                 return J(new { access_token = access, token_type = "bearer", expires_in = 3600, refresh_token = refresh });
             }
         });
         app.MapPost("/OAuth/Account/Logout", (HttpContext c) =>
         {
-            lock (s.Tokens) s.Tokens.Remove(c.Request.Headers.Authorization.ToString()[7..].Trim());
+            // The whole session ends: its refresh token and every access token given with it.
+            lock (s.Tokens)
+            {
+                var refresh = s.Sessions[c.Request.Headers.Authorization.ToString()[7..].Trim()];
+                s.Refresh.Remove(refresh);
+                foreach (var access in s.Sessions.Where(x => x.Value == refresh).Select(x => x.Key).ToList()) { s.Tokens.Remove(access); s.Sessions.Remove(access); }
+            }
             return Results.Text("Logged out " + U(c));
         });
         foreach (var n in new[] { "RealTimeData", "RealTimeAlarm", "HistoricalData", "GraphicalData" })

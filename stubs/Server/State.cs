@@ -35,7 +35,8 @@ public class State
     public readonly List<Var> Vars = new();
     public readonly List<Ev> Events = new();
     public readonly List<User> Users = new();
-    public readonly Dictionary<string, string> Tokens = new(), Refresh = new();
+    /// <summary>Access token → user, refresh token → user, access token → the refresh token of its session.</summary>
+    public readonly Dictionary<string, string> Tokens = new(), Refresh = new(), Sessions = new();
     public readonly Dictionary<string, RSub> RSubs = new();
     public readonly Dictionary<string, ASub> ASubs = new();
     public readonly Dictionary<string, JsonNode> LSubs = new(), TSubs = new(), Track = new();

@@ -2,8 +2,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ElvaTo.Accounts.EditAccount;
+using ElvaTo.Authentication.Interfaces;
 using ElvaTo.Core.AppConfiguration;
+using ElvaTo.Core.EventArg;
+using ElvaTo.Exceptions;
+using ElvaTo.Helpers;
+using ElvaTo.Lib.Droid.Dependencies;
 using ElvaTo.Resources;
+using ElvaTo.WebClient;
+using ElvaTo.WebServices.OAuth;
+using ElvaTo.WebServices.OAuth.Models;
+using Net.Shared;
 using Xamarin.Forms;
 using Xunit;
 using static ElvaTo.Tests.AppFixture;
@@ -81,9 +90,16 @@ namespace ElvaTo.Tests
             Assert.Contains(_app.Accounts.GetAccountById(account.Id).Alias, new[] { "Plant 2" });
             Assert.True(account.IsActive);
 
-            // The server list's cell: log out, then remove after saying yes.
+            // The server list's cell: log out while a request the server refused renews the token; the
+            // logout stands. Then remove after saying yes.
             var cell = await OnMain(() => Task.FromResult(new ElvaTo.Accounts.Accounts.ServerCell { BindingContext = account }));
-            await OnMain(() => cell.LogoutCommand.Execute(null));
+            Task refused = null;
+            await OnMain(() =>
+            {
+                cell.LogoutCommand.Execute(null);
+                refused = account.Authenticator.Request((secure, header) => Task.FromException(new SvUnauthorizedException()));
+            });
+            await Assert.ThrowsAnyAsync<SvUnauthorizedException>(() => refused);
             await WaitFor(() => !account.IsActive, "logout");
             await Answering(true, () => { cell.RemoveCommand.Execute(null); return Task.CompletedTask; });
             await WaitFor(() => !_app.Accounts.Accounts.Contains(account), "removal");
@@ -91,7 +107,7 @@ namespace ElvaTo.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordAndMissingHostAreRefused()
+        public async Task WrongPasswordMissingHostAndADroppedSessionAreRefused()
         {
             var page = await NewAccountPage("Wrong", "127.0.0.1", "operator", "not the password");
             var alerts = await AlertsOf(() => page.ViewModel.Connect());
@@ -103,6 +119,29 @@ namespace ElvaTo.Tests
             Assert.Contains(string.Format(AppResources.ExceptionNotNull, AppResources.LabelHost), alerts);
             Assert.DoesNotContain(_app.Accounts.Accounts, a => a.Alias == "No host");
             await OnMain(() => page.ViewModel.Server.Remove());
+
+            // The default account's session ends on the server (its token logged out from elsewhere); an
+            // alarm push then finds the account refused. One notice names the account, and its tap carries
+            // the account's id.
+            var plant = _app.DefaultAccount;
+            var notice = string.Format(AppResources.ExceptionCredentialsRequired, "Plant", "");
+            ((AuthNotificationClient)Kernel.Get<IAuthNotificationClient>()).ClearNotifications(null);
+            await plant.Authenticator.Request((secure, header) =>
+                new AuthenticationWebClient(plant.RegistryService, new RawRestClient()).Logout(new RequestParameters(header.Value, secure), default));
+            try
+            {
+                await OnMain(() => PushManager.Instance.OnMessage(PushManager.Types.Alarming,
+                    new PushMessageEventArgs(PushManager.Types.Alarming, new Dictionary<string, string> { ["serverId"] = plant.Id })));
+                await WaitFor(() => PlatformTests.Posted(notice) != null, "one login notice");
+                PlatformTests.Posted(notice).ContentIntent.Send();
+                await OnMain(() => { });
+                Assert.Equal(plant.Id, _app.Activity.Intent.GetStringExtra(NotificationClient.KEY_NOTIFICATIONDATA));
+            }
+            finally
+            {
+                await OnMain(() => _app.Accounts.DefaultConnect());
+                await WaitFor(() => plant.IsActive, "login");
+            }
         }
     }
 }

@@ -49,7 +49,7 @@ namespace ElvaTo.Tests
         /// <summary>
         /// The posted notification whose title and text hold the given text, as the status bar shows it.
         /// </summary>
-        private static Notification Posted(string text) =>
+        internal static Notification Posted(string text) =>
             ((NotificationManager)Application.Context.GetSystemService(Context.NotificationService)).GetActiveNotifications()
                 .Select(n => n.Notification).FirstOrDefault(n => (n.Extras.GetString(Notification.ExtraTitle) + ": " + n.Extras.GetString(Notification.ExtraText)).Contains(text));
 

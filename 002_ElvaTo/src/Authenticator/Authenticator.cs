@@ -138,11 +138,17 @@ namespace ElvaTo.Authenticator
                     return;
                 if (State == AuthenticationState.Disabled)
                     throw new SvUnauthorizedException();
+                var refreshToken = RefreshToken.Value;
                 try
                 {
-                    SetTokens(await WebClient.RefreshToken(new RefreshTokenParameters(IgnoreCertificateErrors.Value, RefreshToken.Value), CancellationToken.None));
+                    var result = await WebClient.RefreshToken(new RefreshTokenParameters(IgnoreCertificateErrors.Value, refreshToken), CancellationToken.None);
+                    // A logout or disable while the refresh ran stands: the answer is dropped,
+                    // and its refusal is not reported.
+                    if (RefreshToken.Value != refreshToken)
+                        throw new SvUnauthorizedException();
+                    SetTokens(result);
                 }
-                catch (SvUnauthorizedException ex)
+                catch (SvUnauthorizedException ex) when (RefreshToken.Value == refreshToken)
                 {
                     Disable();
                     AuthError?.Invoke(AccountId, ex.Message);

@@ -235,8 +235,8 @@ namespace ElvaTo.Models
 			Authenticator = new Authenticator.Authenticator(Id, RefreshToken, IgnoreCertificateErrors, IgnoreNotifications, RegistryService);
 			Authenticator.AuthError += (string serverId, string message) =>
 			{
-				Messager.LogInfo("[Authenticator]", "Sending auth notification for server: " + serverId);
-				Kernel.Get<IAuthNotificationClient>(false)?.SendNotification(Alias, serverId, message);
+				Messager.LogInfo("[Authenticator]", "Sending auth notification for server: " + Id);
+				Kernel.Get<IAuthNotificationClient>(false)?.SendNotification(Alias, Id, message);
 			};
 			Authenticator.LoggedOut += (sender, args) =>
 			{
