@@ -118,7 +118,18 @@ namespace ElvaTo.Tests
             alerts = await AlertsOf(() => noHost.ViewModel.Connect());
             Assert.Contains(string.Format(AppResources.ExceptionNotNull, AppResources.LabelHost), alerts);
             Assert.DoesNotContain(_app.Accounts.Accounts, a => a.Alias == "No host");
-            await OnMain(() => page.ViewModel.Server.Remove());
+            // The refused account, not logged in, goes through its row's "Remove" on the servers page, after saying yes.
+            var refusedAccount = page.ViewModel.Server;
+            await Answering(true, () =>
+            {
+                var list = new ElvaTo.Accounts.Accounts.ServersListPage().Descendants().OfType<ListView>().Single();
+                var row = (ElvaTo.Accounts.Accounts.ServerCell)list.TemplatedItems.Single(c => c.BindingContext == refusedAccount);
+                var remove = row.ContextActions.Single(a => a.Text == AppResources.ButtonRemove);
+                ((TapGestureRecognizer)remove.GestureRecognizers.Single()).SendTapped(remove);
+                return Task.CompletedTask;
+            });
+            await WaitFor(() => !_app.Accounts.Accounts.Contains(refusedAccount), "removal of a logged-out account");
+            Assert.DoesNotContain(((ElvaTo.Authentication.Dependencies.ServerManagement)_app.Accounts).GetAccounts(Config.ClientID), a => a.Id == refusedAccount.Id);
 
             // The default account's session ends on the server (its token logged out from elsewhere); an
             // alarm push then finds the account refused. One notice names the account, and its tap carries

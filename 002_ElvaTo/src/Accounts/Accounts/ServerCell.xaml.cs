@@ -51,7 +51,7 @@ namespace ElvaTo.Accounts.Accounts
 
 					// Logout is async void and not awaited, so removal proceeds without waiting
 					// for it to finish.
-					Account?.Remove();
+					account.Remove();
 				}
 				catch (Exception ex)
 				{
