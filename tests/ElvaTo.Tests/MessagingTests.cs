@@ -260,8 +260,10 @@ namespace ElvaTo.Tests
             var (nav, page) = await OpenTeam();
             var since = DateTime.Now.AddMinutes(-1);
             string mine = "Mine " + Guid.NewGuid(), theirs = "Theirs " + Guid.NewGuid();
-            await Post(maintainer, theirs);
+            // The newest message stays the same through the filter's changes.
             await Say(page, mine);
+            await WaitFor(() => page.Manager.DisplayedMessages.Any(m => m.Text == mine), "mine shown");
+            await Post(maintainer, theirs);
             await WaitFor(() => page.Manager.DisplayedMessages.Count(m => m.Text == mine || m.Text == theirs) == 2, "both shown");
 
             await Tap(page.ToolbarItems.Last());
@@ -276,6 +278,11 @@ namespace ElvaTo.Tests
             await Opened<MessagesPage>(nav);
             await WaitFor(() => page.Manager.DisplayedMessages.Any(m => m.Text == theirs) && !page.Manager.DisplayedMessages.Any(m => m.Text == mine), "filtered");
             Assert.All(page.Manager.DisplayedMessages.Where(m => m.GetType() == typeof(Message)), m => Assert.True(m.Sender == "maintainer" && m.LocalDateTime >= since.AddSeconds(-1)));
+            await Tap(page.ToolbarItems.Last());
+            filtering = await Opened<ChatFilteringPage>(nav, p => p.UsersViewContext?.Users?.IsBusy == false);
+            await OnMain(() => filtering.ClearCommand.Execute(null));
+            await Opened<MessagesPage>(nav);
+            await WaitFor(() => page.Manager.DisplayedMessages.Count(m => m.Text == mine || m.Text == theirs) == 2, "filter cleared");
 
             // Clearing empties the chat on the server for this user.
             var operatorClient = new MessagingWebClient(_app.DefaultAccount.Authenticator, _app.DefaultAccount.RegistryService);

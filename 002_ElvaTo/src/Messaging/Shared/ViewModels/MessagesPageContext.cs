@@ -87,6 +87,7 @@ namespace Messaging.Shared.ViewModels
                 _userFilter = value;
                 if (_userFilter != null)
                     _userFilter.Updated += _userFilter_Updated;
+                _needRefreshMessages = true;
                 IsFilterApplied?.UpdateCache();
             }
         }
