@@ -312,30 +312,37 @@ namespace ElvaTo.Tests
             {
                 await Post(maintainer, text += " again");
                 await WaitFor(() => printed.ToString().Contains("maintainer: " + text), "notification");
+                notifications.ClearNotifications("default", "team");
+
+                // In the background without polling, a push makes the app sync and notify; the stopped service no longer does.
+                var context = Android.App.Application.Context;
+                var polling = new Intent(context, typeof(MessagingBackgroundServiceWrapper));
+                bool Polling() => ((ActivityManager)context.GetSystemService(Context.ActivityService)).GetRunningServices(100).Any(s => s.Service.ClassName == polling.Component.ClassName);
+                await OnMain(() => context.StopService(polling));
+                await WaitFor(() => !Polling(), "polling stopped");
+                await OnMain(() => _app.Activity.PerformPause());
+                try
+                {
+                    await Post(maintainer, text += " and again");
+                    await OnMain(() => new PNFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(new Dictionary<string, string> { ["type"] = "messaging", ["serverId"] = "default", ["data"] = "message" })));
+                    await Stored(text);
+                    await WaitFor(() => printed.ToString().Contains("maintainer: " + text), "notification of the push");
+                    await OnMain(() => { });
+                    Assert.DoesNotContain("Notification failed", printed.ToString());
+                    Assert.Single(printed.ToString().Split('\n'), l => l.TrimEnd().EndsWith("maintainer: " + text));
+                }
+                finally
+                {
+                    await OnMain(() => _app.Activity.PerformResume());
+                    await OnMain(() => context.StartService(polling));
+                    await WaitFor(Polling, "polling again");
+                }
             }
             finally
             {
                 Console.SetOut(console);
                 console.Write(printed);
                 notifications.ClearNotifications("default", "team");
-            }
-
-            // Without polling, a push makes the app sync.
-            var context = Android.App.Application.Context;
-            var polling = new Intent(context, typeof(MessagingBackgroundServiceWrapper));
-            bool Polling() => ((ActivityManager)context.GetSystemService(Context.ActivityService)).GetRunningServices(100).Any(s => s.Service.ClassName == polling.Component.ClassName);
-            await OnMain(() => context.StopService(polling));
-            await WaitFor(() => !Polling(), "polling stopped");
-            try
-            {
-                await Post(maintainer, text += " and again");
-                await OnMain(() => new PNFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(new Dictionary<string, string> { ["type"] = "messaging", ["serverId"] = "default", ["data"] = "message" })));
-                await Stored(text);
-            }
-            finally
-            {
-                await OnMain(() => context.StartService(polling));
-                await WaitFor(Polling, "polling again");
             }
         }
     }

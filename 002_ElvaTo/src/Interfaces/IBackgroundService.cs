@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -6,7 +7,7 @@ namespace ElvaTo.Interfaces
     /// <summary>
     /// A service that runs in the background until its token is cancelled.
     /// </summary>
-    public interface IBackgroundService
+    public interface IBackgroundService : IDisposable
     {
         Task Run(CancellationToken token);
     }
