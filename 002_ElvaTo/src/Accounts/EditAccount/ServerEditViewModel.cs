@@ -305,8 +305,8 @@ namespace ElvaTo.Accounts.EditAccount
         }
 
         /// <summary>
-        /// For a disabled account, every feature is marked inaccessible on a local status object
-        /// that is never published, and the method returns.
+        /// For a disabled account, every feature is marked inaccessible, the status is published,
+        /// and the method returns.
         /// </summary>
         private async Task RefreshStatus()
         {
@@ -320,6 +320,7 @@ namespace ElvaTo.Accounts.EditAccount
                     feat.Accessible = false ;
                 }
 
+                ServerStatus.Value = status;
                 return ;
             }
 
