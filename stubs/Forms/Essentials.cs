@@ -101,6 +101,12 @@ namespace Xamarin.Essentials
         }
     }
 
+    // Runs on the Forms main thread (the stand-in platform's loop).
+    public static class MainThread
+    {
+        public static Task InvokeOnMainThreadAsync(Action action) => Xamarin.Forms.Device.InvokeOnMainThreadAsync(action);
+    }
+
     static class Shown
     {
         internal static Task Say(string text)

@@ -78,15 +78,18 @@ namespace ElvaTo.Alarming.Inbox.Dependencies
                     // An update is raised when alarms were cleared or loaded, so going from some
                     // to none still notifies listeners.
                     bool updated = Alarms.Count > 0;
-                    Alarms.Clear();
+                    await MainThread.InvokeOnMainThreadAsync(() => Alarms.Clear());
 
                     // Load alarms from storage 
                     var storedAlarms = await _storage.Get();
-                    foreach (var alarm in storedAlarms)
+                    await MainThread.InvokeOnMainThreadAsync(() =>
                     {
-                        Alarms.Add(alarm);
-                        updated = true;
-                    }
+                        foreach (var alarm in storedAlarms)
+                        {
+                            Alarms.Add(alarm);
+                            updated = true;
+                        }
+                    });
 
                     if (updated)
                     {
