@@ -64,6 +64,10 @@ namespace ElvaTo.Tests
                 await WaitFor(() => Detail.RootPage is ServersListPage, "servers page");
                 await OnMain(() => ((Xamarin.Forms.IMenuItemController)Detail.RootPage.ToolbarItems.Single(t => t.AutomationId == "ToolbarItem_AddServer")).Activate());
                 await WaitFor(() => Detail.CurrentPage is ServerEditingPage, "editing page");
+                // Back closes the pushed page at the first press.
+                var below = Detail.Navigation.NavigationStack[Detail.Navigation.NavigationStack.Count - 2];
+                Assert.True(await OnMain(() => Task.FromResult(Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed())));
+                await WaitFor(() => Detail.CurrentPage == below, "the page below");
             }
             finally
             {

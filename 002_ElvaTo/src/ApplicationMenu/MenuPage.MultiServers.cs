@@ -395,11 +395,12 @@ namespace ElvaTo.ApplicationMenu
 				{
 					var repo = _serverManagement.Accounts.Where(x => x.IsActive).Select(x => new WatchListViewModel(new BookmarksProvider(x)));
 					var viewModel = new WatchListCollectionViewModel(repo.ToList());
-					await viewModel.InitializeAsync(Detail.Navigation);
 
 					await ShowPage(new WatchListPage(viewModel));
+					await viewModel.InitializeAsync(Detail.Navigation);
 					_menuContent?.SelectMenu(page);
 					viewModel = null;
+					return;
 				}
 				else if ((page == ApplicationPages.Messages || page == ApplicationPages.WebMain)
 					&& _serverManagement?.GetAccountById(serverId) == null)
@@ -529,6 +530,7 @@ namespace ElvaTo.ApplicationMenu
 				{
 					return back.CancelBackButton();
 				}
+				return false;
 			}
 
 			if (Device.RuntimePlatform == Device.Android)
