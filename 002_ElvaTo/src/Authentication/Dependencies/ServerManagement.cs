@@ -25,6 +25,7 @@ namespace ElvaTo.Authentication.Dependencies
     {
         private readonly IAccounts _accounts;
         private readonly Lazy<ObservableCollection<TaldaTec>> accountsCollection;
+        private bool _buildingAccounts;
 
         public event Action AccountsUpdated;
 
@@ -58,6 +59,7 @@ namespace ElvaTo.Authentication.Dependencies
             accountsCollection = new Lazy<ObservableCollection<TaldaTec>>(() =>
             {
                 ObservableCollection<TaldaTec> result = new ObservableCollection<TaldaTec>();
+                _buildingAccounts = true;
                 // Subscribed before any Add so every loaded account, including the preset default,
                 // is hooked up and initialised through Servers_CollectionChanged.
                 result.CollectionChanged += Servers_CollectionChanged;
@@ -100,6 +102,7 @@ namespace ElvaTo.Authentication.Dependencies
                 // Dispose may unsubscribe handlers that were never registered.
                 SubscribeToServerStatusChanges();
 
+                _buildingAccounts = false;
                 return result;
             }, true);
 
@@ -131,6 +134,9 @@ namespace ElvaTo.Authentication.Dependencies
                 item.RemoveRequested += Account_RemoveRequested;
                 item.Init();
             }
+
+            if (_buildingAccounts)
+                return;
 
             AccountsUpdated?.Invoke();
             MessagingCenter.Send(this, "AccountsChanged");
