@@ -2,6 +2,7 @@ using ElvaTo.Authentication.Interfaces;
 using ElvaTo.Resources;
 using ElvaTo.ViewModels.Lists;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using Net.Shared;
@@ -24,7 +25,7 @@ namespace ElvaTo.BrareTro.MainPage
             _serverManagement = serverManagement;
             // One cell per account, active or not, unlike the tabbed page which keeps only active
             // accounts.
-            WebVues = new List<BrareTroCellViewModel>(serverManagement.Accounts.Select(x => new BrareTroCellViewModel(x)));
+            WebVues = new ObservableCollection<BrareTroCellViewModel>(serverManagement.Accounts.Select(x => new BrareTroCellViewModel(x)));
 
             HeaderViewModel = new ListViewHeaderViewModel
             {
@@ -39,9 +40,20 @@ namespace ElvaTo.BrareTro.MainPage
 
         void Servers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Rebuilds every cell on any collection change, so loading and error state of existing
-            // cells is lost; the property raises no change notification.
-            WebVues = new List<BrareTroCellViewModel>(_serverManagement.Accounts.Select(x => new BrareTroCellViewModel(x)));
+            // Cells follow the accounts by index, so only the changed accounts' cells are
+            // replaced and the others keep their loading and error state; a reset rebuilds all.
+            var cells = (ObservableCollection<BrareTroCellViewModel>)WebVues;
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                cells.Clear();
+                foreach (var account in _serverManagement.Accounts)
+                    cells.Add(new BrareTroCellViewModel(account));
+                return;
+            }
+            for (var i = 0; i < (e.OldItems?.Count ?? 0); i++)
+                cells.RemoveAt(e.OldStartingIndex);
+            for (var i = 0; i < (e.NewItems?.Count ?? 0); i++)
+                cells.Insert(e.NewStartingIndex + i, new BrareTroCellViewModel(_serverManagement.Accounts[e.NewStartingIndex + i]));
         }
     }
 }
