@@ -84,6 +84,7 @@ namespace ElvaTo.Browsing.ViewModel
         {
             BookmarkedChanged?.Invoke(this, Bookmarked.Value);
             PostPropertyChanged(nameof(BookmarkedPath));
+            PostPropertyChanged(nameof(BookmarkColor));
         }
 
         public string TrendedPathLocal => "ToolbarTrend.png";
@@ -95,8 +96,8 @@ namespace ElvaTo.Browsing.ViewModel
                                                                                   : "Favorite.png";
 
         /// <summary>
-        /// The colour comes from the current Bookmarked value, but only BookmarkedPath is posted on
-        /// change, so nothing here tells the UI to re-read this property.
+        /// The colour comes from the current Bookmarked value, and it is posted together with
+        /// BookmarkedPath on change, so the UI re-reads this property.
         /// </summary>
         public Color BookmarkColor => Color.FromHex(Bookmarked.Value ? AppHexColors.Theme30 : AppHexColors.LightGrey08);
 
