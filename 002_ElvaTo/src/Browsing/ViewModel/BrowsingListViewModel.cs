@@ -272,7 +272,10 @@ namespace ElvaTo.Browsing.ViewModel
             catch (Exception exception)
             {
                 // On failure the cell is put back to its state before the toggle.
+                var wasMultiBookmarking = multiBookmarking;
+                multiBookmarking = true;
                 browsingCell.Bookmarked.Value = wasBookmarked;
+                multiBookmarking = wasMultiBookmarking;
                 Messager.Error(exception);
             }
         }
@@ -382,7 +385,7 @@ namespace ElvaTo.Browsing.ViewModel
                         cell.Bookmarked.Value = false;
                     }
 
-                    await _bookmarkStorage.Remove(item.Key, item.Select(x => x.Identifier)).ConfigureAwait(false);
+                    await _bookmarkStorage.Remove(item.Key, item.Select(x => x.Identifier));
                 }
             }
             catch (Exception ex)
@@ -437,7 +440,7 @@ namespace ElvaTo.Browsing.ViewModel
                         cell.Trended.Value = false;
                     }
 
-                    await _trendStorage.Remove(item.Key, item.Select(x => x.Identifier).ToList()).ConfigureAwait(false);
+                    await _trendStorage.Remove(item.Key, item.Select(x => x.Identifier).ToList());
                 }
             }
             catch (Exception ex)
