@@ -154,7 +154,7 @@ namespace ElvaTo.Tests
         [Fact]
         public async Task SettingsAreKeptAfterARestartAndLockedOnesCannotBeChanged()
         {
-            var (muted, maintenance) = (Config.MuteAlarmNotifications, Config.MaintenanceMode);
+            var (muted, maintenance, distance) = (Config.MuteAlarmNotifications, Config.MaintenanceMode, Config.TrackingMinimumDistance);
             AdvancedSettingsPage settings = null;
             await OnMain(() => Menu.Detail.Navigation.PushAsync(settings = new AdvancedSettingsPage()));
             Assert.Equal(new[] { "General", "Messaging", "GeoTag", "Notification" }, settings.Children.Select(c => c.GetType().Name.Replace("SettingsPage", "")));
@@ -170,6 +170,11 @@ namespace ElvaTo.Tests
             var text = File.ReadAllText(file);
             try
             {
+                // A minimum distance chosen as 230 (kept as 2.3) shows as 230 again.
+                Config.TrackingMinimumDistance = 230 / 100.0d;
+                await OnMain(() => Menu.Detail.Navigation.PushAsync(settings = new AdvancedSettingsPage()));
+                await OnMain(() => Assert.Equal(230, ((TableView)((ContentPage)settings.Children[2]).Content).Root
+                    .SelectMany(s => s).OfType<SvPickerCell<int>>().Single(c => c.Label == LabelTrackingMinimumDistance).SelectedItem));
                 Manage(file, text, JObject.Parse("{General: {MaintenanceModeEnabled: false}, Alarms: {MuteAlarmNotifications: " + (muted ? "true" : "false") + ", MuteAlarmNotificationsEnabled: false}}"));
                 var general = await OnMain(() => Task.FromResult(new GeneralSettingsPage()));
                 await OnMain(() => Menu.Detail.Navigation.PushAsync(general));
@@ -188,6 +193,7 @@ namespace ElvaTo.Tests
                 Manage(file, text, new JObject());
                 Config.MaintenanceMode = maintenance;
                 Config.MuteAlarmNotifications = muted;
+                Config.TrackingMinimumDistance = distance;
             }
         }
 

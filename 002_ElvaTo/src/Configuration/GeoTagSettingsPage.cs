@@ -184,7 +184,7 @@ namespace ElvaTo.Configuration
                     new SvPickerCell<int>((cell, item) => {
                         // The picker offers 0 to 990 in steps of 10, and the config stores the
                         // item divided by 100, so 250 becomes 2.5. The read multiplies back and
-                        // truncates to int.
+                        // rounds to int.
                         AppConfiguration.Config.TrackingMinimumDistance = item / 100.0d;
                     })
                     {
@@ -192,7 +192,7 @@ namespace ElvaTo.Configuration
                         Label = AppResources.LabelTrackingMinimumDistance,
                         AutoNullItemLabel = true,
                         ItemsSource = Enumerable.Range(0, 100).Select(i => i * 10),
-                        SelectedItem = (int)(AppConfiguration.Config.TrackingMinimumDistance * 100.0d),
+                        SelectedItem = (int)Math.Round(AppConfiguration.Config.TrackingMinimumDistance * 100.0d),
                     },
                     new SvPickerCell<int>((cell, item) => {
                         AppConfiguration.Config.TrackingMaximumTime = item;
