@@ -27,6 +27,7 @@ namespace ElvaTo.Core
 
         internal bool Disposed;
         internal bool Running;
+        private int timerGeneration;
 
         internal ConfiguredTaskAwaitable<IDisposable> Lock => Mutex.LockAsync().ConfigureAwait(false);
 
@@ -47,12 +48,13 @@ namespace ElvaTo.Core
             Messager.LogDebug(Tag, "BaseProvider Run Timer");
 
             Running = true;
+            var generation = ++timerGeneration;
 
             // The timer keeps firing only while the callback returns true, so StopTask or Dispose
             // ends it at the next tick rather than at once.
             Device.StartTimer(TimeSpan.FromSeconds(intervalInSeconds), () =>
             {
-                if (!IsRunning)
+                if (!IsRunning || generation != timerGeneration)
                     return false;
 
                 // An exception from the task is logged and swallowed so one failed poll does not
@@ -66,7 +68,7 @@ namespace ElvaTo.Core
                     Messager.LogWarn(Tag, "Polling timer error: " + ex.Message);
                 }
 
-                return IsRunning;
+                return IsRunning && generation == timerGeneration;
             });
         }
 
