@@ -131,8 +131,8 @@ namespace ElvaTo.Core
                 }
 
                 // Keys are trimmed names, with null names becoming an empty key; two objects with
-                // the same trimmed name make ToDictionary throw.
-                return objects?.ToDictionary(x => x.Name?.Trim() ?? string.Empty, x => selection.Any(q => q.Name == x.Name?.Trim() && q.AccountId == x.AccountId));
+                // the same trimmed name share one entry, true if any of them is bookmarked.
+                return objects?.GroupBy(x => x.Name?.Trim() ?? string.Empty).ToDictionary(g => g.Key, g => g.Any(x => selection.Any(q => q.Name == x.Name?.Trim() && q.AccountId == x.AccountId)));
             }
         }
 
