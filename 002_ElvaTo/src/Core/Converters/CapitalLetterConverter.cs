@@ -15,7 +15,7 @@ namespace ElvaTo.Core.Converters
 			// Non-string values throw an invalid cast exception.
 			if (value == null) return null;
 
-			switch ((System.Convert.ToString(parameter) ?? "u").ToUpper())
+			switch ((parameter == null ? "u" : System.Convert.ToString(parameter)).ToUpper())
 			{
 				case "U": return ((string)value).ToUpper();
 				case "L": return ((string)value).ToLower();
