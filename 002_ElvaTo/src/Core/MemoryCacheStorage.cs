@@ -16,9 +16,13 @@ namespace ElvaTo.Core
 
         public async Task<TData> RequestFileAsync(string key, Func<string, Task<TData>> createRequestFunc)
         {
-            // Unlocked fast path; the check is repeated under the lock so two callers cannot both
-            // start a request.
-            if (!this.requestsCache.TryGetValue(key, out var requestTask) ||
+            // Fast path with a short lookup lock; the check is repeated under the lock so two callers
+            // cannot both start a request.
+            Task<TData> requestTask;
+            bool found;
+            lock (this.requestsCache)
+                found = this.requestsCache.TryGetValue(key, out requestTask);
+            if (!found ||
                 requestTask.IsFaulted ||
                 requestTask.IsCanceled)
                 lock (this.requestsCache)
