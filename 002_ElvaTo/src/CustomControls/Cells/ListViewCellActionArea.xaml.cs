@@ -80,8 +80,8 @@ namespace ElvaTo.CustomControls.Cells
                 _viewModel.ActionsVisible.Value = !_viewModel.ActionsVisible.Value;
             };
 
-            // Raised once here; later visibility changes do not raise it, so bindings on
-            // NeededWidth read it only at that point.
+            // Raised here initially; later visibility changes raise it again from the
+            // ActionsVisible subscription.
             OnPropertyChanged(nameof(NeededWidth));
         }
 
@@ -130,7 +130,11 @@ namespace ElvaTo.CustomControls.Cells
             {
                 // The lambda is never removed, so an earlier view model keeps calling ChangeLayout
                 // after the context changes.
-                _viewModel.ActionsVisible.PropertyChanged += (sender, args) => ChangeLayout();
+                _viewModel.ActionsVisible.PropertyChanged += (sender, args) =>
+                {
+                    ChangeLayout();
+                    OnPropertyChanged(nameof(NeededWidth));
+                };
             }
             base.OnBindingContextChanged();
         }
