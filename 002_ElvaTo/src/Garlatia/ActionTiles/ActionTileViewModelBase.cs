@@ -35,6 +35,8 @@ namespace ElvaTo.Garlatia.ActionTiles
 
         private bool _runtimeValuesAvailable;
 
+        private bool? _lastQualityGood;
+
         public ValueProperty<double> Opacity { get; private set; }
 
         public ValueProperty<Color> Foreground { get; set; }
@@ -269,14 +271,18 @@ namespace ElvaTo.Garlatia.ActionTiles
 
         protected void UpdateImage(string formattedValue, string unit, Quality quality, int tileWidth, int tileHeight)
         {
-            // Skips both the value update and the image download when the shown value has not
-            // changed, so repeated polls with the same value cause no network traffic. The
+            // Skips both the value update and the image download when the shown value and its
+            // quality have not changed, so repeated polls with the same value cause no network traffic. The
             // comparison is against the already formatted value, which holds BadQualityValue after
             // a bad-quality update.
-            if (VariableValue.Value != null && Equals(VariableValue.Value, formattedValue))
+            var qualityGood = quality == Quality.Good || quality == Quality.GoodLocalOverride;
+
+            if (VariableValue.Value != null && Equals(VariableValue.Value, formattedValue) && _lastQualityGood == qualityGood)
             {
                 return;
             }
+
+            _lastQualityGood = qualityGood;
 
             UpdateValue(formattedValue, unit, quality);
 
