@@ -35,7 +35,7 @@ namespace ElvaTo.Garlatia.ActionTiles
             var tileWidth = tile != null ? tile.TileWidth.Value : 2;
             var tileHeight = tile != null ? tile.TileHeight.Value : 2;
 
-            if (!string.IsNullOrEmpty(tile.TileError))
+            if (tile == null || !string.IsNullOrEmpty(tile.TileError))
             {
                 // The cast gives both branches a common View type for the conditional.
                 tileView = tileWidth == 1 && tileHeight == 1
