@@ -13,6 +13,7 @@ namespace ElvaTo.Garlatia
     {
         private readonly IAdapterManager manager;
         private bool timerWorking = false;
+        private int timerGeneration = 0;
         /// <summary>
         /// The adapter list is built once here; with no IAdapterManager registered, the table stays
         /// empty.
@@ -38,18 +39,19 @@ namespace ElvaTo.Garlatia
             base.OnAppearing();
             // Refreshes at once on every appearance, then the timer repeats every 3 seconds.
             manager?.RefreshAdapterState();
-            // Reappearing before the running timer ticks again reuses that timer instead of
+            // Appearing again while the timer is still active reuses that timer instead of
             // starting a second one.
             if (timerWorking)
                 return;
 
             timerWorking = true;
+            var generation = ++timerGeneration;
             Device.StartTimer(TimeSpan.FromSeconds(3), () =>
             {
                 manager?.RefreshAdapterState();
                 // Returning false ends the timer, so after OnDisappearing it stops at its next
-                // tick, up to 3 seconds later.
-                return timerWorking;
+                // tick, up to 3 seconds later; a timer replaced by a newer one stops likewise.
+                return timerWorking && generation == timerGeneration;
             });
         }
 
