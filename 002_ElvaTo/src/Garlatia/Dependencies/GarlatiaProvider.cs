@@ -172,8 +172,8 @@ namespace ElvaTo.Garlatia.Dependencies
 					States[hostname] = new TrackingState(snapshot, DateTime.UtcNow);
 
 					var sm = Kernel.Get<IServerHealthManager>(false);
-					sm.Success(ServerHealthManager.Features.Geolocation, server);
-					sm.Success(ServerHealthManager.Features.Tracking, server);
+					sm?.Success(ServerHealthManager.Features.Geolocation, server);
+					sm?.Success(ServerHealthManager.Features.Tracking, server);
 				}
 			}, async (srv, error) =>
 			{
