@@ -160,9 +160,9 @@ namespace ElvaTo.Garlatia.Dependencies
                    
                 }
                 // Restarted even after a failed load, so a failure is not retried until the period
-                // passes unless IsLoaded is false; the method still returns true.
+                // passes unless IsLoaded is false; the method returns whether the load succeeded.
                 _loaderWatch.Restart();
-                return true;
+                return configurationLoaded;
             }
             catch (Exception e)
             {
