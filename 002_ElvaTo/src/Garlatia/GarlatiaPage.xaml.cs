@@ -60,6 +60,7 @@ namespace ElvaTo.Garlatia
             };
             _comissioningToolbarItem.SetOnAppTheme<ImageSource>(ToolbarItem.IconImageSourceProperty, "deployment.png", "deployment_dark.png");
             _comissioningToolbarItem.Clicked += Deployment_Clicked;
+            RefreshComissioningToolbar();
 
 
         }
@@ -96,7 +97,7 @@ namespace ElvaTo.Garlatia
         /// </summary>
         private void RefreshComissioningToolbar()
         {
-            if(_viewModel == null)
+            if(_viewModel == null || _comissioningToolbarItem == null)
             {
                 return;
             }
