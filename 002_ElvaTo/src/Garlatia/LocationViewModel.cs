@@ -68,7 +68,7 @@ namespace ElvaTo.Garlatia
 
             // A null model counts as single-action. The cache is only recomputed at the end of a
             // refresh, so it can be stale while a refresh is running.
-            IsSingleAction = new Cached<bool>(() => this.Model == null || this.Model.DefinedActions.Count == 1);
+            IsSingleAction = new Cached<bool>(() => this.Model == null || this.Model.DefinedActions?.Count == 1);
             IsBusy = new ValueProperty<bool>(false);
             BusyContent = new ValueProperty<string>(string.Empty);
 
