@@ -694,7 +694,9 @@ namespace ElvaTo.Helpers
             boldedListViewLabel.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = Xamarin.Forms.TextAlignment.Start });
             boldedListViewLabel.Setters.Add(new Setter { Property = Label.VerticalTextAlignmentProperty, Value = Xamarin.Forms.TextAlignment.Center });
             boldedListViewLabel.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = Xamarin.Forms.FontAttributes.None });
-            resourceDictionary.Add("boldedListViewLabel", boldedListViewDefault);
+            resourceDictionary.Add("boldedListViewDefault", boldedListViewDefault);
+            resourceDictionary.Add("boldedListViewSelected", boldedListViewSelected);
+            resourceDictionary.Add("boldedListViewLabel", boldedListViewLabel);
 			#endregion
 			new ControlTemplate();
         }
