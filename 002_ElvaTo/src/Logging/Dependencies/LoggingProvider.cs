@@ -65,7 +65,8 @@ namespace ElvaTo.Logging.Dependencies
                 // Only properties whose names parse as a LogProperty, ignoring case, are added to
                 // the filter.
                 var sublogProperties = properties?.General?.Select(x => x.Property.ToString()).Where(x => Enum.TryParse(x, true, out LogProperty res)).ToList();
-                subscription.Filter.Properties.AddRange(sublogProperties);
+                if (sublogProperties != null)
+                    subscription.Filter.Properties.AddRange(sublogProperties);
             }            
         }
 
