@@ -18,7 +18,7 @@ namespace ElvaTo.Messaging.Dependencies
 {
     public class MessagingSqLiteStorage : IMessagingStorage
     {
-        private readonly object _progressLockObject = new object();
+        private static readonly object _progressLockObject = new object();
         private List<string> _existingMessages;
         private readonly CaseIncensitiveConcurrentDictionary<IList<Chat>> _localChats = new CaseIncensitiveConcurrentDictionary<IList<Chat>>();
         private readonly CaseIncensitiveConcurrentDictionary<DateTime?> _lastMessageTime = new CaseIncensitiveConcurrentDictionary<DateTime?>();
