@@ -243,6 +243,16 @@ namespace ElvaTo.Tests
             var settings = await Opened<ChatSettingsPage>(nav, p => p.UsersViewContext?.Users?.IsBusy == false && p.UsersViewContext.SelectedUsers.Any());
             await OnMain(() => { settings.ChatDescription.Value = "Night notes"; settings.SaveCommand.Execute(null); });
             await Until(() => maintainer.DownloadChats(null, default), l => l.Single(c => c.ChatName == name).Description == "Night notes", "settings saved");
+            // Saved at once, before the members have loaded: they stay as they were.
+            await OnMain(async () =>
+            {
+                var early = new ChatSettingsPage(page.Chat, _app.DefaultAccount);
+                await nav.PushAsync(early);
+                early.ChatDescription.Value = "Early notes";
+                early.SaveCommand.Execute(null);
+            });
+            chat = (await Until(() => maintainer.DownloadChats(null, default), l => l.Single(c => c.ChatName == name).Description == "Early notes", "saved early")).Single(c => c.ChatName == name);
+            Assert.Equal(new[] { "maintainer 15", "operator 7" }, chat.ChatAccess.Select(a => a.UserId + " " + a.Access).OrderBy(x => x));
 
             await Opened<MessagesPage>(nav);
             await Tap(page.ToolbarItems.First());

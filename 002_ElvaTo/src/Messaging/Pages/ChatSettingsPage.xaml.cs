@@ -22,6 +22,7 @@ namespace ElvaTo.Messaging.Pages
     public partial class ChatSettingsPage : TabbedPage
     {
         bool _saving = false;
+        volatile bool _usersLoaded = false;
         readonly Chat _chat;
         readonly TaldaTec _server;
         readonly IMessagingDataProvider _webClient;
@@ -105,6 +106,7 @@ namespace ElvaTo.Messaging.Pages
             if (_chat == null)
                 return;
 
+            _usersLoaded = false;
             UsersViewContext = new UsersViewContext(_webClient);
             OnPropertyChanged(nameof(UsersViewContext));
 
@@ -119,6 +121,7 @@ namespace ElvaTo.Messaging.Pages
                 // matched against the loaded users.
                 await UsersViewContext.Initialize(_server.Id, _server.Username, null);
                 UsersViewContext?.SelectUsers(_chat?.ChatAccess);
+                _usersLoaded = UsersViewContext?.Users?.IsBusy == false && UsersViewContext.Users.Items.Count > 0;
             }).SilentRun();
         }
 
@@ -218,7 +221,7 @@ namespace ElvaTo.Messaging.Pages
 
                     }
 
-                    if (CanModifyUsers.Value)
+                    if (CanModifyUsers.Value && _usersLoaded)
                     {
                         // This iterates over a snapshot because entries are removed from
                         // _chat.ChatAccess inside the loop.
