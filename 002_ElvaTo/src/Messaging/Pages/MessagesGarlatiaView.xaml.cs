@@ -220,6 +220,7 @@ namespace ElvaTo.Messaging.Pages
 			}
 			else
 			{
+				Manager = null;
 				await UpdateLayout();
 			}
 		}
