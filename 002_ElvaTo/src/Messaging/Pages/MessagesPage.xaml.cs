@@ -253,8 +253,9 @@ namespace ElvaTo.Messaging.Pages
             var currentView = MessagingUIFrame.Content;
             if (currentView != null)
                 await currentView.FadeTo(0.0, 100);
-            (MessagingUIFrame.Content as IDisposable)?.Dispose();
-            MessagingUIFrame.Content = null;
+            (currentView as IDisposable)?.Dispose();
+            if (MessagingUIFrame.Content == currentView)
+                MessagingUIFrame.Content = null;
         }
 
         /// <summary>
@@ -369,6 +370,12 @@ namespace ElvaTo.Messaging.Pages
 		/// </summary>
 		protected override async void OnAppearing()
 		{
+			if (this.MessagingListFrame == null)
+			{
+				base.OnAppearing();
+				return;
+			}
+
 			if (this.Manager == null)
 				await Init();
 
