@@ -86,6 +86,7 @@ namespace ElvaTo.Messaging.Services
                         // messaging.
                         if (!App.IsInForeground && !_provider.Servers.Any(x => x.AllowBackgroundMessagingService))
                         {
+                            _uploading = false;
                             break;
                         }
 
