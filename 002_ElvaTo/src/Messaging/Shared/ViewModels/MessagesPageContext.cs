@@ -910,7 +910,7 @@ namespace Messaging.Shared.ViewModels
             else if (obj is TimeSpan)
             {
                 var time = (TimeSpan)obj;
-                return (DateTime.Today.Add(time).ToUniversalTime().TimeOfDay.ToString("hh:mm:ss"), "time");
+                return (DateTime.Today.Add(time).ToUniversalTime().TimeOfDay.ToString(@"hh\:mm\:ss"), "time");
             }
             else if (obj is DateTime)
             {
@@ -1088,7 +1088,7 @@ namespace Messaging.Shared.ViewModels
         {
             try
             {
-                if (IsLoading.Value || Audio.Value == null)
+                if (Audio.Value == null)
                     return;
                 var media = Audio.Value.StopRecording();
                 SetAttachment(media);
