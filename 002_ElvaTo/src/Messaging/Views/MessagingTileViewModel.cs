@@ -89,8 +89,8 @@ namespace ElvaTo.Messaging.Views
                 : ActionTileTypes.Unknown;
 
             _parameters = new CaseInsensitiveDictionary<string>();
-            // A missing params element makes this throw, so every tile element needs one.
-            foreach (var attr in model.Element("params").Attributes())
+            // A missing params element leaves the parameters empty.
+            foreach (var attr in model.Element("params")?.Attributes() ?? Enumerable.Empty<XAttribute>())
             {
                 _parameters[attr.Name.LocalName] = attr.Value;
             }
