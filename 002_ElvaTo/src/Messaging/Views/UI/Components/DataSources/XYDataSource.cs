@@ -52,6 +52,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
         private Dictionary<object, DataGroup> RemoteDataGroups = new Dictionary<object, DataGroup>();
         private Func<DateTime, string> varToLabelFunc;
         private TrendValue _lastVariable;
+        private PollingVariableValue _lastChange;
 
         private class DataGroup
         {
@@ -96,6 +97,8 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
                 return;
 
             var label = GetLabel(variable);
+            if (label == null)
+                return;
             if (RemoteDataGroups.TryGetValue(label, out var points))
             {
                 points.Points.Add(variable);
@@ -123,6 +126,10 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
                 return;
 
             var change = changes.FirstOrDefault(x => string.Equals(x.Properties.ElementAtOrDefault(0), VariableName));
+            if (change != null)
+                _lastChange = change;
+            else
+                change = _lastChange;
             AddRemoteDataPoint(TrendValue.Create(change));
 
             UpdateSeries();
@@ -152,6 +159,8 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
                 .Where(val => UseInterval || val.Timestamp <= end)
                 .GroupBy(GetLabel, p => p))
             {
+                if (group.Key == null)
+                    continue;
                 if (RemoteDataGroups.TryGetValue(group.Key, out var points))
                 {
                     points.Points.AddRange(group);
@@ -391,10 +400,10 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
             // Set X axis bounds
             if (!(_xAxis is CategoryAxis))
             {
-                // A single distinct X value is widened by 0.1% on each side so the axis has a
-                // span. For example, 1000 becomes 999 to 1001.
-                _xAxis.AbsoluteMinimum = minX == maxX ? minX * 0.999 : minX;
-                _xAxis.AbsoluteMaximum = minX == maxX ? maxX * 1.001 : maxX;
+                // A single distinct X value is widened by 0.1% of its size, at least 0.0001, on
+                // each side so the axis has a span. For example, 1000 becomes 999 to 1001.
+                _xAxis.AbsoluteMinimum = minX == maxX ? minX - Math.Max(Math.Abs(minX) * 0.001, 0.0001) : minX;
+                _xAxis.AbsoluteMaximum = minX == maxX ? maxX + Math.Max(Math.Abs(maxX) * 0.001, 0.0001) : maxX;
             }
 
             // Set Y axis bounds
