@@ -176,22 +176,21 @@ namespace ElvaTo.Messaging.Views.UI.Components.Models
                 {
                     case XYChartStyles.Line:
                     case XYChartStyles.Area:
-                        // Every series gets GetColor(Series.Count), so all series in one chart
-                        // share the same colour.
+                        // Every series gets the colour of its own index in Series.
                         foreach (var serie in Series)
-                            serie.CreateLinearSeries(currentModel, GetColor(Series.Count), Style == XYChartStyles.Area);
+                            serie.CreateLinearSeries(currentModel, GetColor(Series.IndexOf(serie)), Style == XYChartStyles.Area);
                         break;
 
                     case XYChartStyles.Bar:
                     case XYChartStyles.StackedBar:
                         foreach (var serie in Series)
-                            serie.CreateBarSeries(currentModel, GetColor(Series.Count), Style == XYChartStyles.StackedBar);
+                            serie.CreateBarSeries(currentModel, GetColor(Series.IndexOf(serie)), Style == XYChartStyles.StackedBar);
                         break;
 
                     case XYChartStyles.Pie:
                     case XYChartStyles.Radial:
                         foreach (var serie in Series)
-                            serie.CreatePieSeries(currentModel, GetColor(Series.Count), Style == XYChartStyles.Radial);
+                            serie.CreatePieSeries(currentModel, GetColor(Series.IndexOf(serie)), Style == XYChartStyles.Radial);
                         break;
 
                     default:
