@@ -44,7 +44,9 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
 
                         Grid.SetColumn(imageView2, 0);
                         Grid.SetColumn(textView, 1);
-                        // Row and column indices are set here but never reset. A view that moves
+                        Grid.SetRow(imageView2, 0);
+                        Grid.SetRow(textView, 0);
+                        // Column indices are set here but never reset. A view that moves
                         // from Left to Top keeps column 0 or 1, and with no column definitions
                         // that index falls back to a single column.
                         textView.HorizontalOptions = LayoutOptions.Start;
@@ -66,6 +68,8 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
 
                         Grid.SetColumn(textView, 0);
                         Grid.SetColumn(imageView2, 1);
+                        Grid.SetRow(imageView2, 0);
+                        Grid.SetRow(textView, 0);
                         break;
                     case ImagePosition.Bottom:
                         layoutGrid.RowDefinitions.Add(new RowDefinition());
