@@ -123,11 +123,11 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
                     {
                         bool minValParsed = DateTime.TryParse(dField.StartDateTimeInvariant?.ToString(),
                                                  CultureInfo.InvariantCulture,
-                                                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AllowTrailingWhite,
+                                                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AllowTrailingWhite,
                                                  out DateTime minDate);
                         bool maxValParsed = DateTime.TryParse(dField.EndDateTimeInvariant?.ToString(),
                                                  CultureInfo.InvariantCulture,
-                                                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AllowTrailingWhite,
+                                                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AllowTrailingWhite,
                                                  out DateTime maxDate);
 
                         // Bounds are parsed in the invariant culture and cut to midnight. A bound
