@@ -26,10 +26,10 @@ namespace ElvaTo.Messaging.Views.UI.Components.DataSources
         public int PageSize { get; set; } = 10;
 
         /// <summary>
-        /// Counts all items, ignoring the search filter; for example 25 items at 10 per page give 3
+        /// Counts the items matching the search filter; for example 25 items at 10 per page give 3
         /// pages, and 0 items give 0.
         /// </summary>
-        public int PagesCount => (int)System.Math.Ceiling((double)this.Items.Count / (double)this.PageSize);
+        public int PagesCount => (int)System.Math.Ceiling((double)(string.IsNullOrWhiteSpace(this.SearchText) ? this.Items.Count : this.Items.Count(x => x.Match(this.SearchText))) / (double)this.PageSize);
 
         // ------------------------------------------------------------------------------------------------
 
