@@ -21,7 +21,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
 
         private void AppHexColors_ThemeChanged(object sender, System.EventArgs e)
         {
-            // The handler stays subscribed to the static event after Dispose, so a disposed view
+            // A theme change already being raised may still reach a disposed view, so a disposed view
             // must ignore theme changes.
             if (_disposed || mdView == null)
             {
@@ -47,6 +47,7 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
         public void Dispose()
         {
             _disposed = true;
+            AppHexColors.ThemeChanged -= AppHexColors_ThemeChanged;
         }
     }
 }
