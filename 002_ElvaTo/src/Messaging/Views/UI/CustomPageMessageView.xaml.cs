@@ -192,8 +192,8 @@ namespace ElvaTo.Messaging.Views.UI
 					// which shows only components that have no page.
 					var page = (pages.Contains(_displayedPage) ? _displayedPage : pages.ElementAtOrDefault(tabsView.SelectedTabIndex)) ?? string.Empty;
 
-					// InitComponents returns early when the page equals _displayedPage, so a
-					// refresh to the same page does not rebuild anything.
+					// InitComponents returns early when the page equals _displayedPage and the
+					// components exist, so a refresh to the same page does not rebuild anything.
 					await InitComponents(page).ConfigureAwait(false);
 				}
 			}
@@ -440,10 +440,10 @@ namespace ElvaTo.Messaging.Views.UI
 
 		private async Task InitComponents(string page)
 		{
-			// Same page as shown: nothing to rebuild. Initialize calls Cleanup, which sets
-			// _components to null, but _displayedPage is kept, so a re-initialized view showing
-			// the same page is not rebuilt here.
-			if (_displayedPage == page)
+			// Same page as shown with components present: nothing to rebuild. Initialize calls
+			// Cleanup, which sets _components to null, so a re-initialized view showing the same
+			// page is rebuilt here.
+			if (_displayedPage == page && _components != null)
 				return;
 
 			_displayedPage = page;
