@@ -85,7 +85,10 @@ namespace ElvaTo.Messaging.Views.UI
                 SetAttachment(myResult);
 
                 if (!fileAnswer.HasValue || fileAnswer.Value.Item1 == null)
+                {
+                    SetAttachment(null);
                     return;
+                }
 
                 foreach (var button in AutoResponseButtonsPanel.Children.OfType<Button>())
                     button.Opacity = sender == button ? 1 : .3;
