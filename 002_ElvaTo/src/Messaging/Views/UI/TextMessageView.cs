@@ -159,6 +159,7 @@ namespace ElvaTo.Messaging.Views.UI
                 // Raised even when the lookup failed, so bindings re-read the current state.
                 OnPropertyChanged(nameof(AnswerMessage));
                 OnPropertyChanged(nameof(LocalTime));
+                OnPropertyChanged(nameof(Title));
             }
         }
         
@@ -247,7 +248,10 @@ namespace ElvaTo.Messaging.Views.UI
                                 maxLabel.Text = maximum.ToString(format, CultureInfo.InvariantCulture);
                                 // Maximum is set before Minimum because Slider rejects a Minimum
                                 // that is not below the current Maximum. The default 0..1 range
-                                // would reject, for example, a minimum of 5.
+                                // would reject, for example, a minimum of 5. A maximum not above
+                                // the current Minimum needs Minimum lowered first.
+                                if (maximum <= svSlider.Minimum)
+                                    svSlider.Minimum = minimum;
                                 svSlider.Maximum = maximum;
                                 svSlider.Minimum = minimum;
                             }
@@ -343,7 +347,7 @@ namespace ElvaTo.Messaging.Views.UI
                             {
                                 // A default DateTime is treated as no date chosen.
                                 return datePicker.Date == default ? throw new Exception(string.Format(AppResources.ExceptionNotNull, AppResources.LabelValue))
-                                                                    : (datePicker.Date.ToString("dd/MM/yyyy"), Message.MessageID);
+                                                                    : (datePicker.Date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), Message.MessageID);
                             }, AppResources.ButtonSend, acceptable);
                             break;
 
@@ -359,7 +363,7 @@ namespace ElvaTo.Messaging.Views.UI
                             AddAutoResponseButton(() =>
                             {
                                 return datePicker2.Date == default ? throw new Exception(string.Format(AppResources.ExceptionNotNull, AppResources.LabelValue))
-                                                                    : (datePicker2.Date.Add(timePicker2.Time).ToString("dd/MM/yyyy HH:mm"), Message.MessageID);
+                                                                    : (datePicker2.Date.Add(timePicker2.Time).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), Message.MessageID);
                             }, AppResources.ButtonSend, acceptable);
                             break;
 
