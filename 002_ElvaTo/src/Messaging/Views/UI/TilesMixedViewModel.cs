@@ -90,7 +90,7 @@ namespace ElvaTo.Messaging.Views.UI
             foreach (var action in model.DefinedActions ?? Enumerable.Empty<GeoActionModel>())
                 result[GetActionTileName(action)] = action;
 
-            var validActionNames = model.DefinedActions.Select(GetActionTileName);
+            var validActionNames = (model.DefinedActions ?? Enumerable.Empty<GeoActionModel>()).Select(GetActionTileName);
             foreach (var actionName in result.Keys.Except(validActionNames).ToList())
                 result.Remove(actionName);
 
