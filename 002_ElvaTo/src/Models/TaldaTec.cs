@@ -211,7 +211,7 @@ namespace ElvaTo.Models
 		public event EventHandler RemoveRequested;
 
 		public TaldaTec(TaldaTecModel model)
-			:this()
+			:this(model.Id)
 		{
 			Id = model.Id;
 			ReadOnly = model.ReadOnly;
@@ -223,11 +223,16 @@ namespace ElvaTo.Models
 		}
 
 		public TaldaTec()
+			: this(Guid.NewGuid().ToString())
+		{
+		}
+
+		private TaldaTec(string id)
 		{
 			// RegistryService must exist before Port is assigned, because the Port setter calls
 			// UpdateRegistryService.
 			RegistryService = new RegistryService();
-			Id = Guid.NewGuid().ToString();
+			Id = id;
 			Port = "443";
 			// The Authenticator gets the values present at this point. Later changes to
 			// IgnoreCertificateErrors and RefreshToken reach it only through the PropertyChanged
@@ -361,7 +366,7 @@ namespace ElvaTo.Models
 
 		public TaldaTec Clone()
 		{
-			return new TaldaTec()
+			return new TaldaTec(Id)
 			{
 				RefreshToken = RefreshToken,
 				Id = Id,
