@@ -129,7 +129,7 @@ namespace ElvaTo.Models
 
 		public override int GetHashCode()
 		{
-			return PhysicalID?.GetHashCode() ?? 0;
+			return PhysicalID == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(PhysicalID);
 		}
 
 		public virtual TemporaryObject Clone()
