@@ -16,7 +16,7 @@ namespace ElvaTo.Models
         public string OperatorFriendlyName { get; set; }
         public int ChannelWidth { get; set; }
         public int Frequency { get; set; }
-        public override string Info => $"{Ssid} - {Distance} ({OperatorFriendlyName.ToString()}, Ch={ChannelWidth}, Fr={Frequency})";
+        public override string Info => $"{Ssid} - {Distance} ({OperatorFriendlyName}, Ch={ChannelWidth}, Fr={Frequency})";
 
         public WiFiModel(string id) : base(id)
         {
