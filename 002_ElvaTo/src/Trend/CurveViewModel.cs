@@ -450,6 +450,8 @@ namespace ElvaTo.Trend
 
         private IEnumerable<DataPoint> GetDataPoints(IEnumerable<TrendValue> items)
         {
+            // When the series are empty, the first point of this batch restarts the extents.
+            resetExtents = PointsCount == 0;
             // The result is lazy. UpdateMinMax runs when the points are enumerated by AddRange or
             // InsertRange, not when this method is called.
             return items.Select(item =>
@@ -468,13 +470,17 @@ namespace ElvaTo.Trend
                 return;
 
             var count = PointsCount;
-            // A count of 1 means this is the first point, so the extents restart from it instead
-            // of keeping stale values.
-            if (count == 1 || MinimumX > item.Timestamp) MinimumX = item.Timestamp;
-            if (count == 1 || MaximumX < item.Timestamp) MaximumX = item.Timestamp;
-            if (count == 1 || MinimumY > dataPoint.Y) MinimumY = dataPoint.Y;
-            if (count == 1 || MaximumY < dataPoint.Y) MaximumY = dataPoint.Y;
+            // A count of 1, or the first point of a batch loaded into empty series, means this is
+            // the first point, so the extents restart from it instead of keeping stale values.
+            var first = count == 1 || resetExtents;
+            resetExtents = false;
+            if (first || MinimumX > item.Timestamp) MinimumX = item.Timestamp;
+            if (first || MaximumX < item.Timestamp) MaximumX = item.Timestamp;
+            if (first || MinimumY > dataPoint.Y) MinimumY = dataPoint.Y;
+            if (first || MaximumY < dataPoint.Y) MaximumY = dataPoint.Y;
         }
+
+        private bool resetExtents;
 
         private void InsertRealTimeValues(int startIndex, IEnumerable<TrendValue> items)
         {
