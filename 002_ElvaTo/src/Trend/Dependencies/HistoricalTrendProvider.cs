@@ -55,6 +55,7 @@ namespace ElvaTo.Trend.Dependencies
         public int UpdateIntervalInSeconds => AppConfiguration.Config.VarUpdatePeriod * 30;
 
         private DateTime _latestTimeStamp;
+        private readonly ConcurrentDictionary<string, DateTime> _latestTimeStamps = new ConcurrentDictionary<string, DateTime>();
 
         public void StartPolling()
         {
@@ -62,7 +63,9 @@ namespace ElvaTo.Trend.Dependencies
             {
                 Messager.LogTrace(Tag, "POLLING DATA");
                 // The first poll reaches back one polling interval; after that each poll starts
-                // just past the newest timestamp already received.
+                // just past the oldest of the newest timestamps received per variable.
+                if (!_latestTimeStamps.IsEmpty)
+                    _latestTimeStamp = _latestTimeStamps.Values.Min();
                 if (_latestTimeStamp == default)
                     _latestTimeStamp = DateTime.Now.AddSeconds(-AppConfiguration.Config.VarUpdatePeriod * 30);
                 RequestTrendHistory(_latestTimeStamp, DateTime.Now);
@@ -141,10 +144,11 @@ namespace ElvaTo.Trend.Dependencies
                                     // The server works in UTC while the cache and chart use local
                                     // time.
                                     historicalResult.Timestamp = historicalResult.Timestamp.ToLocalTime();
-                                    // The next poll starts one millisecond after the newest value
-                                    // so that value is not asked for again.
-                                    if (_latestTimeStamp <= historicalResult.Timestamp)
-                                        _latestTimeStamp = historicalResult.Timestamp.AddMilliseconds(1);
+                                    // Each variable's next start is one millisecond after its newest
+                                    // value so that value is not asked for again.
+                                    DateTime nextStamp = historicalResult.Timestamp.AddMilliseconds(1);
+                                    _latestTimeStamps.AddOrUpdate(subscription.TrendRequestParameters.VariableName, nextStamp,
+                                        (key, old) => old < nextStamp ? nextStamp : old);
                                     historicalResult.VariableName = subscription.TrendRequestParameters.VariableName;
                                 }
                             }
