@@ -65,15 +65,15 @@ namespace ElvaTo.Trend.Dependencies
         public void RequestTrends()
         {
             if (Subscriptions == null) return;
-            // One list is shared by all account groups; each group sends the whole list, so values
-            // gathered by earlier groups are sent again.
-            List<TrendValue> trendValues = new List<TrendValue>();
+            // Each account group collects and sends only its own values.
+            DateTime previousTimeStamp = _latestTimeStamp;
             foreach (var group in Subscriptions.Values.GroupBy(x => x.Account))
             {
                 var subscriptions = group.ToList();
                 FindScheduler(group.Key.Id).RequestLoading(ServerHealthManager.Features.RealTimeData, group.Key,
                     async (account) =>
                     {
+                        List<TrendValue> trendValues = new List<TrendValue>();
                         foreach (VariableSubscription subscription in subscriptions)
                         {
                             // Subscriptions that are broken or have no id are renewed before
@@ -91,9 +91,11 @@ namespace ElvaTo.Trend.Dependencies
                                 try
                                 {
 
-                                    // The first value's timestamp is used for every variable in
-                                    // this batch; an empty value list throws here and is logged.
-                                    DateTime timestamp = pollingResults.First().Values.First().Timestamp.ToLocalTime();
+                                    // The first available value's timestamp is used for every
+                                    // variable in this batch; a batch with no values is skipped.
+                                    var firstValue = pollingResults.Select(r => r.Values.FirstOrDefault()).FirstOrDefault(v => v != null);
+                                    if (firstValue == null) continue;
+                                    DateTime timestamp = firstValue.Timestamp.ToLocalTime();
 
                                     foreach (RealTimePollingResult data in pollingResults)
                                     {
@@ -117,9 +119,9 @@ namespace ElvaTo.Trend.Dependencies
                                         var name = val.Properties[0];
                                         UpdateLatestValue(name, valdbl);
                                         // Points are added only when the batch is newer than the
-                                        // last one sent, so a repeated server timestamp adds
-                                        // nothing.
-                                        if (_latestTimeStamp < timestamp)
+                                        // mark at the start of this poll cycle, so a timestamp
+                                        // already sent in an earlier cycle adds nothing.
+                                        if (previousTimeStamp < timestamp)
                                         {
                                             trendValues.Add(new TrendValue()
                                             {
