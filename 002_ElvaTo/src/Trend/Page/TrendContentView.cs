@@ -45,6 +45,7 @@ namespace ElvaTo.Trend.Page
                 // Called once by hand so the spinner and plot enablement match the new model's
                 // current loading state.
                 Loading_PropertyChanged(null, null);
+                TrendCollection_CollectionChanged(null, null);
                 Messager.LogTrace("[HISTORICALDATA]", $"Attaching PlotModel to PlotView... view-{GetHashCode()}; model-{PlotModel?.GetHashCode() ?? 0}");
                 PlotView.Model = PlotModel;
                 CurveSelectorView.Init(_plotModel);
