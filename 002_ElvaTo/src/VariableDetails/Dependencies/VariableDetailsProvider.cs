@@ -34,6 +34,7 @@ namespace ElvaTo.VariableDetails.Dependencies
         private VariableSubscription _subscription;
         private volatile bool _disposed;
         private volatile bool _timerWorking;
+        private volatile int _timerGeneration;
 
         public TaldaTec Account { get; }
 
@@ -155,15 +156,21 @@ namespace ElvaTo.VariableDetails.Dependencies
             if (_timerWorking || _disposed)
                 return;
 
+            int generation;
             lock (_timerLockObject)
             {
                 if (_timerWorking || _disposed) return;
                 _timerWorking = true;
+                generation = ++_timerGeneration;
             }
             // The callback's return value decides whether Device keeps the timer. Returning false
             // ends it, so StopTimer takes effect only at the next tick, not at once.
             Device.StartTimer(TimeSpan.FromSeconds(AppConfiguration.Config.VarUpdatePeriod), () =>
             {
+                // A newer timer has replaced this one.
+                if (generation != _timerGeneration)
+                    return false;
+
                 ReadVariables();
 
                 // A token left over from a running read also ends the timer when it has been
