@@ -67,7 +67,11 @@ namespace ElvaTo.VariableDetails.ViewModel.Command
         void Buttons_Update(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Value must already hold an AlarmSupportedEventCode. Before the first alarm push it
-            // is null, and this cast throws when the handler runs.
+            // is null, and the buttons keep their current state until it is set.
+            if (!(Value.Value is ElvaTo.WebServices.RealtimeAlarm.Models.AlarmSupportedEventCode))
+            {
+                return;
+            }
             var commands = AlarmCommander.GetCommands((ElvaTo.WebServices.RealtimeAlarm.Models.AlarmSupportedEventCode)Value.Value, InMaintenance.Value, AlarmBitValue.Value, CommandAllowed.Value).ToList();
 
             // Availability is decided by matching localized button labels, so GetCommands and
