@@ -63,6 +63,7 @@ namespace ElvaTo.VariableDetails.ViewModel.Command
         /// </summary>
         internal async void SendCommand_Execute()
         {
+            CancellationTokenSource ownSource = null;
             try
             {
                 if (tokenSource != null && IsSending.Value)
@@ -81,7 +82,7 @@ namespace ElvaTo.VariableDetails.ViewModel.Command
                 
                 // The token source is disposed once the write completes. The finally block then
                 // clears the field so the next press starts a fresh send.
-                using (tokenSource = new CancellationTokenSource())
+                using (tokenSource = ownSource = new CancellationTokenSource())
                 {
                     IsSending.Value = true;
 
@@ -96,8 +97,11 @@ namespace ElvaTo.VariableDetails.ViewModel.Command
             }
             finally
             {
-                IsSending.Value = false;
-                tokenSource = null;
+                if (ownSource != null)
+                {
+                    IsSending.Value = false;
+                    tokenSource = null;
+                }
             }
         }
 
