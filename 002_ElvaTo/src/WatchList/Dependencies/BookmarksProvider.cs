@@ -168,6 +168,10 @@ namespace ElvaTo.WatchList.Dependencies
 				_cancellationTokenSource?.Cancel();
 				await _realTimeDataWebClient.UnSubscribe(_subscriptionId, Account?.LifeToken ?? CancellationToken.None);
 			}
+			catch (Exception ex)
+			{
+				Error.Value = ex.Message;
+			}
 			finally
 			{
 				_cancellationTokenSource?.Dispose();
