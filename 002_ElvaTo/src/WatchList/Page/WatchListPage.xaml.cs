@@ -45,7 +45,7 @@ namespace ElvaTo.WatchList.Page
         /// </summary>
         public override bool CancelBackButton()
         {
-            if (CurrentPage?.BindingContext is WatchListViewModel viewModel
+            if ((CurrentPage as ContentPage)?.Content?.BindingContext is WatchListViewModel viewModel
                 && viewModel.SelectionMode.Value)
             {
                 viewModel.ExitSelectionMode();
