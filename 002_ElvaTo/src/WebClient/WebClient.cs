@@ -862,9 +862,9 @@ namespace ElvaTo.WebClient
                 if (!string.IsNullOrWhiteSpace(json) && json.ToLower().Contains("\"code\""))
                     model = JsonConvert.DeserializeObject<ErrorModel>(json);
 
-                // No error body, or one with Result 1, counts as success even when the status code
-                // is not a success code.
-                if (model == null || model.Result == 1)
+                // No error body on a success status, or an error body with Result 1, counts as
+                // success.
+                if ((model == null && response.IsSuccessStatusCode) || (model != null && model.Result == 1))
                     return;
 
                 if (response.StatusCode == HttpStatusCode.BadRequest && model?.Message != null &&
@@ -901,7 +901,7 @@ namespace ElvaTo.WebClient
                     };
                 }
 
-                throw new BrareTec(model);
+                throw model != null ? new BrareTec(model) : new BrareTec("Error: " + response.ReasonPhrase, (Exception)null);
             }
             catch (SvUnauthorizedException)
             {
