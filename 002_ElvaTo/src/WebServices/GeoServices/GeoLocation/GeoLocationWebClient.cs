@@ -230,9 +230,9 @@ namespace ElvaTo.WebServices.GeoServices.GeoLocation
 			{
 				if (endPoint != null && endPoint.VersionNumber <= MaxSupportedVersion)
 				{
-					// The data storage is keyed by imageId alone, without the size.
+					// The data storage is keyed by imageId together with the size.
 					var bytes = await _authenticator.Request((secure, pair) => _imageCache
-						.RequestFileAsync(imageId, id => _webClient.GetBytes(_registry.GetImage(id, width, height, endPoint.Url), secure, pair, progress, frame, token)));
+						.RequestFileAsync(imageIdCacheKey, id => _webClient.GetBytes(_registry.GetImage(imageId, width, height, endPoint.Url), secure, pair, progress, frame, token)));
 
 					Messager.LogTrace("[LOCATING]", $"[{frame}] GetImage returned {bytes?.Length ?? 0} bytes from {endPoint}");
 
