@@ -77,13 +77,15 @@ namespace ElvaTo.WebServices.GeoServices.Models
 			hashCode = hashCode * -1521134295 + StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name ?? string.Empty);
 			hashCode = hashCode * -1521134295 + Type.GetHashCode();
 			hashCode = hashCode * -1521134295 + AccessRights.GetHashCode();
-			// Hash depends on enumeration order, so equal dictionaries enumerated in different
-			// orders may give different hashes.
+			// Pair hashes are summed, so equal dictionaries enumerated in different
+			// orders give the same hash.
+			var parametersHash = 0;
 			foreach (var pair in Parameters)
 			{
-				hashCode = hashCode * -1521134295 + StringComparer.CurrentCultureIgnoreCase.GetHashCode(pair.Key ?? string.Empty);
-				hashCode = hashCode * -1521134295 + StringComparer.CurrentCulture.GetHashCode(pair.Value ?? string.Empty);
+				parametersHash += StringComparer.CurrentCultureIgnoreCase.GetHashCode(pair.Key ?? string.Empty) * -1521134295
+					+ StringComparer.CurrentCulture.GetHashCode(pair.Value ?? string.Empty);
 			}
+			hashCode = hashCode * -1521134295 + parametersHash;
 			return hashCode;
 		}
 	}
