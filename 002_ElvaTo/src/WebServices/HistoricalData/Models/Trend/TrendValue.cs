@@ -96,7 +96,7 @@ namespace ElvaTo.WebServices.HistoricalData.Models.Trend
 				Value = x.Value,
 				Timestamp = x.Timestamp,
 				Quality = x.Quality,
-				Properties = x.Properties.ToList(),
+				Properties = x.Properties?.ToList() ?? new List<string>(),
 				VariableName = x.Properties?.ElementAtOrDefault(0),
 				RemovePoints = true
 			};
