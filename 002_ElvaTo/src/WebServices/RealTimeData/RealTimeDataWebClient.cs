@@ -135,7 +135,7 @@ namespace ElvaTo.WebServices.RealTimeData
                                 .GetJson<Dictionary<string, VariableValue>>(
                                     _registry.VariableRead(
                                         string.Join("&",
-                                            variables.Select(v => "Variables=" + v)
+                                            variables.Select(v => "Variables=" + Uri.EscapeDataString(v))
                                                 .Concat(Enum.GetValues(typeof(VariableProperty))
                                                     .OfType<VariableProperty>()
                                                     .OrderBy(x => (int)x)
@@ -176,7 +176,7 @@ namespace ElvaTo.WebServices.RealTimeData
                                 .GetJson<Dictionary<string, VariableValue>>(
                                     _registry.VariableRead(
                                         string.Join("&",
-                                            variables.Select(v => "Variables=" + v)
+                                            variables.Select(v => "Variables=" + Uri.EscapeDataString(v))
                                                 .Concat(Enum.GetValues(typeof(VariableProperty))
                                                     .OfType<VariableProperty>()
                                                     .OrderBy(x => (int)x)
