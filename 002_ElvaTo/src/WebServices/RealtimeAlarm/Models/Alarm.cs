@@ -39,8 +39,8 @@ namespace ElvaTo.WebServices.RealtimeAlarm.Models
             get
             {
                 // Prefers the second entry, then the first, else "?".
-                if (properties.Length > 1 && !string.IsNullOrEmpty(properties[1])) return properties[1];
-                return properties.Length > 0 && !string.IsNullOrEmpty(properties[0]) ? properties[0] : "?";
+                if (properties?.Length > 1 && !string.IsNullOrEmpty(properties[1])) return properties[1];
+                return properties?.Length > 0 && !string.IsNullOrEmpty(properties[0]) ? properties[0] : "?";
             }
         }
 
@@ -57,7 +57,7 @@ namespace ElvaTo.WebServices.RealtimeAlarm.Models
         }
 
         [Ignore, JsonIgnore]
-        public string VariableName => properties.FirstOrDefault();
+        public string VariableName => properties?.FirstOrDefault();
 
         [Ignore, JsonIgnore]
         public string Branch => Misc.GetBranch(VariableName);
