@@ -174,13 +174,19 @@ namespace ElvaTo.WebServices.RealtimeAlarm.Models
                     }
 
                     // Any key matching a property name, ignoring case, is also set by reflection,
-                    // so "minLevel" is assigned twice and a value that cannot be converted throws
-                    // from Convert.ChangeType.
+                    // so "minLevel" is assigned twice and a value that cannot be converted is
+                    // skipped.
                     var prop = properties.FirstOrDefault(q => string.Equals(q.Name, parameter.Key, StringComparison.CurrentCultureIgnoreCase));
                     if (prop != null)
                     {
-                        var val = Convert.ChangeType(parameter.Value, prop.PropertyType);
-                        prop.SetValue(this, val);
+                        try
+                        {
+                            var val = Convert.ChangeType(parameter.Value, prop.PropertyType);
+                            prop.SetValue(this, val);
+                        }
+                        catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+                        {
+                        }
                     }
                 }
 
