@@ -133,7 +133,14 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 
 			Android.Util.Log.Debug("AccountManager", $"RefreshToken Invalidated. Reason: {errorMessage}");
 
-			_accountManager.InvalidateAuthToken(account.Type, Constants.RefreshToken);
+			if ( !string.IsNullOrEmpty(parameters.RefreshToken) )
+				_accountManager.InvalidateAuthToken(account.Type, parameters.RefreshToken);
+
+			if ( bundle == null )
+			{
+				bundle = new Bundle();
+				bundle.PutString(AccountManager.KeyErrorMessage, errorMessage);
+			}
 
 			return bundle;
 		}
