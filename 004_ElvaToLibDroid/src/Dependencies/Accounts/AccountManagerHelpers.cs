@@ -111,7 +111,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
 
         public static void OpenIntentWithResult ( Intent intent, System.Action<int, Result, Intent> action, TaskCompletionSource<bool> completionSource, int requestCode )
         {
-            var sysContext = Application.Context;
+            var sysContext = Xamarin.Forms.Forms.Context;
 
             if ( sysContext is SvAppCombatActivity )
             {
