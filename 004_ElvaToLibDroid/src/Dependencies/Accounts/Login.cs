@@ -62,6 +62,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
                            {
                                Android.Util.Log.Debug("AccountManager", $"ConfirmCredentials cBundle is empty");
                                Toast.MakeText(Application.Context, "Unexpected authentication error", ToastLength.Short).Show();
+                               completionSource.TrySetException(new SvUnauthorizedException("Unexpected authentication error occurs"));
                            }
                            else if ( cBundle.ContainsKey(AccountManager.KeyErrorMessage) )
                            {
@@ -69,6 +70,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
                                Android.Util.Log.Debug("AccountManager", "ConfirmCredentials cBundle contains error {0}", errorMessage);
 
                                Toast.MakeText(Application.Context, errorMessage, ToastLength.Long).Show();
+                               completionSource.TrySetException(new SvUnauthorizedException(errorMessage));
                            }
                            else if ( cBundle.ContainsKey(AccountManager.KeyAccountName) )
                            {
@@ -86,6 +88,7 @@ namespace ElvaTo.Lib.Droid.Dependencies.Accounts
                        catch ( Exception e )
                        {
                            Toast.MakeText(Application.Context, e.Message, ToastLength.Short).Show();
+                           completionSource.TrySetException(e);
                        }
                    };
         }
