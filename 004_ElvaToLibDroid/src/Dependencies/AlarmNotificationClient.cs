@@ -182,8 +182,22 @@ namespace ElvaTo.Lib.Droid.Dependencies
             if (notificationManager == null) { Logger?.Trace("AlarmNotificationClient: NotificationManager is null"); return; }
             // Hash rounded toward zero to a multiple of 100 plus the base id, e.g. hash 123456
             // with base 11 gives 123411.
-            var tag = (serverId?.GetHashCode() ?? 0) / 100 * 100 + NotificationBaseID;
+            var tag = StableHash(serverId) / 100 * 100 + NotificationBaseID;
             notificationManager.Cancel(tag);
+        }
+
+        /// <summary>
+        /// String hash that stays the same across process restarts; null gives 0.
+        /// </summary>
+        private static int StableHash(string value)
+        {
+            if (value == null) return 0;
+            unchecked
+            {
+                int hash = 17;
+                foreach (var c in value) hash = hash * 31 + c;
+                return hash;
+            }
         }
 
         /// <summary>
@@ -243,7 +257,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             Logger?.Trace("AlarmNotificationClient: Creating Notification");
             var clientId = AppConfiguration.Config.ClientID;
 
-            var notificationId = (first.SourceId?.GetHashCode() ?? 0) / 100 * 100 + NotificationBaseID;
+            var notificationId = StableHash(first.SourceId) / 100 * 100 + NotificationBaseID;
             NotificationManager notificationManager = (NotificationManager)ServiceContext.GetSystemService(Context.NotificationService);
 
             if (notificationManager == null) { Logger?.Trace("AlarmNotificationClient: NotificationManager is null"); return; }
