@@ -91,6 +91,10 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 StopRecording();
             }
+            else
+            {
+                _recorder?.Reset();
+            }
             Recording = false;
         }
         public MediaFile StopRecording()
@@ -100,7 +104,15 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 return null;
             }
 
-            _recorder.Stop();
+            System.Exception stopError = null;
+            try
+            {
+                _recorder.Stop();
+            }
+            catch (System.Exception ex)
+            {
+                stopError = ex;
+            }
             // Reset returns the recorder to its initial state so the next StartRecording can
             // configure it again.
             _recorder.Reset();
@@ -108,6 +120,12 @@ namespace ElvaTo.Lib.Droid.Dependencies
 
             _recordingWatch.Stop();
             RecordingTime.UpdateCache();
+
+            if (stopError != null)
+            {
+                OnError?.Invoke(this, stopError);
+                return null;
+            }
 
             // The file is marked temporary and is stored under the MediaTemp location.
             return new MediaFile
@@ -137,6 +155,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 {
                     throw new System.NotSupportedException(@"Can play only audio files");
                 }
+
+                AbortPlaying();
 
                 _onPlayingCompletedHandler = onCompleted;
                 // Set before the data source so that a failure below still resets the player
