@@ -244,6 +244,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
             if (_activeRegions.Count == 0)
                 return;
 
+            var cts = new CancellationTokenSource();
+            _scanningCTS = cts;
             _scanTask = Task.Run(new Func<Task>(async () =>
             {
                 // State is checked again because it can change between queuing the task and
@@ -265,11 +267,11 @@ namespace ElvaTo.Lib.Droid.Dependencies
                         .SetScanMode(background ? ScanMode.LowPower : ScanMode.Balanced)
                         .Build();
 
-                    // The field is reassigned per loop, so StopScanning cancels only the most
-                    // recently started loop.
-                    using (_scanningCTS = new CancellationTokenSource())
+                    // Each loop keeps its own source, and StopScanning cancels the most recently
+                    // started one.
+                    using (cts)
                     {
-                        while (!_disposed && IsWorking && !_scanningCTS.IsCancellationRequested)
+                        while (!_disposed && IsWorking && !cts.IsCancellationRequested)
                         {
                             try
                             {
@@ -277,7 +279,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                                 // devices seen during that ScanPeriod.
                                 _foundDevices.Clear();
                                 _scanner.StartScan(scanFilters, settings, _bluetoothScanCallback);
-                                await Task.Delay(ScanPeriod, _scanningCTS.Token);
+                                await Task.Delay(ScanPeriod, cts.Token);
                             }
                             finally
                             {
@@ -288,8 +290,8 @@ namespace ElvaTo.Lib.Droid.Dependencies
                                     _scanner.StopScan(_bluetoothScanCallback);
                                     PostScanResult();
 
-                                    if (!_scanningCTS.IsCancellationRequested)
-                                        await Task.Delay(BetweenScanPeriod, _scanningCTS.Token);
+                                    if (!cts.IsCancellationRequested)
+                                        await Task.Delay(BetweenScanPeriod, cts.Token);
                                 }
                             }
                         }
