@@ -75,8 +75,10 @@ namespace Android.Net.Wifi
         public class WifiLock : Java.Lang.Object
         {
             int count;
+            bool referenceCounted = true;
+            public void SetReferenceCounted(bool value) => referenceCounted = value;
             public void Acquire() => count++;
-            public void Release() { if (count > 0) count--; }
+            public void Release() { if (count > 0) count = referenceCounted ? count - 1 : 0; }
         }
     }
 }

@@ -58,12 +58,13 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 if (wifiLock == null)
                 {
                     wifiLock = mWifiManager.CreateWifiLock(mode, tag);
+                    wifiLock.SetReferenceCounted(false);
 
                     Messager.LogDebug(@"[WAKELOCKER]", $"AquireWifiLock. Lock created mode={mode} tag={tag}");
                 }
 
-                // Every call acquires again; whether one Release undoes several acquires depends
-                // on the platform lock's reference counting.
+                // Every call acquires again; the lock is not reference counted, so one Release
+                // undoes several acquires.
                 wifiLock.Acquire();
 
                 Messager.LogDebug(@"[WAKELOCKER]", $"AquireWifiLock. Lock acquired mode={mode} tag={tag}");
@@ -95,6 +96,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                 if (wakeLock == null)
                 {
                     wakeLock = mPowerManager.NewWakeLock(mode, tag);
+                    wakeLock.SetReferenceCounted(false);
 
                     Messager.LogDebug(@"[WAKELOCKER]", $"AquireWakeLock. Lock created mode={mode} tag={tag}");
                 }
