@@ -190,14 +190,11 @@ namespace ElvaTo.Lib.Droid.Dependencies
 
                 Messager.LogTrace(@"[WIFISERVICE]", $@"WiFiReceiver_OnScanCompleted: {accessPoints.Count} access points found.");
 
-                // An empty result ends the loop with no rescan, so scanning stops until StartScan
-                // runs again.
-                if (accessPoints.Count == 0)
+                // An empty result is not reported, but the loop still schedules the next scan.
+                if (accessPoints.Count > 0)
                 {
-                    return;
+                    mEnvironment?.ScheduleTagsDetected(accessPoints);
                 }
-
-                mEnvironment?.ScheduleTagsDetected(accessPoints);
 
                 accessPoints.Clear();
 
