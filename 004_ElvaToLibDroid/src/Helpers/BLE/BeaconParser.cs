@@ -285,10 +285,10 @@ namespace ElvaTo.Lib.Droid.Helpers.BLE
             int lastEndOffset = 0;
 
             if (mIdentifierEndOffsets != null)
-                lastEndOffset = mIdentifierEndOffsets.LastOrDefault(endOffset => endOffset > lastEndOffset);
+                lastEndOffset = Math.Max(lastEndOffset, mIdentifierEndOffsets.DefaultIfEmpty(0).Max());
 
             if (mDataEndOffsets != null)
-                lastEndOffset = mDataEndOffsets.LastOrDefault(endOffset => endOffset > lastEndOffset);
+                lastEndOffset = Math.Max(lastEndOffset, mDataEndOffsets.DefaultIfEmpty(0).Max());
 
             if (mPowerEndOffset != null && mPowerEndOffset > lastEndOffset)
                 lastEndOffset = mPowerEndOffset.Value;
