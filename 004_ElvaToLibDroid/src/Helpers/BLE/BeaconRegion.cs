@@ -172,7 +172,7 @@ namespace ElvaTo.Lib.Droid.Helpers.BLE {
         }
 
         public override int GetHashCode() {
-            return Identifier?.GetHashCode() ?? 0;
+            return Identifier == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(Identifier);
         }
         #endregion
 
