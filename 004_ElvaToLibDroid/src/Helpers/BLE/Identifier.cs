@@ -71,16 +71,16 @@ namespace ElvaTo.Lib.Droid.Helpers.BLE
             }
             else if (DECIMAL_PATTERN.IsMatch(stringValue))
             {
-                // A decimal too large for int becomes -1, which FromInt rejects with
+                // A decimal too large for long becomes -1, which FromInt rejects with
                 // ArgumentException; FromLong turns it into all 0xFF bytes instead.
-                var zz = int.TryParse(stringValue, out var mytest);
+                var zz = long.TryParse(stringValue, out var mytest);
                 var myint = zz ? mytest : -1;
 
                 // The default of -1, 0 and 2 all give a 2-byte value, so "70000" fails here even
                 // though it matched the decimal pattern.
                 if (desiredByteLength <= 0 || desiredByteLength == 2)
                 {
-                    return Identifier.FromInt(myint);
+                    return Identifier.FromInt((int)Math.Min(myint, int.MaxValue));
                 }
                 else
                 {
@@ -382,10 +382,12 @@ namespace ElvaTo.Lib.Droid.Helpers.BLE
             }
 
             long[] longs = new long[2];
-            // The longs take the bytes in the machine's byte order, so on little-endian devices
-            // each 8-byte half is read reversed compared with the big-endian order used elsewhere
-            // in this class.
-            Buffer.BlockCopy(mValue, 0, longs, 0, 16);
+            // Each 8-byte half is read big-endian, matching the byte order used elsewhere in
+            // this class.
+            for (int i = 0; i < 16; i++)
+            {
+                longs[i / 8] = (longs[i / 8] << 8) | mValue[i];
+            }
 
             return new UUID(longs[0], longs[1]);
         }
