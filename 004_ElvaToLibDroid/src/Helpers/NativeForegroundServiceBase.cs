@@ -114,7 +114,7 @@ namespace ElvaTo.Lib.Droid.Helpers
             Messager.LogTrace("[SERVICES]", $"{_tag}: isServiceStarted={IsServiceStarted}; Action={intent?.Action}; startId={startId}");
 
             // On the third construction failure in a row the service stops. The first two failures
-            // return RedeliverIntent so the system delivers the intent again for another try.
+            // retry the construction at once within the same start command.
             if (!initialized)
             {
                 try
@@ -136,7 +136,7 @@ namespace ElvaTo.Lib.Droid.Helpers
                     else
                     {
                         Messager.LogWarn("[SERVICES]", $"{_tag}: Unable to create {typeof(TService)}. Try {CreationCounter} of 3...");
-                        return StartCommandResult.RedeliverIntent;
+                        return OnStartCommand(intent, flags, startId);
                     }
                 }
 
