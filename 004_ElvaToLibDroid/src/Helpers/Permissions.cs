@@ -47,6 +47,14 @@ namespace ElvaTo.Lib.Droid.Helpers
             {
                 get
                 {
+                    if ((int)Build.VERSION.SdkInt < 33)
+                    {
+                        return new List<(string androidPermission, bool isRuntime)>()
+                        {
+                            (Manifest.Permission.Internet, true)
+                        }.ToArray();
+                    }
+
                     return new List<(string androidPermission, bool isRuntime)>()
                     {
                         (Manifest.Permission.PostNotifications, true),
