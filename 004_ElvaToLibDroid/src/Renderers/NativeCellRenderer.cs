@@ -45,9 +45,10 @@ namespace ElvaTo.Lib.Droid.Renderers {
 			}
 
 			if (nativeCell != null && !string.IsNullOrWhiteSpace(nativeCell.Image)) {
-				ResourceManager.GetBitmapAsync(context.Resources, nativeCell.Image)
+				var requestedImage = nativeCell.Image;
+				ResourceManager.GetBitmapAsync(context.Resources, requestedImage)
 					.ContinueWith(t => {
-						if (t.Result != null) {
+						if (t.Result != null && cellCore.Tag != null && string.Equals(cellCore.Tag.ToString(), requestedImage)) {
 							img.SetImageBitmap(t.Result);
 							img.SetColorFilter(Color.FromHex(AppHexColors.Black01).ToAndroid());
 						}
