@@ -20,7 +20,7 @@ namespace ElvaTo.Lib.Droid.Renderers {
 				this.SetNativeControl(checkBox);
 			}
 
-			if (Control != null) {
+			if (Control != null && e.NewElement != null) {
 				Control.Text = e.NewElement.Text;
 				Control.Checked = e.NewElement.Checked;
 			}
