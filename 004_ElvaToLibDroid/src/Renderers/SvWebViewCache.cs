@@ -84,11 +84,10 @@ namespace ElvaTo.Lib.Droid.Renderers
                 usage[url] = u + 1;
 
                 _cacheEntries.TryGetValue(url, out CacheEntry cache);
-                // The cache file is named after the last path segment, so two URLs ending in the
-                // same file name share one cache file.
-                string cacheFile = System.IO.Path.Combine(_cacheDir.AbsolutePath, webUrl.LastPathSegment);
-                // The segment could hold ".." parts, so a path that resolves outside the cache
-                // folder is refused.
+                // The cache file is named after a hash of the whole URL plus its extension, so each
+                // URL has its own cache file.
+                string cacheFile = System.IO.Path.Combine(_cacheDir.AbsolutePath, HashOf(url) + extension);
+                // A path that resolves outside the cache folder is refused.
                 if (!IsInsideFolder(_cacheDir.AbsolutePath, cacheFile)) return null;
                 string fileName = cache?.FileName ?? cacheFile;
                 Java.IO.File file = new Java.IO.File(fileName);
@@ -130,6 +129,14 @@ namespace ElvaTo.Lib.Droid.Renderers
             }
         }
 
+        private static string HashOf(string text)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create()) {
+                byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text));
+                return BitConverter.ToString(hash).Replace("-", "");
+            }
+        }
+
         private static bool IsInsideFolder(string folder, string path)
         {
             // The trailing separator is added so that a sibling folder sharing the name as a
@@ -144,9 +151,14 @@ namespace ElvaTo.Lib.Droid.Renderers
             using (URL webUrl = new URL(url)) {
                 using (URLConnection webConn = webUrl.OpenConnection()) {
                     using (var input = webConn.InputStream) {
-                        using (var output = System.IO.File.Create(path)) {
-                            input.CopyTo(output);
+                        try {
+                            using (var output = System.IO.File.Create(path)) {
+                                input.CopyTo(output);
 
+                            }
+                        } catch {
+                            System.IO.File.Delete(path);
+                            throw;
                         }
                     }
                     // The headers are taken from the connection after the body is read, so the
