@@ -61,7 +61,7 @@ namespace ElvaTo.Lib.Droid.Renderers {
 
 			var message = "Certificate error.";
 			try {
-				var alert = new Android.App.AlertDialog.Builder(Android.App.Application.Context);
+				var alert = new Android.App.AlertDialog.Builder(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity);
 				var dialog = alert.Create();
 
 				switch (error.PrimaryError) {
