@@ -72,7 +72,9 @@ namespace ElvaTo.Lib.Droid.Renderers {
 
 			if (e.OldElement != null) {
 				this.Unbind(e.OldElement);
-				this.HandleCleanup();
+				if (e.NewElement == null) {
+					this.HandleCleanup();
+				}
 			}
 
 			if (e.NewElement != null) {
@@ -202,7 +204,7 @@ namespace ElvaTo.Lib.Droid.Renderers {
 						return;
 					}
 
-					this.Control?.LoadData(html, "text/html", "UTF-8");
+					this.Control?.LoadData(Convert.ToBase64String(Encoding.UTF8.GetBytes(html)), "text/html; charset=utf-8", "base64");
 				});
 			}
 		}
