@@ -189,7 +189,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
         /// <summary>
         /// String hash that stays the same across process restarts; null gives 0.
         /// </summary>
-        private static int StableHash(string value)
+        internal static int StableHash(string value)
         {
             if (value == null) return 0;
             unchecked

@@ -45,7 +45,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
         /// Rounded hash of the channel id plus a per-client offset of 20 to 23; the channel id is
         /// also used as the tag, so Cancel and Notify must pass both.
         /// </summary>
-        int NotificationID(string serverId, string chatId) => (ChannelID(serverId, chatId)?.GetHashCode() / 100 * 100 ?? 0) +
+        int NotificationID(string serverId, string chatId) => AlarmNotificationClient.StableHash(ChannelID(serverId, chatId)) / 100 * 100 +
             (AppConfiguration.Config.ClientID == "SnapVue" ? NotificationIDSnapVue :
             AppConfiguration.Config.ClientID == "TouchVue" ? NotificationIDTouchVue :
             AppConfiguration.Config.ClientID == "BrareTro" ? NotificationIDBrareTro : NotificationIDOther);
