@@ -47,6 +47,10 @@ namespace ElvaTo.Messaging.Views.UI.Components.Views
         private void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
         {
             Context.Source.SearchText = (sender as SearchBar)?.Text;
+            Context.Source.PageIndex = 0;
+            paginationBar.PageCount = Context.Source.PagesCount;
+            paginationBar.PageIndex = 0;
+            paginationBar.IsVisible = Context.Source.PagesCount > 1;
             // DisplayedItems is read again after SearchText changes so the list shows the filtered
             // items.
             listView.ItemsSource = Context.Source.DisplayedItems;
