@@ -327,7 +327,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 NotificationCompat.InboxStyle inboxStyle = new NotificationCompat.InboxStyle();
                 // Newest first, each alarm taking two inbox lines: time or date with event code,
-                // then properties[1], which must exist.
+                // then properties[1], or an empty line when it is missing.
                 foreach (var alarm in notItemsForSource.OrderByDescending(x => x.Timestamp))
                 {
                     // Converts in place, so the stored alarm keeps local time for later rebuilds.
@@ -337,7 +337,7 @@ namespace ElvaTo.Lib.Droid.Dependencies
                     time.Append($" {alarm.eventCode}");
 
                     inboxStyle.AddLine(time.ToString());
-                    inboxStyle.AddLine(alarm.properties[1]);
+                    inboxStyle.AddLine(alarm.properties?.ElementAtOrDefault(1) ?? string.Empty);
                 }
                 builder.SetStyle(inboxStyle);
 
