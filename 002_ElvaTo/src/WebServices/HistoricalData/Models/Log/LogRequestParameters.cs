@@ -223,11 +223,16 @@ namespace ElvaTo.WebServices.HistoricalData.Models.Log
                 if (propertyInfo != null)
                 {
                     // Se cambia a tipo explicito de la propiedad
-                    var newValue = Convert.ChangeType(parameter.Value, propertyInfo.PropertyType);
-                    // Convert.ChangeType throws for text it cannot convert, such as "abc" for an
-                    // int property. That exception leaves the constructor. Properties of list or
-                    // object type cannot be set from a string this way.
-                    propertyInfo.SetValue(this, newValue, null);
+                    // Text that cannot be converted, such as "abc" for an int or any value for a
+                    // list property, is skipped.
+                    try
+                    {
+                        var newValue = Convert.ChangeType(parameter.Value, propertyInfo.PropertyType);
+                        propertyInfo.SetValue(this, newValue, null);
+                    }
+                    catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+                    {
+                    }
 
                     // Se marcan los filtros de las propiedades de nombre y filtres.
                     if (parameter.Key == "logListName")
