@@ -162,13 +162,13 @@ namespace ElvaTo.Messaging.Views.UI
                     }
                     else if (this.CurrentLocationViewModel is TilesMixedViewModel mixedViewModel)
                     {
-                        // These refresh calls are not awaited, so the lock is released before the
-                        // work finishes.
-                        mixedViewModel.RefreshAsync(Manager, Zone, Messages);
+                        // These refreshes run synchronously; only the variable subscriptions they
+                        // start go on after the lock is released.
+                        mixedViewModel.Refresh(Manager, Zone, Messages);
                     }
                     else if (this.CurrentLocationViewModel is TilesMessageViewModel messageViewModel)
                     {
-                        messageViewModel.RefreshAsync(Manager, Server, Messages);
+                        messageViewModel.Refresh(Manager, Server, Messages);
                     }
                 }
             }

@@ -125,7 +125,7 @@ namespace ElvaTo.Messaging.Views.UI
             return tiles;
 		}
 
-        public void RefreshAsync(MessagesPageContext manager, TaldaTec server, IList<Message> messages)
+        public void Refresh(MessagesPageContext manager, TaldaTec server, IList<Message> messages)
         {
             if (ActionTilesFactory is MessagingTilesFactory factory)
             {

@@ -158,11 +158,11 @@ namespace ElvaTo.Messaging.Views.UI
         }
 
         /// <summary>
-        /// Not actually async: it runs synchronously and only starts the variable subscription
-        /// without awaiting it. The manager is pushed into a MixedTilesFactory before anything
-        /// else, because GenerateViewModel may use it.
+        /// Runs synchronously and only starts the variable subscription without awaiting it. The
+        /// manager is pushed into a MixedTilesFactory before anything else, because
+        /// GenerateViewModel may use it.
         /// </summary>
-        public void RefreshAsync(MessagesPageContext manager, GeoLocationModel model, IList<Message> messages)
+        public void Refresh(MessagesPageContext manager, GeoLocationModel model, IList<Message> messages)
         {
             if (ActionTilesFactory is MixedTilesFactory mixedFactory)
                 mixedFactory.Manager = manager;
