@@ -323,8 +323,8 @@ namespace ElvaTo.Alarming.Inbox.ViewModel
         {
             try
             {
-                // Clearing is queued on the main thread and may run after the reader has already
-                // published new alarms.
+                // Clearing is queued on the main thread before the reader starts, so it runs
+                // before the cells of the alarms the reader then publishes are added.
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     while (Cells.Any())
