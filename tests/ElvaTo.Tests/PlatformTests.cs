@@ -168,6 +168,16 @@ namespace ElvaTo.Tests
                 if (ignore) await account.Authenticator.Logout();
             }
 
+            // An upload that ignores them reaches the server (which refuses a made-up token); the
+            // next upload, which doesn't, is still stopped by the certificate check.
+            var file = Path.Combine(_app.Home, "upload.bin");
+            File.WriteAllBytes(file, new byte[] { 1 });
+            foreach (var ignore in new[] { true, false })
+            {
+                var error = await Record.ExceptionAsync(() => new FileUploader().UploadFile(ignore, "made-up", $"https://127.0.0.1:{_app.Port}/Messaging/v2/Messages/Upload", new { }, file, 1, null, default));
+                Assert.True(ignore == error is Exceptions.BrareTec, error?.ToString());
+            }
+
             // The validation callback for web requests lets through only hosts of accounts that ignore errors.
             CertificateValidator.AttachCertificateValidationCallback();
             try

@@ -31,13 +31,14 @@ namespace ElvaTo.Lib.Droid.Dependencies
             {
                 Log.Error("FileUploader", "Uploading file... {0} to {1}", fileName, url);
 
-                if (ignoreCertificates)
-                {
-                    HttpsHelper.IgnoreCertificateErrors();
-                }
                 using (URL serverUrl = new URL(url))
                 using (HttpURLConnection httpUrlConnection = (HttpURLConnection)serverUrl.OpenConnection())
                 {
+                    // Only this connection skips the certificate checks.
+                    if (ignoreCertificates && httpUrlConnection is Javax.Net.Ssl.HttpsURLConnection httpsUrlConnection)
+                    {
+                        HttpsHelper.IgnoreCertificateErrors(httpsUrlConnection);
+                    }
                     httpUrlConnection.DoInput = true;
                     httpUrlConnection.DoOutput = true;
                     httpUrlConnection.UseCaches = false;

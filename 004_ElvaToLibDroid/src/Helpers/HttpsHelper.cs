@@ -6,7 +6,7 @@ namespace ElvaTo.Lib.Droid.Helpers
 {
     public static class HttpsHelper
     {
-        public static void IgnoreCertificateErrors()
+        public static void IgnoreCertificateErrors(HttpsURLConnection connection)
         {
             Android.Util.Log.Warn("HttpsHelper", "IgnoreCertificateErrors = true");
 
@@ -14,8 +14,8 @@ namespace ElvaTo.Lib.Droid.Helpers
 
             SSLContext sc = SSLContext.GetInstance("SSL");
             sc.Init(null, trustManagers, new SecureRandom());
-            HttpsURLConnection.DefaultSSLSocketFactory = sc.SocketFactory;
-            HttpsURLConnection.DefaultHostnameVerifier = new SvHostnameVerifier();
+            connection.SSLSocketFactory = sc.SocketFactory;
+            connection.HostnameVerifier = new SvHostnameVerifier();
         }
         
     }
