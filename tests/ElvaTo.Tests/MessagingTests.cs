@@ -16,6 +16,7 @@ using ElvaTo.Messaging.WebClients;
 using ElvaTo.Models;
 using ElvaTo.Resources;
 using ElvaTo.ViewModels.Cells;
+using ElvaTo.WebServices.GeoServices.Models;
 using Messaging.Shared.Interfaces;
 using Messaging.Shared.Models;
 using Messaging.Shared.Parameters;
@@ -169,6 +170,24 @@ namespace ElvaTo.Tests
             await Post(maintainer, other, null, other);
             var received = await Stored(other, m => m.IsDownloaded && File.Exists(m.DataFile));
             Assert.Equal(File.ReadAllBytes(other), File.ReadAllBytes(received.DataFile));
+
+            // No microphone here: each recording started reports its error once.
+            var errors = 0;
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (p, a) => errors += a.Message.StartsWith("Recording error") ? 1 : 0);
+            try
+            {
+                foreach (var started in new[] { 1, 2 })
+                {
+                    await OnMain(() => page.Manager.RecordCommand.Execute(null));
+                    await WaitFor(() => errors >= started && !page.Manager.IsRecording.Value, "recording failed");
+                }
+                await OnMain(() => { });
+                Assert.Equal(2, errors);
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+            }
             await Close(nav);
         }
 
@@ -184,6 +203,7 @@ namespace ElvaTo.Tests
                 "<ButtonComponent>{'id':'b','text':'Restart','v':'restart'}</ButtonComponent>" +
                 "<FormTextEntryComponent>{'id':'f1','key':'note','label':'Note'}</FormTextEntryComponent>" +
                 "<FormNumberEntryComponent>{'id':'f2','key':'speed','label':'Speed','digits':1}</FormNumberEntryComponent>" +
+                "<FormTimePickerComponent>{'id':'f3','key':'at','label':'At','mintime':'08:00','maxtime':'17:30'}</FormTimePickerComponent>" +
                 "<XYChartComponent>{'id':'c','style':'Bar','series':[{'source':{'items':[{'key':'Mon','value':'3'},{'key':'Tue','value':'5'}]}}]}</XYChartComponent></Extra>");
             var id = (await Stored(title)).MessageID;
             var frame = page.FindByName<ContentView>("MessagingUIFrame");
@@ -200,7 +220,10 @@ namespace ElvaTo.Tests
             await OnServer(maintainer, l => l.Any(m => m.Text == "restart" && m.ReferenceID == id), "button reply");
 
             // The form's entries, completed one after the other, later than the app's 100 ms guard against double taps.
-            var cells = await OnMain(() => Task.FromResult(views.OfType<FormContainerComponentView>().Single().FindByName<TableView>("fieldsView").Root.SelectMany(x => x).OfType<SvEntryCell>().ToList()));
+            var fields = await OnMain(() => Task.FromResult(views.OfType<FormContainerComponentView>().Single().FindByName<TableView>("fieldsView").Root.SelectMany(x => x).ToList()));
+            var time = fields.OfType<SvTimeCell>().Single();
+            Assert.Equal((TimeSpan.FromHours(8), TimeSpan.FromHours(17.5)), (time.Minimum, time.Maximum));
+            var cells = fields.OfType<SvEntryCell>().ToList();
             foreach (var (cell, key, typed, sent) in new[] { (cells[0], "note", "Seal worn", "Seal worn"), (cells[1], "speed", "12.34", "12.3") })
             {
                 await Task.Delay(200);
@@ -211,6 +234,13 @@ namespace ElvaTo.Tests
             // An empty removetiles takes the components away.
             await Post(maintainer, "", "<Extra type='removetiles'/>");
             await WaitFor(() => frame.Content == null && page.Manager.DisplayMessagesList.Value, "components removed");
+
+            // Tiles.
+            await Post(maintainer, "", "<Extra type='addtiles'><TextTile id='start' d='Start line'/><TextTile id='stop' d='Stop line'/></Extra>");
+            await WaitFor(() => (frame.Content as TilesMessageView)?.CurrentLocationViewModel?.OrderedTiles.OfType<Garlatia.ActionTiles.ActionTileViewModelBase>().Select(t => t.DisplayName.Value).OrderBy(n => n)
+                .SequenceEqual(new[] { "Start line", "Stop line" }) == true, "tiles");
+            await Post(maintainer, "", "<Extra type='removetiles'/>");
+            await WaitFor(() => frame.Content == null, "tiles removed");
             await Close(nav);
         }
 
@@ -260,6 +290,22 @@ namespace ElvaTo.Tests
             await Answering(true, () => { settings.QuitChatCommand.Execute(null); return Task.CompletedTask; });
             await Until(() => maintainer.DownloadChats(null, default), l => l.Single(c => c.ChatName == name).ChatAccess.All(a => a.UserId == "maintainer"), "chat quit");
             await WaitFor(() => nav.CurrentPage == chats && chats.BindingContext is ChatsPageContext c && !c.Chats.IsBusy && !c.Chats.Items.Any(x => x.ChatName == name), "chat gone");
+            await Close(nav);
+        }
+
+        [Fact]
+        public async Task AChatActionCreatesItsMissingChatAndOpensIt()
+        {
+            // A location's chat action in open mode 1, here without a user list.
+            var name = "Line 1 " + Guid.NewGuid();
+            var nav = await OnMain(async () =>
+            {
+                var action = new GeoActionModel { Source = _app.DefaultAccount, ActionParameters = { ["chatName"] = name, ["openMode"] = "1" } };
+                var n = new NavigationPage(new ChatsPage(action));
+                await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(n);
+                return n;
+            });
+            await Opened<MessagesPage>(nav, p => p.Chat.ChatName == name);
             await Close(nav);
         }
 

@@ -317,6 +317,13 @@ namespace ElvaTo.Messaging.Pages
 
 			await _context.Chats.Wait();
 
+			// The page may have disappeared meanwhile; the request is then parked again.
+			if (_context == null)
+			{
+				SetDefaultChat(_chatId, _chatName, _chatInfo);
+				return;
+			}
+
 			if (string.IsNullOrEmpty(_chatId) && string.IsNullOrEmpty(_chatName))
 			{
 				return;
@@ -338,8 +345,8 @@ namespace ElvaTo.Messaging.Pages
 					var usersSource = _actionToHandle.ActionParameters.GetValueOrDefault("chatUsers");
 					// chatUsers has the form "user=access;user=access"; entries without "=" or
 					// with a blank user are dropped, and a blank or non-numeric access falls back
-					// to 1.
-					var users = usersSource.Split(new [] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+					// to 1. Without chatUsers the chat is created with its creator alone.
+					var users = usersSource?.Split(new [] { ';' }, StringSplitOptions.RemoveEmptyEntries)
 						.Select(u => u.Split('='))
 						.Where(a => a != null && a.Length > 1 && !string.IsNullOrWhiteSpace(a[0]))
 						.Select(a =>

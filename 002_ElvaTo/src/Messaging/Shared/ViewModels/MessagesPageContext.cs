@@ -1106,6 +1106,12 @@ namespace Messaging.Shared.ViewModels
             }
         }
 
+        private void Audio_OnError(object sender, Exception e)
+        {
+            StopRecordCommand.Execute(null);
+            Messager.Error(e, "Recording error");
+        }
+
         private async void RecordCommand_Execute()
         {
             try
@@ -1116,7 +1122,9 @@ namespace Messaging.Shared.ViewModels
                 if (await Audio.Value.IsPermissionGranted())
                 {
                     IsRecording.Value = true;
-                    Audio.Value.OnError += (s, e) => { StopRecordCommand.Execute(null); Messager.Error(e, "Recording error"); };
+                    // One handler per context, whatever the number of recordings.
+                    Audio.Value.OnError -= Audio_OnError;
+                    Audio.Value.OnError += Audio_OnError;
                     Audio.Value.StartRecording();
                 }
                 else
@@ -1141,6 +1149,8 @@ namespace Messaging.Shared.ViewModels
             if (!disposing)
                 return;
             Audio.Value?.Pause();
+            if (Audio.Value != null)
+                Audio.Value.OnError -= Audio_OnError;
             if (Audio.Value?.RecordingTime != null)
                 Audio.Value.RecordingTime.PropertyChanged -= RecordingTime_PropertyChanged;
             // Unsubscribing stops provider events from refreshing a disposed instance.

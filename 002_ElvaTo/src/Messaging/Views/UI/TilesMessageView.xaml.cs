@@ -233,11 +233,12 @@ namespace ElvaTo.Messaging.Views.UI
         }
 
         /// <summary>
-        /// Returns true when a back reply was due and was sent in place of normal back navigation.
+        /// Returns true when a back reply was due and was sent in place of normal back navigation;
+        /// without a manager no reply can be sent, so back is not held.
         /// </summary>
         public bool CancelBackButton()
         {
-            if (Messages?.Any(x => !string.IsNullOrEmpty(x?.ExtraBackValue)) == true)
+            if (Manager != null && Messages?.Any(x => !string.IsNullOrEmpty(x?.ExtraBackValue)) == true)
             {
                 SendCloseMessage();
 

@@ -29,6 +29,7 @@ namespace ElvaTo.Messaging.Views.UI
         #region Data Containers
 
         private IList<Guid> _displayedMessages = new List<Guid>();
+        private IList<string> _displayedTiles = new List<string>();
         private IList<Message> _messages;
         private ConcurrentDictionary<string, IActionTileViewModel> _tiles;
 
@@ -79,8 +80,8 @@ namespace ElvaTo.Messaging.Views.UI
         #region UI Initialization
 
         /// <summary>
-        /// Builds the tile set by replaying the messages in list order, so a later message wins. A
-        /// "page" message adds or replaces tiles by their trimmed "id" attribute, and elements with
+        /// Builds the tile set by replaying the messages in list order, so a later message wins. An
+        /// "addtiles" message adds or replaces tiles by their trimmed "id" attribute, and elements with
         /// no id are skipped. A "removetiles" message removes only tiles gathered so far, and a
         /// blank value clears them all. Keys compare case-insensitively, so "A1" and "a1" are the
         /// same tile.
@@ -92,7 +93,7 @@ namespace ElvaTo.Messaging.Views.UI
             foreach (var message in messages ?? Enumerable.Empty<Message>())
             {
                 var type = Extras.GetType(message.CompiledExtra);
-                if (type == "page")
+                if (type == "addtiles")
                 {
                     foreach (XElement t in message.CompiledExtra.Elements())
                     {
@@ -145,11 +146,13 @@ namespace ElvaTo.Messaging.Views.UI
             {
                 var tiles = GetTiles(server, messages);
                 var displayed = tiles.Select(x => x.Value.message.MessageID).Distinct().ToList();
+                var displayedTiles = tiles.Select(x => x.Key + "|" + x.Value.message.MessageID).ToList();
 
-                // Both lists hold distinct ids, so equal counts plus a full intersection means the
-                // same set of messages is shown. In that case the tiles are kept and only the
-                // answer permission is refreshed.
-                if ((_displayedMessages.Count == displayed.Count) && (_displayedMessages.Count == _displayedMessages.Intersect(displayed).Count()))
+                // The lists hold distinct items, so equal counts plus a full intersection means the
+                // same set of messages, and the same tiles from each, is shown. In that case the
+                // tiles are kept and only the answer permission is refreshed.
+                if ((_displayedMessages.Count == displayed.Count) && (_displayedMessages.Count == _displayedMessages.Intersect(displayed).Count())
+                    && (_displayedTiles.Count == displayedTiles.Count) && (_displayedTiles.Count == _displayedTiles.Intersect(displayedTiles).Count()))
                 {
                     _messages = messages;
                     IsEnabled.Value = manager.IsAnswerAllowed(_displayedMessages.ToArray());
@@ -165,6 +168,7 @@ namespace ElvaTo.Messaging.Views.UI
                     UnsubscribeFromVariables();
                     Cleanup();
                     _displayedMessages = displayed;
+                    _displayedTiles = displayedTiles;
                     _messages = messages;
                     // A null message list ends up in the outer catch. Its text is shown as the
                     // busy content and the view stays enabled.

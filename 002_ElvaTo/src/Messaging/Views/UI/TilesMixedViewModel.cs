@@ -31,6 +31,7 @@ namespace ElvaTo.Messaging.Views.UI
     {
         private IList<Guid> _displayedMessages   = new List<Guid>();
         private IList<string> _displayedActions = new List<string>();
+        private IList<string> _displayedTiles = new List<string>();
         private IList<Message> _messages;
         private GeoLocationModel _model;
         private IWatchListProvider _variablesProvider;
@@ -187,16 +188,19 @@ namespace ElvaTo.Messaging.Views.UI
 
                 var displayedMessages = tilesMessages.Select(x => x.Value.message.MessageID).Distinct().ToList();
                 var displayedActions = tilesAction.Keys.ToList();
+                var displayedTiles = tilesMessages.Select(x => x.Key + "|" + x.Value.message.MessageID).ToList();
 
-                // Fast path: the same set of message ids and the same set of action keys means the
-                // existing tiles are kept. Only the stored inputs, the enabled state and the busy
-                // text are refreshed. A null model never takes this path.
+                // Fast path: the same set of message ids, the same tiles from each and the same set
+                // of action keys means the existing tiles are kept. Only the stored inputs, the
+                // enabled state and the busy text are refreshed. A null model never takes this path.
                 if (model != null &&
                     _displayedMessages.Count == displayedMessages.Count &&
                     _displayedActions.Count == displayedActions.Count &&
                     _displayedMessages.Count == _displayedMessages.Intersect(displayedMessages).Count() &&
                     _displayedActions.Count == _displayedActions.Intersect(displayedActions,
-                        StringComparer.CurrentCultureIgnoreCase).Count())
+                        StringComparer.CurrentCultureIgnoreCase).Count() &&
+                    _displayedTiles.Count == displayedTiles.Count &&
+                    _displayedTiles.Count == _displayedTiles.Intersect(displayedTiles).Count())
                 {
                     _model = model;
                     _messages = messages;
@@ -221,6 +225,7 @@ namespace ElvaTo.Messaging.Views.UI
                     _messages = messages;
                     _displayedMessages = displayedMessages;
                     _displayedActions = displayedActions;
+                    _displayedTiles = displayedTiles;
 
                     // The state is already stored at this point. The exception goes to the outer
                     // catch, which shows the message as BusyContent. The finally block still

@@ -7,12 +7,12 @@ namespace ElvaTo.Messaging.Views.UI.Components.Models
     {
 
         /// <summary>
-        /// The JSON key "maxtime" maps to StartTimeString and "mintime" maps to EndTimeString.
+        /// The JSON key "mintime" maps to StartTimeString and "maxtime" maps to EndTimeString.
         /// </summary>
-        [JsonProperty("maxtime")]
+        [JsonProperty("mintime")]
         public string StartTimeString { get; set; }
 
-        [JsonProperty("mintime")]
+        [JsonProperty("maxtime")]
         public string EndTimeString { get; set; }
 
     }
