@@ -284,25 +284,25 @@ namespace ElvaTo.WebServices.HistoricalData.Models.Log
         /// <summary>
         /// Es el id del registre inicial de la consulta
         /// </summary>
-        [JsonProperty("id)")]
+        [JsonProperty("id")]
         public string Id { get; set; }
 
         /// <summary>
         /// Es el valor de esdeveniment del registre inicial de la consulta
         /// </summary>
-        [JsonProperty("lowEventValue)")]
+        [JsonProperty("lowEventValue")]
         public int LowEventValue { get; set; }
 
         /// <summary>
         /// Es el valor de esdeveniment del registre superior de la consulta
         /// </summary>
-        [JsonProperty("highEventValue)")]
+        [JsonProperty("highEventValue")]
         public int HighEventValue { get; set; }
 
         /// <summary>
         /// És la estacció de inici de la consulta
         /// </summary>
-        [JsonProperty("station)")]
+        [JsonProperty("station")]
         public int Station { get; set; }
     }
 }
