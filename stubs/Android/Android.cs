@@ -355,7 +355,10 @@ namespace Android.Content
 
 namespace Android.Provider
 {
-    public static class Settings { }
+    public static class Settings
+    {
+        public static class Panel { public const string ActionWifi = "android.settings.panel.action.WIFI"; }
+    }
 }
 
 namespace Android.Service.Notification

@@ -141,6 +141,7 @@ namespace Android.Views
         public ViewGroup(Context context) : base(context) { }
         public int ChildCount => Children.Count;
         public View GetChildAt(int index) => index >= 0 && index < Children.Count ? Children[index] : null;
+        public void RemoveView(View view) => Children.Remove(view);
         protected virtual void DispatchDraw(Canvas canvas) { }
     }
     public class LayoutInflater : Java.Lang.Object

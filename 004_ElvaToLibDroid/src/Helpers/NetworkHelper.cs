@@ -49,6 +49,13 @@ namespace ElvaTo.Lib.Droid.Helpers
             var turnWifiOn = await Messager.Question(Resources.AppResources.QuestionTurnWifiOn);
             if (turnWifiOn)
             {
+                // From Android 10 an app can no longer switch Wi-Fi on; the system's Wi-Fi panel
+                // lets the user do it.
+                if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.Q)
+                {
+                    Application.Context.StartActivity(new global::Android.Content.Intent(global::Android.Provider.Settings.Panel.ActionWifi).AddFlags(global::Android.Content.ActivityFlags.NewTask));
+                    return;
+                }
                 var wifi = (WifiManager)Application.Context.GetSystemService(global::Android.Content.Context.WifiService);
                 wifi.SetWifiEnabled(true);
             }

@@ -27,6 +27,11 @@ namespace ElvaTo.Lib.Droid.Renderers {
 			}
 
 			Messager.LogError("[WEBVIEW]", $"Crashed={detail.DidCrash()} view.Url - {view?.Url}");
+			// The view can't be used again once its render process is gone: it leaves its
+			// renderer and is destroyed, which makes later calls on it do nothing.
+			if (this._webHybridRef != null && this._webHybridRef.TryGetTarget(out var webHybrid))
+				webHybrid.RemoveView(view);
+			view?.Destroy();
 			return true;
 		}
 
